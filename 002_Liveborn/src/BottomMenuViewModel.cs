@@ -1,0 +1,32 @@
+using Xamarin.Forms;
+
+namespace Liveborn
+{
+    public class BottomMenuViewModel : BindableObject
+    {
+        private int _numberOfNotUploadedSessions;
+        /// <summary>
+        /// Raises change notices for the two derived properties as well, since the badge binds to
+        /// them and not to the count.
+        /// </summary>
+        public int NumberOfNotUploadedSessions
+        {
+            get => _numberOfNotUploadedSessions;
+            set
+            {
+                _numberOfNotUploadedSessions = value;
+                OnPropertyChanged();
+                OnPropertyChanged(nameof(NumberOfNotUploadedSessionsText));
+                OnPropertyChanged(nameof(NotUploadedSessionsExists));
+            }
+               
+        }
+
+        public string NumberOfNotUploadedSessionsText => NumberOfNotUploadedSessions.ToString();
+
+        /// <summary>
+        /// Controls badge visibility; zero or a negative count hides it.
+        /// </summary>
+        public bool NotUploadedSessionsExists => NumberOfNotUploadedSessions > 0;
+    }
+}

@@ -1,0 +1,14 @@
+using Liveborn.Util;
+using System;
+
+namespace Liveborn.Droid.DependencyService
+{
+    public class TimeZoneProvider : ITimeZoneProvider
+    {
+        public string GetLocalIanaTimezoneName()
+        {
+            // Returns the standard-time name of the device's local zone.
+            return TimeZoneInfo.Local.StandardName;
+        }
+    }
+}

@@ -1,0 +1,50 @@
+using System;
+using Android.App;
+using Android.Content;
+using Android.Text;
+using Android.Widget;
+using Zalrevel.NeoBeat.Forms.Views.InputBox;
+
+namespace Liveborn.Droid.Renderers
+{
+    public class InputBoxPopupLoader : IInputBoxPopupLoader
+    {
+        public void ShowPopup(InputBoxDefinition popup, bool isSecure)
+        {
+            CreateSingleLineInputBox(popup);
+        }
+
+        void CreateSingleLineInputBox(InputBoxDefinition popup)
+        {
+            // The dialog is built on MainActivity.Instance, which must be set before this is
+            // called.
+            var alertDialog = new AlertDialog.Builder(MainActivity.Instance);
+            alertDialog.SetTitle(popup.Title);
+
+            EditText input = new EditText(MainActivity.Instance);
+            if (popup.IsMultiline)
+            {
+                // Multiline text shows a ten-row box; otherwise the box keeps its default height.
+                input.SetLines(10);
+            }
+
+            input.InputType = InputTypes.TextFlagCapSentences;
+            input.Text = popup.InputBoxText;
+            alertDialog.SetView(input);
+
+            alertDialog.SetPositiveButton(popup.PositiveButton, (sender, e) =>
+            {
+                // The caller receives the text with surrounding whitespace trimmed.
+                popup.OnPopupClosed(new InputBoxArgs() { Button = popup.PositiveButton, Text = input.Text.Trim() });
+            });
+
+            alertDialog.SetNegativeButton(popup.NegativeButton, (sender, e) =>
+            {
+                // Cancelling closes the dialog without calling OnPopupClosed, so the caller gets
+                // no callback.
+                return;
+            });
+            alertDialog.Show();
+        }
+    }
+}
