@@ -32,12 +32,12 @@ namespace Liveborn
             {ActivityType.SkinToSkin, ImageSource.FromResource(ImagePath + "skin_to_skin.png") },
             {ActivityType.DryStimulate, ImageSource.FromResource(ImagePath + "dry_stimulate.png") },
             {ActivityType.Suction, ImageSource.FromResource(ImagePath + "suction.png") },
-            {ActivityType.Ventilate, ImageSource.FromResource(ImagePath + "ventilate.png")},
+            {ActivityType.Ventilation, ImageSource.FromResource(ImagePath + "ventilate.png")},
             {ActivityType.ImproveVentilation, ImageSource.FromResource(ImagePath + "improve_ventilation.png")},
             {ActivityType.Other, ImageSource.FromResource(ImagePath + "other.png") },
             {ActivityType.ClampCord, ImageSource.FromResource(ImagePath + "clamp_cord.png")},
             {ActivityType.CheckHr, ImageSource.FromResource(ImagePath + "check_hr.png") },
-            {ActivityType.Crying, ImageSource.FromResource(ImagePath + "crying.png") },
+            {ActivityType.Breathing, ImageSource.FromResource(ImagePath + "crying.png") },
         };
 
         /// <summary>
@@ -47,7 +47,7 @@ namespace Liveborn
             ActivityType.SkinToSkin,
             ActivityType.DryStimulate,
             ActivityType.Suction,
-            ActivityType.Ventilate
+            ActivityType.Ventilation
         };
         
         /// <summary>
@@ -66,10 +66,10 @@ namespace Liveborn
         /// same.
         /// </summary>
         public static readonly ActivityType[] SimplifiedTimeSpanActivities = {
-            ActivityType.Crying,
+            ActivityType.Breathing,
             ActivityType.DryStimulate,
             ActivityType.Suction,
-            ActivityType.Ventilate
+            ActivityType.Ventilation
         };
         
         public static readonly ActivityType[] SimplifiedTimeStampActivities = {
@@ -90,7 +90,7 @@ namespace Liveborn
                     return Localization.AppResources.ActivityNameDryStimulate;
                 case ActivityType.Suction:
                     return Localization.AppResources.ActivityNameSuction;
-                case ActivityType.Ventilate:
+                case ActivityType.Ventilation:
                     return Localization.AppResources.ActivityNameVentilation;
                 case ActivityType.ImproveVentilation:
                     return Localization.AppResources.ActivityNameImproveVentilation;
@@ -100,7 +100,7 @@ namespace Liveborn
                     return Localization.AppResources.ActivityNameNotBreathing;
                 case ActivityType.Gasping:
                     return Localization.AppResources.ActivityNameGasping;
-                case ActivityType.Crying:
+                case ActivityType.Breathing:
                     // Crying is shown with the breathing text, not a crying-specific one.
                     return Localization.AppResources.ActivityNameBreathing;
                 case ActivityType.ClampCord:

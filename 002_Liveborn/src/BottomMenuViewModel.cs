@@ -1,3 +1,5 @@
+using AsyncAwaitBestPractices;
+using Liveborn.Models.Db;
 using Xamarin.Forms;
 
 namespace Liveborn
@@ -5,6 +7,15 @@ namespace Liveborn
     public class BottomMenuViewModel : BindableObject
     {
         private int _numberOfNotUploadedSessions;
+
+        public BottomMenuViewModel()
+        {
+            // Follows every count the session database publishes, starting with one read now.
+            var database = SessionDatabaseProvider.Database;
+            database.SubscribeNumberOfNotUploadedSessions((sender, count) => NumberOfNotUploadedSessions = count);
+            database.ReadNumberOfNotUploadedSessionsAndPublishResultAsync().SafeFireAndForget();
+        }
+
         /// <summary>
         /// Raises change notices for the two derived properties as well, since the badge binds to
         /// them and not to the count.

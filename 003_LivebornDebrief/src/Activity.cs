@@ -10,7 +10,7 @@ namespace Liveborn.Debrief
 		public string Note { get; set; }
 		public bool Deleted { get; set; }
 
-		public Activity(ActivityType type, int start, int stop, string note, bool deleted)
+		public Activity(ActivityType type, int start, int stop, string note = null, bool deleted = false)
 		{
 			Type = type;
 			Start = start;

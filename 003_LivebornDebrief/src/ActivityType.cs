@@ -61,6 +61,24 @@ namespace Liveborn.Debrief
         /// <summary>
         /// Heart rate checked
         /// </summary>
-        CheckHr = 41
+        CheckHr = 41,
+
+        // Types the app names that the debrief does not judge; new values, since the int is stored.
+        CPR = 6,
+        Medication = 7,
+        Caress = 8,
+        Massage = 9,
+        Sensations = 10,
+        TiltHeadBack = 11,
+        Hat = 12,
+        StartBreath = 33,
+        FinishBreath = 34,
+        Delivery = 42,
+        MoyoTransfer = 50,
+        NeoBeatStatus = 51,
+        PostITRefLine = 52,
+        VentilationMaskOnRoom = 60,
+        VentilationMaskHeadTilt = 61,
+        VentilationMaskHeadTiltMonitorOnRoom = 62
     }
 }

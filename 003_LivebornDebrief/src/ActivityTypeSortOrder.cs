@@ -13,6 +13,9 @@ namespace Liveborn.Debrief
 				case ActivityType.NotBreathing: //Not breathing, gasping and breathing share the same order
 				case ActivityType.Gasping:
 				case ActivityType.Breathing:
+				case ActivityType.Caress:
+				case ActivityType.StartBreath:
+				case ActivityType.FinishBreath:
 					return 0;
 
 				case ActivityType.SkinToSkin: //Resuscitation order

@@ -62,8 +62,7 @@ namespace Liveborn.Upload
             // "NO_TOKEN" is rejected in the same way as an empty token.
             if (string.IsNullOrWhiteSpace(authToken) || authToken.Equals("NO_TOKEN"))
             {
-                // The token string itself is passed as the parameter name.
-                throw new ArgumentNullException(authToken);
+                throw new ArgumentNullException(nameof(authToken));
             }
             Log.Debug("Token is OK", "AssertTokenIsOk");
         }
@@ -115,9 +114,9 @@ namespace Liveborn.Upload
                 {
                     Log.Error("moyo_upload", ex, "MUL01", new Dictionary<string, string>
                     {
-                        {"usr", App.LoggedInUser.UserName },
-                        {"len", moyoSession.UtilityDataContentBase64.Length.ToString() },
-                        {"time_sn", $"{moyoSession.EpisodeStartUnixTime}_${moyoSession.MoyoSerialNumber}" }
+                        {"usr", App.LoggedInUser?.UserName },
+                        {"len", moyoSession.UtilityDataContentBase64?.Length.ToString() },
+                        {"time_sn", $"{moyoSession.EpisodeStartUnixTime}_{moyoSession.MoyoSerialNumber}" }
                     });
                 }
 

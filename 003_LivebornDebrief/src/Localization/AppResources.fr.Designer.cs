@@ -28,7 +28,7 @@ namespace Liveborn.Debrief.Localization {
         public static global::System.Resources.ResourceManager ResourceManager {
             get {
                 if (object.ReferenceEquals(resourceMan, null)) {
-                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("Liveborn.Debrief.Localization.AppResources.fr", typeof(AppResources_fr).GetTypeInfo().Assembly);
+                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("Liveborn.Debrief.Localization.AppResources", typeof(AppResources_fr).GetTypeInfo().Assembly);
                     resourceMan = temp;
                 }
                 return resourceMan;

@@ -212,10 +212,10 @@ namespace Liveborn.Tabs.SessionHistory
         public string MissingNeoBeatEpisodesText => (NumberOfSessionsMissingNeoBeatEpisodes == 1 ? Localization.AppResources.HistoryXSessionsWithoutNeoBeatEpisodesSingle : string.Format(Localization.AppResources.HistoryXSessionsWithoutNeoBeatEpisodesPlural, NumberOfSessionsMissingNeoBeatEpisodes));
         public string MissingMoyoEpisodesText => (NumberOfSessionsMissingMoyoEpisodes == 1 ? Localization.AppResources.HistoryXSessionsWithoutMoyoEpisodesSingle : string.Format(Localization.AppResources.HistoryXSessionsWithoutMoyoEpisodesPlural, NumberOfSessionsMissingMoyoEpisodes));
         /// <summary>
-        /// ShowMessagePanel does not read the internet or data agreement state, so those two rows
-        /// show only when another condition has already opened the panel.
+        /// ShowMessagePanel does not read the data agreement state, so that row shows only when
+        /// another condition has already opened the panel.
         /// </summary>
-        public bool ShowMessagePanel => HasIncompleteSessions || UserNotLoggedIn || HasIncompleteSessions || HasSessionsMissingNeoBeatEpisodes || HasSessionsMissingMoyoEpisodes;
+        public bool ShowMessagePanel => HasIncompleteSessions || UserNotLoggedIn || MissingInternetConnection || HasSessionsMissingNeoBeatEpisodes || HasSessionsMissingMoyoEpisodes;
 		public string MissingDataAgreementText => App.LoggedInUser == null ? "" : App.LoggedInUser.GetMissingAgreementText();
 	}
 }

@@ -41,7 +41,7 @@ namespace Liveborn.Tabs.SessionRegistration
                 ActivityTimeSpanButton button;
                 // In simplified mode the breathing activity gets its own button subclass; every
                 // other activity uses the plain time-span button.
-                if (isInSimplifiedMode && it == Debrief.ActivityType.SimplifiedBreathing)
+                if (isInSimplifiedMode && it == Debrief.ActivityType.Breathing)
                 {
                     button = new SimplifiedBreathingTimeSpanButton(it, groupWidth);
                 }
@@ -108,12 +108,12 @@ namespace Liveborn.Tabs.SessionRegistration
             // dictionary lookup throws.
             if (isInSimplifiedMode)
             {
-                grid.Children.Add(_gridButtons[Debrief.ActivityType.SimplifiedBreathing], 1, 0);
-                grid.Children.Add(_gridButtons[Debrief.ActivityType.StimulateStart], 0, 1);
+                grid.Children.Add(_gridButtons[Debrief.ActivityType.Breathing], 1, 0);
+                grid.Children.Add(_gridButtons[Debrief.ActivityType.DryStimulate], 0, 1);
                 grid.Children.Add(_gridButtons[Debrief.ActivityType.Suction], 1, 1);
                 grid.Children.Add(_gridButtons[Debrief.ActivityType.Ventilation], 2, 1);
             
-                var deliveryButton = _gridButtons[Debrief.ActivityType.Delivery];
+                var deliveryButton = _gridButtons[Debrief.ActivityType.ClampCord];
                 // Side margins of three quarters of a button width narrow the delivery button
                 // across its three-column span.
                 deliveryButton.Margin = new Thickness(groupWidth * 3d / 4d, 0);
@@ -122,22 +122,22 @@ namespace Liveborn.Tabs.SessionRegistration
             }
             else
             {
-                grid.Children.Add(_gridButtons[Debrief.ActivityType.Breathing], 0, 0);
-                grid.Children.Add(_gridButtons[Debrief.ActivityType.StimulateStart], 1, 0);
+                grid.Children.Add(_gridButtons[Debrief.ActivityType.SkinToSkin], 0, 0);
+                grid.Children.Add(_gridButtons[Debrief.ActivityType.DryStimulate], 1, 0);
                 grid.Children.Add(_gridButtons[Debrief.ActivityType.Suction], 2, 0);
                 grid.Children.Add(_gridButtons[Debrief.ActivityType.Ventilation], 3, 0);
 
-                grid.Children.Add(_gridButtons[Debrief.ActivityType.Delivery], 0, 1);
-                Grid.SetColumnSpan(_gridButtons[Debrief.ActivityType.Delivery], 2);
+                grid.Children.Add(_gridButtons[Debrief.ActivityType.ClampCord], 0, 1);
+                Grid.SetColumnSpan(_gridButtons[Debrief.ActivityType.ClampCord], 2);
                 
-                grid.Children.Add(_gridButtons[Debrief.ActivityType.CPR], 2, 1);
-                Grid.SetColumnSpan(_gridButtons[Debrief.ActivityType.CPR], 2);
+                grid.Children.Add(_gridButtons[Debrief.ActivityType.ImproveVentilation], 2, 1);
+                Grid.SetColumnSpan(_gridButtons[Debrief.ActivityType.ImproveVentilation], 2);
                 
-                grid.Children.Add(_gridButtons[Debrief.ActivityType.FreeDescribe], 0, 2);
-                Grid.SetColumnSpan(_gridButtons[Debrief.ActivityType.FreeDescribe], 2);
+                grid.Children.Add(_gridButtons[Debrief.ActivityType.Other], 0, 2);
+                Grid.SetColumnSpan(_gridButtons[Debrief.ActivityType.Other], 2);
 
-                grid.Children.Add(_gridButtons[Debrief.ActivityType.Medication], 2, 2);
-                Grid.SetColumnSpan(_gridButtons[Debrief.ActivityType.Medication], 2);
+                grid.Children.Add(_gridButtons[Debrief.ActivityType.CheckHr], 2, 2);
+                Grid.SetColumnSpan(_gridButtons[Debrief.ActivityType.CheckHr], 2);
             }
 
             Content = grid;

@@ -118,7 +118,7 @@ namespace Liveborn.Tabs.SessionRegistration
 
             _breathingStatuses = new Dictionary<ActivityType, BreathingStatus>();
 
-            foreach (var value in new[] { ActivityType.Apnea, ActivityType.NormalBreathing, ActivityType.FastBreathing })
+            foreach (var value in new[] { ActivityType.NotBreathing, ActivityType.Breathing, ActivityType.Gasping })
             {
                 var status = new BreathingStatus(value);
                 _breathingStatuses[value] = status;
@@ -166,7 +166,7 @@ namespace Liveborn.Tabs.SessionRegistration
         public void Start()
         {
             // A session always begins with Apnea selected.
-            _breathingStatuses[ActivityType.Apnea].Active = true;
+            _breathingStatuses[ActivityType.NotBreathing].Active = true;
 
             if (App.Settings.BreathingAssessmentReminderEnabled)
             {

@@ -39,7 +39,7 @@ namespace Liveborn.Tabs.SessionRegistration
             _sessionRegistrationViewModel = new SessionRegistrationViewModel(this);
             BindingContext = _sessionRegistrationViewModel;
             On<iOS>().SetUseSafeArea(true);
-            NavigationPage.SetHasNavigationBar(this, false);
+            Xamarin.Forms.NavigationPage.SetHasNavigationBar(this, false);
             _isInSimplifiedMode = App.Settings.SimplifiedRegistrationPage;
         
             InitUiComponents();
@@ -92,7 +92,7 @@ namespace Liveborn.Tabs.SessionRegistration
             _frontPageTopPanel.TimeValueLabel.SetBinding(Label.TextProperty, "TimeElapsed");
             _frontPageTopPanel.NeoBeatNameLabel.SetBinding(Label.TextProperty, "ConnectedNeoBeatName");
             _frontPageTopPanel.ShowNeoBeatsButton.NeoBeatCountBadge.SetBinding(Badge.TextProperty,"NumberOfNeoBeats");
-            _frontPageTopPanel.ShowNeoBeatsButton.SetBinding(VisualElement.IsVisibleProperty,"ShowNeoBeatsButton");
+            _frontPageTopPanel.ShowNeoBeatsButton.SetBinding(Xamarin.Forms.VisualElement.IsVisibleProperty,"ShowNeoBeatsButton");
             _frontPageTopPanel.ShowNeoBeatsButton.Clicked += (sender, args) => 
                 _sessionRegistrationViewModel.ShowNeoBeatList();
            

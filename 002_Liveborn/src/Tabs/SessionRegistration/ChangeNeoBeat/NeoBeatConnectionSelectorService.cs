@@ -90,6 +90,13 @@ namespace Liveborn.Tabs.SessionRegistration.ChangeNeoBeat
             
             // Alias is set before listeners run so displayed names include it.
             neoBeat.Alias = App.Settings.GetAlias(neoBeat.SerialNumber);
+            // The discoverer raises no event when a monitor turns Normal, so that change is
+            // followed here, to pick a monitor taken into use after it was first seen.
+            neoBeat.PropertyChanged += (s, e) =>
+            {
+                if (e.PropertyName == nameof(neoBeat.Mode) && neoBeat.Mode == NeoBeatMode.Normal && _seenNeoBeats.Contains(neoBeat))
+                    _discoverer_DeviceRemovedFromChargingStand(this, neoBeat);
+            };
             
             SeenNeoBeatsChanged?.Invoke(sender, _seenNeoBeats);
             HandleNeoBeatChanged(neoBeat);

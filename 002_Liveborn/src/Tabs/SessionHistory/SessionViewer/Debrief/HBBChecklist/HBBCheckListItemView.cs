@@ -57,18 +57,18 @@ namespace Liveborn.Tabs.SessionHistory.SessionViewer.Debrief.HBBChecklist
 		{
 			switch (item.Type)
 			{
-				case HBBCheckListItemType.Warning:
+				case HBBCheckListItemType.Question:
 					{
 						return GetIconAndText('\uF128', IconFont.FontAwesomeSolid, StyleGuide.DarkGreyText,
 							App.IsPhone ? 20 : 50, item.CheckPointComment, StyleGuide.DarkGreyText);
 					}
-				case HBBCheckListItemType.Error:
+				case HBBCheckListItemType.Fail:
 					{
 
 						return GetIconAndText((char)IconFont.Times, IconFont.FontAwesomeSolid, StyleGuide.DeletedColor,
 							App.IsPhone ? 20 : 50, item.CheckPointComment, StyleGuide.DeletedColor);
 					}
-				case HBBCheckListItemType.Success:
+				case HBBCheckListItemType.Pass:
 					{
 						// Success shows no text, only a larger tick.
 						return GetIconAndText((char)IconFont.Check, IconFont.FontAwesomeSolid, StyleGuide.LGHGreen,

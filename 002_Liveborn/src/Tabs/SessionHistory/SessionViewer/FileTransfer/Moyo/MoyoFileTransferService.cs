@@ -249,7 +249,7 @@ namespace Liveborn.Tabs.SessionHistory.SessionViewer.FileTransfer.Moyo
             var dbEpisode = new DbMoyoEpisode(moyoResponse.MoyoData, livebornSession, sessionType, DependencyService.Get<ITimeZoneProvider>());
             // The episode is inserted first so that dbEpisode.Id is set before it is used as
             // MoyoSessionId in the link record.
-            MoyoSessionDatabaseProvider.Database.InsertSession(dbEpisode);
+            await MoyoSessionDatabaseProvider.Database.InsertSession(dbEpisode);
             
             var moyoSessionLivebornSession = new DbMoyoSessionLivebornSession
             {
@@ -310,7 +310,7 @@ namespace Liveborn.Tabs.SessionHistory.SessionViewer.FileTransfer.Moyo
             // files.
             _remainingTimeEstimator = new RemainingTimeEstimator(
                 AppResources.CancellingFileTransfer, AppResources.FirmwareTimeRemaining,
-                estimatorType: 1, displayZeroRemainingTime: false);
+                numberOfParts: 1, showSmoothProgress: false);
 
             
             // Estimator changes can arrive on a worker thread, so UI and callback updates are
@@ -365,7 +365,7 @@ namespace Liveborn.Tabs.SessionHistory.SessionViewer.FileTransfer.Moyo
             if (_remainingTimeEstimator == null)
                 _remainingTimeEstimator = new RemainingTimeEstimator(
                     AppResources.CancellingFileTransfer, AppResources.FirmwareTimeRemaining,
-                    estimatorType: 1, displayZeroRemainingTime: false);
+                    numberOfParts: 1, showSmoothProgress: false);
 
             _remainingTimeEstimator.UpdateRealProgress(currentProgress);
         }

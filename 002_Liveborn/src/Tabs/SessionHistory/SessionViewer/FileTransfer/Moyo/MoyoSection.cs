@@ -262,8 +262,7 @@ namespace Liveborn.Tabs.SessionHistory.SessionViewer.FileTransfer.Moyo
                     };
                     
                     // A line with a SqliteId updates its existing row, and a line without one
-                    // inserts a new row. The new row's id is not written back to the view model,
-                    // so calling save again on that line inserts another row.
+                    // inserts a new row, whose id the line keeps for the next save.
                     if (viewModel.SqliteId.HasValue)
                     {
                         moyoEpisode.Id = viewModel.SqliteId.Value;
@@ -274,6 +273,7 @@ namespace Liveborn.Tabs.SessionHistory.SessionViewer.FileTransfer.Moyo
                     {
                         await MoyoSessionLivebornSessionDatabaseProvider.Database.InsertMoyoLivebornLinkAsync(
                             moyoEpisode);
+                        viewModel.SqliteId = moyoEpisode.Id;
                     }
                 }
             }

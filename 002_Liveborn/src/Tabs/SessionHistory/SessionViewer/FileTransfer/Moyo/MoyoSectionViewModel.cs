@@ -13,7 +13,7 @@ namespace Liveborn.Tabs.SessionHistory.SessionViewer.FileTransfer.Moyo
         private string _moyoSerialNo;
         private bool _isUploaded;
         private bool _moyoDataDownloaded;
-        public int? SqliteId { get; }
+        public int? SqliteId { get; set; }
         public Guid LivebornSessionId { get; }
         public Guid Id { get; }
 

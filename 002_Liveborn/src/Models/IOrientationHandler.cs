@@ -1,0 +1,12 @@
+namespace Liveborn.Models
+{
+    /// <summary>
+    /// Platform service locking the screen orientation.
+    /// </summary>
+    public interface IOrientationHandler
+    {
+        void ForceLandscape();
+
+        void ForcePortrait();
+    }
+}
