@@ -116,12 +116,12 @@ namespace Liveborn.Droid
 
             if (requestCode == 201)
             {
-                // Only Result.Ok with data counts as enabled; cancel or missing data resolves
+                // Result.Ok counts as enabled (the system screen returns no data); cancel resolves
                 // false so the waiting task never hangs.
-                if (resultCode == Result.Ok && data != null)
-                    BluetoothEnablePromise.SetResult(true);
+                if (resultCode == Result.Ok)
+                    BluetoothEnablePromise?.TrySetResult(true);
                 else
-                    BluetoothEnablePromise.SetResult(false);
+                    BluetoothEnablePromise?.TrySetResult(false);
                 // Request 201 is handled here alone and is not forwarded to the sign-in helper.
                 return;
             }

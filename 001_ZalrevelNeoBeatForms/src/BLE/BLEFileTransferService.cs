@@ -239,13 +239,13 @@ namespace Zalrevel.NeoBeat.Forms.BLE
                             { "File type", _currentFileType.ToString() },
                             { "File size", _currentByteList.Count.ToString() }
                         });
-                        // Thrown inside the callback, so it is only logged below and the task is
-                        // never completed for this transfer.
+                        // Thrown inside the callback; the catch below fails this transfer, so the
+                        // caller retries the file.
                         throw new Exception($"CRC32 check failed for file id {BitConverter.ToUInt32(responseBytes, 2)}, type {(FileType)responseBytes[6]}");
                     }
                     Log.Debug($"CRC32 passed for file type {_currentFileType} ( {_currentFile.TimeStamp} )");
-                    // Add throws if the same file type arrives twice in one transfer, and that
-                    // part is then lost.
+                    // Add throws if the same file type arrives twice in one transfer, which fails
+                    // the transfer.
                     _fileContents.Add(_currentFileType, bytes);
                     _fileCheckSums.Add(_currentFileType, expected);
 
@@ -281,10 +281,12 @@ namespace Zalrevel.NeoBeat.Forms.BLE
             catch (Exception e)
             {
                 Log.Error("Failed to execute response callback for command " + _command.Description, e, "CMDR01");
+                DetachEventHandlers(_currentFile.TimeStamp);
+                _taskCompletion.TrySetException(e);
             }
         }
 
-        public void DetachEventHandlers(uint fileTimeStamp)
+        public void DetachEventHandlers(uint fileTimeStamp = 0)
         {
             _chargingNeoBeat.Device.CharacteristicChanged -= ResponseCallback;
             _chargingNeoBeat.CommandCharacteristic.CharacteristicWriteCompleted -= WriteCallback;

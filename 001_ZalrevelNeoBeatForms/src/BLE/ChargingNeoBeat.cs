@@ -198,7 +198,7 @@ namespace Zalrevel.NeoBeat.Forms.BLE
                             if (episode != null)
                             {
                                 var r = episode.EpisodeMatchesAskedForFile();
-                                fileDataMatches = r.Match;
+                                fileDataMatches = r.IsMatch;
                                 if (!fileDataMatches)
                                 {
                                     Log.Error($"Failed at attempt {attempts}: {r.ErrorMessage}");

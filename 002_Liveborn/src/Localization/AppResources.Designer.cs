@@ -99,6 +99,7 @@ namespace Liveborn.Localization {
         public static string MenuHistory => ResourceManager.GetString("MenuHistory", resourceCulture);
         public static string MenuHome => ResourceManager.GetString("MenuHome", resourceCulture);
         public static string MenuSettings => ResourceManager.GetString("MenuSettings", resourceCulture);
+        public static string MissingDataAgreement => ResourceManager.GetString("MissingDataAgreement", resourceCulture);
         public static string MissingInputText => ResourceManager.GetString("MissingInputText", resourceCulture);
         public static string MissingInputTitle => ResourceManager.GetString("MissingInputTitle", resourceCulture);
         public static string MissingMoyoDateTimeMessage => ResourceManager.GetString("MissingMoyoDateTimeMessage", resourceCulture);

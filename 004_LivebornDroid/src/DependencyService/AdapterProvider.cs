@@ -4,6 +4,7 @@ using Zalrevel.BLE;
 using Zalrevel.BLE.Droid;
 using Zalrevel.NeoBeat.Forms;
 
+[assembly: Xamarin.Forms.Dependency(typeof(Liveborn.Droid.DependencyService.AdapterProvider))]
 namespace Liveborn.Droid.DependencyService
 {
 

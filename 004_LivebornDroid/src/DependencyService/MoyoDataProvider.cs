@@ -1,6 +1,7 @@
 using Android.Content;
 using Liveborn.Moyo;
 
+[assembly: Xamarin.Forms.Dependency(typeof(Liveborn.Droid.DependencyService.MoyoDataProvider))]
 namespace Liveborn.Droid.DependencyService
 {
     public class MoyoDataProvider : IMoyoDataProvider

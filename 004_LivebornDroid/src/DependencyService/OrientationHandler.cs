@@ -1,6 +1,7 @@
 using Android.OS;
 using Liveborn.Models;
 
+[assembly: Xamarin.Forms.Dependency(typeof(Liveborn.Droid.DependencyService.OrientationHandler))]
 namespace Liveborn.Droid.DependencyService
 {
     public class OrientationHandler : IOrientationHandler

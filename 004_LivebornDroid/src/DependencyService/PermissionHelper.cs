@@ -7,6 +7,7 @@ using Zalrevel.NeoBeat.Forms.Util;
 using Liveborn.Localization;
 using System.Threading.Tasks;
 
+[assembly: Xamarin.Forms.Dependency(typeof(Liveborn.Droid.DependencyService.PermissionHelper))]
 namespace Liveborn.Droid.DependencyService
 {
     public class PermissionHelper : IPermissionHelper
@@ -45,6 +46,7 @@ namespace Liveborn.Droid.DependencyService
 
                 await promptPromise.Task;
 
+                MainActivity.Instance.BluetoothEnablePromise = new TaskCompletionSource<bool>();
                 var enableBleIntent = new Intent(BluetoothAdapter.ActionRequestEnable);
                 // The system prompt to turn Bluetooth on is only launched after the alert closes.
                 MainActivity.Instance.StartActivityForResult(enableBleIntent, EnableBluetoothRequest);
@@ -53,8 +55,6 @@ namespace Liveborn.Droid.DependencyService
             {
                 return true;
             }
-
-            MainActivity.Instance.BluetoothEnablePromise = new TaskCompletionSource<bool>();
 
             // The result is whatever completes BluetoothEnablePromise; this waits until that
             // happens.
@@ -73,8 +73,8 @@ namespace Liveborn.Droid.DependencyService
             }
 
             // Request Permission from user, it will pop up the gps popup
-            ActivityCompat.RequestPermissions(MainActivity.Instance, new string[] { Android.Manifest.Permission.AccessFineLocation }, LocationRequestCode);
             MainActivity.Instance.LocationPermissionPromise = new TaskCompletionSource<bool>();
+            ActivityCompat.RequestPermissions(MainActivity.Instance, new string[] { Android.Manifest.Permission.AccessFineLocation }, LocationRequestCode);
             // The task stays pending until LocationPermissionPromise is completed.
             return MainActivity.Instance.LocationPermissionPromise.Task;
         }
@@ -87,8 +87,8 @@ namespace Liveborn.Droid.DependencyService
                 return true;
             }
 
-            ActivityCompat.RequestPermissions(MainActivity.Instance, new[] { Android.Manifest.Permission.WriteExternalStorage, Android.Manifest.Permission.ReadExternalStorage }, StorageRequestCode);
             MainActivity.Instance.StoragePermissionPromise = new TaskCompletionSource<bool>();
+            ActivityCompat.RequestPermissions(MainActivity.Instance, new[] { Android.Manifest.Permission.WriteExternalStorage, Android.Manifest.Permission.ReadExternalStorage }, StorageRequestCode);
 
             var result = await MainActivity.Instance.StoragePermissionPromise.Task;
 

@@ -2,6 +2,7 @@ using Android.App;
 using Android.Views;
 using Liveborn.Models;
 
+[assembly: Xamarin.Forms.Dependency(typeof(Liveborn.Droid.DependencyService.ScreenLockManager))]
 namespace Liveborn.Droid.DependencyService
 {
     public class ScreenLockManager : IScreenLockManager

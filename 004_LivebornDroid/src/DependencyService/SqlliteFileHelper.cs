@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using Liveborn.Models.Db;
 
+[assembly: Xamarin.Forms.Dependency(typeof(Liveborn.Droid.DependencyService.SqlliteFileHelper))]
 namespace Liveborn.Droid.DependencyService
 {
     public class SqlliteFileHelper : ISqlliteFileHelper

@@ -2,6 +2,7 @@ using Android.Content.Res;
 using Android.Graphics;
 using Android.Widget;
 
+[assembly: Xamarin.Forms.Dependency(typeof(Liveborn.Droid.DependencyService.TextSizeCalculator))]
 namespace Liveborn.Droid.DependencyService
 {
     public class TextSizeCalculator : ITextSizeCalculator

@@ -1,6 +1,7 @@
 using Liveborn.Util;
 using System;
 
+[assembly: Xamarin.Forms.Dependency(typeof(Liveborn.Droid.DependencyService.TimeZoneProvider))]
 namespace Liveborn.Droid.DependencyService
 {
     public class TimeZoneProvider : ITimeZoneProvider

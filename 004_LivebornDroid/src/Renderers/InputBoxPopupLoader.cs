@@ -5,6 +5,7 @@ using Android.Text;
 using Android.Widget;
 using Zalrevel.NeoBeat.Forms.Views.InputBox;
 
+[assembly: Xamarin.Forms.Dependency(typeof(Liveborn.Droid.Renderers.InputBoxPopupLoader))]
 namespace Liveborn.Droid.Renderers
 {
     public class InputBoxPopupLoader : IInputBoxPopupLoader

@@ -26,11 +26,14 @@ namespace Xamarin.Forms.Platform.Android
         protected void LoadApplication(Application application)
         {
             _application = application;
-            foreach (var page in application.Descendants().OfType<Page>())
-                Track(page);
-            application.DescendantAdded += (s, e) => Track(e.Element as Page);
+            Track(application);
+            application.DescendantAdded += (s, e) => Track(e.Element);
             application.PropertyChanged += (s, e) => PostCheck();
-            application.ModalPushed += (s, e) => PostCheck();
+            application.ModalPushed += (s, e) =>
+            {
+                Track(e.Modal);
+                PostCheck();
+            };
             application.ModalPopped += (s, e) => PostCheck();
             PostCheck();
         }
@@ -48,12 +51,17 @@ namespace Xamarin.Forms.Platform.Android
             PostCheck();
         }
 
-        private void Track(Page page)
+        /// <summary>
+        /// Pages under the element get a platform, so their alerts are shown, and are watched for
+        /// a change of their current page.
+        /// </summary>
+        private void Track(Element element)
         {
-            if (page == null)
-                return;
-            page.IsPlatformEnabled = true;
-            page.PropertyChanged += OnPagePropertyChanged;
+            foreach (var page in element.Descendants().Prepend(element).OfType<Page>().Where(p => !p.IsPlatformEnabled))
+            {
+                page.IsPlatformEnabled = true;
+                page.PropertyChanged += OnPagePropertyChanged;
+            }
         }
 
         private void OnPagePropertyChanged(object sender, PropertyChangedEventArgs e)

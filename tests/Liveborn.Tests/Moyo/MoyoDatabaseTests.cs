@@ -9,6 +9,7 @@ using Xunit;
 
 namespace Liveborn.Tests.Moyo
 {
+    [Collection("Start")]
     public class MoyoDatabaseTests : IDisposable
     {
         private readonly string _folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "moyo-db-" + Guid.NewGuid())).FullName;

@@ -11,6 +11,7 @@ using Zalrevel.Moyo.Files;
 
 namespace Liveborn.Tests.Moyo
 {
+    [Collection("Start")]
     public class MoyoFileFetcherTests : IDisposable, IProgressDataUpdated, ITimeZoneProvider
     {
         private static readonly DateTime Guess = new DateTime(2026, 12, 14, 10, 0, 0);
@@ -22,9 +23,9 @@ namespace Liveborn.Tests.Moyo
             Directory.Delete(_storage, true);
         }
 
-        public void TransferStarted(string episodeName, string moyoSerialNumber) => _calls.Add($"{episodeName} {moyoSerialNumber}");
+        void IProgressDataUpdated.TransferStarted(string episodeName, string moyoSerialNumber) => _calls.Add($"{episodeName} {moyoSerialNumber}");
 
-        public void OnProgressDataUpdated(double currentProgress) => _calls.Add(currentProgress.ToString("0.00"));
+        void IProgressDataUpdated.OnProgressDataUpdated(double currentProgress) => _calls.Add(currentProgress.ToString("0.00"));
 
         public string GetLocalIanaTimezoneName() => "Test";
 

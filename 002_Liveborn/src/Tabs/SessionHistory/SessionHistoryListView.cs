@@ -69,6 +69,8 @@ namespace Liveborn.Tabs.SessionHistory
             _sortByDateTimeLabel.Text = icon.Symbol.ToString();
             _sortByDateTimeLabel.FontFamily = icon.FontName;
             _sortByDateTimeLabel.IsVisible = true;
+            // That order is already applied, so the first tap on the date header reverses it.
+            _sortHelper.SortColumns[$"{SortPriority.ByDate}"] = false;
         }
 
         private StackLayout CreateHeader()

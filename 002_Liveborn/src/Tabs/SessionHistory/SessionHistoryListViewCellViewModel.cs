@@ -1,3 +1,4 @@
+using System;
 using Zalrevel.NeoBeat.Forms;
 using Liveborn.Models.Db;
 using Xamarin.Forms;
@@ -26,6 +27,8 @@ namespace Liveborn.Tabs.SessionHistory
         public Color TextColorLighterGray => IsUploaded ? StyleGuideBase.LightGrayText : StyleGuide.DeletedColor;
 
         public string DateAndTime { get; set; }
+
+        public DateTime StartTime { get; set; }
 
         public string Date { get; set; }
 
@@ -130,6 +133,8 @@ namespace Liveborn.Tabs.SessionHistory
         public bool MoyoOnly { get; set; }
         public string Duration { get; set; }
 
+        public TimeSpan? DurationTimeSpan { get; set; }
+
 
         public SessionHistoryListViewCellViewModel(DbSession dbSession)
         {
@@ -138,6 +143,7 @@ namespace Liveborn.Tabs.SessionHistory
             // convert to local
             var start = dbSession.Start.ToLocalTime();
 
+            this.StartTime = start;
             this.DateAndTime = Formatter.FormatDateTime(start);
             this.Date = start.ToString("yyyy-MM-dd");
             this.Time = start.ToString("HH:mm:ss");
@@ -154,7 +160,8 @@ namespace Liveborn.Tabs.SessionHistory
             // ascending order.
             if (!dbSession.MoyoOnly)
             {
-                this.Duration = Formatter.FormatTimeSpan(dbSession.Stop.Subtract(dbSession.Start));
+                this.DurationTimeSpan = dbSession.Stop.Subtract(dbSession.Start);
+                this.Duration = Formatter.FormatTimeSpan(this.DurationTimeSpan.Value);
             }
 
             this.NeoBeatSerialNo = dbSession.NeoBeatSerialNo;

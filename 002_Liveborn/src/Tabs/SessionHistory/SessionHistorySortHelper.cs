@@ -28,11 +28,9 @@ namespace Liveborn.Tabs.SessionHistory
                     var byDuration = SortColumns["ByDuration"];
                     SortColumns["ByDuration"] = !byDuration;
 
-                    // Duration is a formatted string, so it is ordered as text, not as a time
-                    // span.
                     return byDuration
-                        ? listToSort.OrderByDescending(arg => arg.Duration).ToList()
-                        : listToSort.OrderBy(arg => arg.Duration).ToList();
+                        ? listToSort.OrderByDescending(arg => arg.DurationTimeSpan).ToList()
+                        : listToSort.OrderBy(arg => arg.DurationTimeSpan).ToList();
                 case SortPriority.BySessionId:
                     var bySessionId = SortColumns["BySessionId"];
                     SortColumns["BySessionId"] = !bySessionId;
@@ -47,22 +45,20 @@ namespace Liveborn.Tabs.SessionHistory
                     return byClinical
                         ? listToSort.OrderByDescending(arg => arg.ClinicalSession).ToList()
                         : listToSort.OrderBy(arg => arg.ClinicalSession).ToList();
-                // Any other priority sorts by date. The formatted DateAndTime is compared as text,
-                // so it is ordered by time only if the format starts with the largest unit.
+                // Any other priority sorts by date.
                 default:
                     var byDate = SortColumns["ByDate"];
                     SortColumns["ByDate"] = !byDate;
 
                     return byDate
-                        ? listToSort.OrderByDescending(arg => arg.DateAndTime).ToList()
-                        : listToSort.OrderBy(arg => arg.DateAndTime).ToList();
+                        ? listToSort.OrderByDescending(arg => arg.StartTime).ToList()
+                        : listToSort.OrderBy(arg => arg.StartTime).ToList();
             }
         }
 
         public Icon GetIconForSortPriority(string key)
         {
-            // Shows the direction that the next tap on this column will apply, since Sort has
-            // already flipped the flag.
+            // Read before Sort flips the flag, it shows the direction that Sort then applies.
             return SortColumns[key] ? Icon.SortVerticalDownBold : Icon.SortVerticalUpBold;
         }
     }

@@ -36,7 +36,7 @@ namespace Liveborn.Tabs.Settings
             // language changes by itself.
             var isSelected = LocalizationProvider.GetLanguage() == language;
 
-            var imgSource = ImageSource.FromResource("Liveborn.Images.Flags." + LocalizationProvider.GetFlag(language), null);
+            var imgSource = ImageSource.FromResource("Liveborn.Images.Flags." + LocalizationProvider.GetFlag(language), typeof(FlagLayout));
 
             var flagImage = new Image { Source = imgSource, HeightRequest = App.IsPhone ? 30 : 50 };
 

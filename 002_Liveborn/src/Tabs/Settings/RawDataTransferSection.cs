@@ -19,13 +19,13 @@ namespace Liveborn.Tabs.Settings
             // offset are shown only then.
             var isWindows = Device.RuntimePlatform == Device.Android || App.Settings.IsInDebugMode;
 
-            var moyoLabelLayout = GetSwitch(AppResources.RawDataMoyo, global::App.Settings.TransferRawDataMoyo, MoyoTransferToggled);
+            var moyoLabelLayout = GetSwitch(AppResources.RawDataMoyo, App.Settings.TransferRawDataMoyo, MoyoTransferToggled);
             moyoLabelLayout.IsVisible = isWindows;
             var neoBeatLabelLayout = GetSwitch(AppResources.RawDataNeoBeat, App.Settings.TransferRawDataNeoBeat, NeoBeatTransferToggled);
 
             _moyoMaxOffset = GetOffsetPicker(AppResources.SettingsMoyoMaxTimeDeviation, Liveborn.Debrief.Localization.AppResources.minutes, App.Settings.MoyoMaxTimeDeviationMinutes, OnMaxMoyoChanged);
             // Initial visibility needs both the platform condition and the stored setting.
-            _moyoMaxOffset.IsVisible = isWindows && global::App.Settings.TransferRawDataMoyo;
+            _moyoMaxOffset.IsVisible = isWindows && App.Settings.TransferRawDataMoyo;
             
             _neoBeatMaxOffset = GetOffsetPicker(AppResources.SettingsNeoBeatMaxTimeDeviation, Liveborn.Debrief.Localization.AppResources.seconds, App.Settings.NeoBeatMaxTimeDeviationSeconds, OnMaxNeoBeatChanged);
             _neoBeatMaxOffset.IsVisible = App.Settings.TransferRawDataNeoBeat;
@@ -52,7 +52,7 @@ namespace Liveborn.Tabs.Settings
         {
             if (int.TryParse(e.NewTextValue, out int value))
             {
-                global::App.Settings.MoyoMaxTimeDeviationMinutes = value;
+                App.Settings.MoyoMaxTimeDeviationMinutes = value;
             }
         }
 
@@ -71,9 +71,9 @@ namespace Liveborn.Tabs.Settings
         private View GetOffsetPicker(string text, string suffix, int defaultValue, EventHandler<TextChangedEventArgs> onChanged)
         {
             var fontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label));
-            var inputText = new NeoLabel(global::App.IsPhone) { Text = text, VerticalOptions = LayoutOptions.Center };
+            var inputText = new NeoLabel(App.IsPhone) { Text = text, VerticalOptions = LayoutOptions.Center };
 
-            var suffixText = new NeoLabel(global::App.IsPhone) { Text = suffix, VerticalOptions = LayoutOptions.Center };
+            var suffixText = new NeoLabel(App.IsPhone) { Text = suffix, VerticalOptions = LayoutOptions.Center };
 
             var inputOffsetBox = new Entry
             {
@@ -107,8 +107,8 @@ namespace Liveborn.Tabs.Settings
         /// </summary>
         private void MoyoTransferToggled(object sender, ToggledEventArgs e)
         {
-            global::App.Settings.TransferRawDataMoyo = e.Value;
-            _moyoMaxOffset.IsVisible =  global::App.Settings.TransferRawDataMoyo;
+            App.Settings.TransferRawDataMoyo = e.Value;
+            _moyoMaxOffset.IsVisible =  App.Settings.TransferRawDataMoyo;
         }
 
         private void NeoBeatTransferToggled(object sender, ToggledEventArgs e)

@@ -10,7 +10,7 @@ using Liveborn.Tabs.Settings.DebugPage;
 using Xamarin.Essentials;
 using Zalrevel.BLE;
 using Liveborn.Upload;
-using Zalrevel.NeoBeat.Forms.Icon;
+using static Zalrevel.NeoBeat.Forms.Icon;
 
 namespace Liveborn.Tabs.Settings
 {

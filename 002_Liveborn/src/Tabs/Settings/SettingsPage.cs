@@ -3,6 +3,8 @@ using Xamarin.Forms;
 using Liveborn.Localization;
 using Xamarin.Forms.PlatformConfiguration;
 using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
+using NavigationPage = Xamarin.Forms.NavigationPage;
+using ScrollView = Xamarin.Forms.ScrollView;
 using PlatformPage = Xamarin.Forms.PlatformConfiguration.iOSSpecific.Page;
 using Zalrevel.NeoBeat.Forms;
 using Zalrevel.NeoBeat.Forms.Util;

@@ -8,10 +8,11 @@ using System.Threading.Tasks;
 namespace Zalrevel.Moyo.Usb
 {
     /// <summary>
-    /// The folder named by the environment variable MOYO_STANDIN_DIR is the Moyo's storage. A file
-    /// "usb.txt" in it means a device is plugged in; deleting it unplugs it. Its "key=value" lines
-    /// may say moyo=false (some other device) or config=true (Moyo in config mode). A Moyo not in
-    /// config mode has its storage mounted at that folder a moment after it is attached.
+    /// The folder named by the environment variable MOYO_STANDIN_DIR (read at each look at the port)
+    /// is the Moyo's storage. A file "usb.txt" in it means a device is plugged in; deleting it
+    /// unplugs it. Its "key=value" lines may say moyo=false (some other device) or config=true (Moyo
+    /// in config mode). A Moyo not in config mode has its storage mounted at that folder a moment
+    /// after it is attached.
     /// </summary>
     public class UsbDeviceMonitor
     {
@@ -19,7 +20,6 @@ namespace Zalrevel.Moyo.Usb
         private static readonly TimeSpan PollInterval = TimeSpan.FromMilliseconds(250);
         private static readonly TimeSpan MountDelay = TimeSpan.FromSeconds(1);
 
-        private readonly string _storageFolder;
         private AttachedUsbDevice _attached;
 
         public event EventHandler<AttachedUsbDevice> DeviceAttached;
@@ -27,11 +27,7 @@ namespace Zalrevel.Moyo.Usb
 
         public UsbDeviceMonitor()
         {
-            _storageFolder = Environment.GetEnvironmentVariable("MOYO_STANDIN_DIR");
-            if (!string.IsNullOrEmpty(_storageFolder))
-            {
-                Task.Run(WatchPortAsync);
-            }
+            Task.Run(WatchPortAsync);
         }
 
         public IEnumerable<AttachedUsbDevice> GetDevices()
@@ -42,10 +38,11 @@ namespace Zalrevel.Moyo.Usb
 
         private async Task WatchPortAsync()
         {
-            string deviceFile = Path.Combine(_storageFolder, DeviceFileName);
             while (true)
             {
-                if (!File.Exists(deviceFile))
+                string storageFolder = Environment.GetEnvironmentVariable("MOYO_STANDIN_DIR");
+                string deviceFile = string.IsNullOrEmpty(storageFolder) ? null : Path.Combine(storageFolder, DeviceFileName);
+                if (deviceFile == null || !File.Exists(deviceFile))
                 {
                     _attached = null;
                 }
@@ -62,10 +59,7 @@ namespace Zalrevel.Moyo.Usb
                         if (device.IsMoyo && !device.IsMoyoInConfigMode)
                         {
                             await Task.Delay(MountDelay).ConfigureAwait(false);
-                            if (_attached == device)
-                            {
-                                MediaMounted?.Invoke(this, _storageFolder);
-                            }
+                            MediaMounted?.Invoke(this, storageFolder);
                         }
                     }
                     catch (Exception e) when (e is IOException || e is ArgumentException)

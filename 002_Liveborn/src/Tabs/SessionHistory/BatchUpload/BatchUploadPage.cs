@@ -12,6 +12,7 @@ using Microsoft.Identity.Client;
 using Xamarin.Forms;
 using Zalrevel.BLE;
 using Zalrevel.NeoBeat.Forms.Views;
+using ProgressBar = Zalrevel.NeoBeat.Forms.Views.ProgressBar;
 
 namespace Liveborn.Tabs.SessionHistory.BatchUpload
 {
@@ -108,9 +109,9 @@ namespace Liveborn.Tabs.SessionHistory.BatchUpload
             _itemsLayout.Children.Add(new StackLayout { Children = { new NeoLabel(App.IsPhone) { Text = name }, progressBar } });
             _uploads.Add(async token =>
             {
-                var progress = new Progress<long>(bytes => progressBar.Progress = size > 0 ? Math.Min(1, (double)bytes / size) : 1);
+                var progress = new Progress<long>(bytes => progressBar.PublishProgress(size > 0 ? Math.Min(1, (double)bytes / size) : 1));
                 await upload(token, progress);
-                progressBar.Progress = 1;
+                progressBar.PublishProgress(1);
             });
         }
 

@@ -6,7 +6,7 @@ using AsyncAwaitBestPractices.MVVM;
 using Zalrevel.BLE;
 using Zalrevel.Moyo;
 using Zalrevel.Moyo.Files;
-using Zalrevel.NeoBeat.Forms.Icon;
+using static Zalrevel.NeoBeat.Forms.Icon;
 using Zalrevel.NeoBeat.Forms.Views;
 using Liveborn.Debrief;
 using Liveborn.Localization;
@@ -20,7 +20,11 @@ using Liveborn.Tabs.SessionHistory.SessionViewer.FileTransfer.Moyo;
 using Liveborn.Tabs.SessionHistory.SessionViewer.FileTransfer.NeoBeat;
 using Liveborn.Views;
 using Xamarin.Forms;
+using Xamarin.Forms.PlatformConfiguration;
 using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
+using Application = Xamarin.Forms.Application;
+using NavigationPage = Xamarin.Forms.NavigationPage;
+using ScrollView = Xamarin.Forms.ScrollView;
 
 namespace Liveborn.Tabs.SessionHistory.SessionViewer
 {
@@ -95,7 +99,7 @@ namespace Liveborn.Tabs.SessionHistory.SessionViewer
             {
                 Device.BeginInvokeOnMainThread(async () =>
                 {
-                    var summary = Liveborn.Debrief.Debrief.SummaryResolver.GetSummary(session.Activities);
+                    var summary = Liveborn.Debrief.Debrief.SummaryResolver.GetSummary(session.Activities.Where(a => !a.Deleted).ToList());
                     var page = new DebriefPage(session, summary);
                     await Navigation.PushAsync(page);
                 });
@@ -227,14 +231,14 @@ namespace Liveborn.Tabs.SessionHistory.SessionViewer
 
             // A Moyo-only session always gets at least one entry so the user can enter a serial
             // number and time.
-            if (session.MoyoOnly && !viewModels.Any())
+            if (session.MoyoOnly && !viewModels.Any() && session.MoyoStartTime == null)
             {
                 viewModels.Add(new MoyoSectionViewModel(session.Id));
             }
 
-            // A Moyo start time recorded during the session adds one more entry, whose date and
-            // time-of-day come from that single timestamp.
-            if (session.MoyoStartTime != null)
+            // A Moyo start time recorded during the session adds an entry, whose date and
+            // time-of-day come from that single timestamp, until a saved link holds it.
+            if (session.MoyoStartTime != null && !viewModels.Any())
             {
                 var moyoSerialFromEvent = new MoyoSectionViewModel(session.Id)
                 {

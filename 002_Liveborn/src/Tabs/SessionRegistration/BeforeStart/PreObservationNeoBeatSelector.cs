@@ -13,7 +13,7 @@ namespace Liveborn.Tabs.SessionRegistration.BeforeStart
     {
         public PreObservationNeoBeatSelector()
         {
-            SetBinding(IsVisibleProperty, nameof(PreObservationNeoBeatSelectorViewModel.HasBondedNeoBeats));
+            this.SetBinding(IsVisibleProperty, nameof(PreObservationNeoBeatSelectorViewModel.HasBondedNeoBeats));
         }
 
         protected override void OnBindingContextChanged()

@@ -10,7 +10,7 @@ namespace Liveborn.Tabs.SessionRegistration.ChangeNeoBeat
     {
         public ChangeNeoBeatPopupList()
         {
-            SetBinding(IsVisibleProperty, nameof(ChangeNeoBeatPopupListViewModel.NeoBeatListVisible));
+            this.SetBinding(IsVisibleProperty, nameof(ChangeNeoBeatPopupListViewModel.NeoBeatListVisible));
 
             var title = new Label
             {

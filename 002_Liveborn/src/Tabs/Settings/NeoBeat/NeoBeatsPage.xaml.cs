@@ -11,7 +11,10 @@ using System.Linq;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
+using Xamarin.Forms.PlatformConfiguration;
 using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
+using ListView = Xamarin.Forms.ListView;
+using NavigationPage = Xamarin.Forms.NavigationPage;
 using Application = Xamarin.Forms.Application;
 using Color = Xamarin.Forms.Color;
 using Grid = Xamarin.Forms.Grid;
@@ -432,7 +435,7 @@ namespace Liveborn.Tabs.Settings.NeoBeat
         private void EditAliasClicked(object sender, NeoBeatViewModel neoBeatViewModel)
         {
             var ibd = new InputBoxDefinition(AppResources.SettingsChangeAlias, null,
-                AppResources.Save, AppResources.Cancel, waitInitialDisplay: false, tallPopup: false, text:neoBeatViewModel.Alias);
+                AppResources.Save, AppResources.Cancel, inputBoxText: neoBeatViewModel.Alias);
 
             ibd.PopupClosed += (s, eventArgs) =>
             {

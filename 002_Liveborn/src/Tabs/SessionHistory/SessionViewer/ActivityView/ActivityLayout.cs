@@ -102,10 +102,8 @@ namespace Liveborn.Tabs.SessionHistory.SessionViewer.ActivityView
 								subTitle,
 								Localization.AppResources.Save,
 								Localization.AppResources.Cancel,
-								autoFocusOnEntry: false,
-								useEntryDefaultSizeRequest: false,
-								defaultText: registration.Comment,
-								useMultiLineEntry: true);
+								inputBoxText: registration.Comment,
+								isMulitline: true);
 							ib.PopupClosed += (s, eventArgs) =>
 							{
 								// Only Save commits; the comment is trimmed, the owner is

@@ -157,7 +157,7 @@ namespace Liveborn.Tabs.SessionHistory.SessionViewer.ActivityView
                 var textSizeCalculator = DependencyService.Get<ITextSizeCalculator>();
                 timeLabel.HeightRequest =
                     textSizeCalculator.CalculateHeight(AppResources.ViewerTime, totalSpacing);
-                _titleGrid.Children.Add(timeLabel, 0, i + 1);
+                _titleGrid.Children.Add(timeLabel, 0, i + activityGridOffset);
             });
         }
 
@@ -319,6 +319,9 @@ namespace Liveborn.Tabs.SessionHistory.SessionViewer.ActivityView
         {
             switch (at)
             {
+                case ActivityType.NotBreathing:
+                case ActivityType.Gasping:
+                case ActivityType.Breathing:
                 case ActivityType.StartBreath:
                 case ActivityType.FinishBreath:
                 case ActivityType.Caress:

@@ -30,7 +30,7 @@ namespace Liveborn.Tabs.SessionHistory.SessionViewer.Debrief
                 BackgroundColor = StyleGuide.GreyBackground
             };
 
-            container.Children.Add(new SessionViewerHeader(session, AppResources.Debrief, isInfoTipAvailable: true));
+            container.Children.Add(new SessionViewerHeader(session, AppResources.Debrief, isDebrief: true));
 
             var debriefRow = new Frame
             {

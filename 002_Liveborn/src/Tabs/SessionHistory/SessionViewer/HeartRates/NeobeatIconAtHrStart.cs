@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Zalrevel.NeoBeat;
 using Zalrevel.NeoBeat.Forms;
-using Zalrevel.NeoBeat.Forms.Icon;
+using static Zalrevel.NeoBeat.Forms.Icon;
 using Zalrevel.NeoBeat.Forms.Views;
 using Xamarin.Forms;
 

@@ -121,7 +121,7 @@ namespace Liveborn.Tabs.SessionHistory.SessionViewer.HeartRates
         {
             lineSeries.Color = signalQuality == 2 ? StyleGuide.BpmGraphColor.ToOxyColor() : StyleGuide.BpmGraphUncertainColor.ToOxyColor(); ;
             lineSeries.StrokeThickness = 6;
-            lineSeries.Smooth = true;
+            lineSeries.InterpolationAlgorithm = InterpolationAlgorithms.CanonicalSpline;
         }
     }
 

@@ -1,3 +1,4 @@
+using System;
 using Zalrevel.NeoBeat.Forms;
 using Liveborn.Debrief.HBB;
 using Xamarin.Forms;

@@ -13,7 +13,7 @@ using Liveborn.Models.Db.LivebornMoyoLink;
 using Liveborn.Tabs;
 using Liveborn.Tabs.SessionHistory.SessionViewer.FileTransfer;
 using Zalrevel.NeoBeat.Forms;
-using Zalrevel.NeoBeat.Forms.Icon;
+using static Zalrevel.NeoBeat.Forms.Icon;
 using Xamarin.Forms;
 using Session = Liveborn.Models.Session;
 

@@ -133,7 +133,7 @@ namespace Liveborn.Tabs.SessionHistory.SessionViewer.FileTransfer.NeoBeat
                         };
                         // Exactly one file is requested, so the code below reads only the first
                         // returned entry.
-                        var episodes = await _chargingNeoBeat.TransferFilesAsync(new List<FileInfo>() { closestMatchingFile.FileInfo }, timeEstimator);
+                        var episodes = await _chargingNeoBeat.TransferFilesAsync(new List<FileInfo>() { closestMatchingFile.FileInfo }, timeEstimator, null);
 
                         Log.Debug("Got new file from NeoBeat, storing it into sqlite.");
                         string alias = DependencyService.Get<LivebornSettings>().GetAlias(_serialNumber);

@@ -1,0 +1,89 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
+using Android.App;
+using Android.OS;
+using Liveborn.Droid.DependencyService;
+using Liveborn.Localization;
+using Liveborn.Models.Db.LivebornMoyoLink;
+using Liveborn.Models.Db.Moyo;
+using Liveborn.Moyo;
+using Liveborn.Tabs.SessionHistory.SessionViewer;
+using Liveborn.Tabs.SessionHistory.SessionViewer.FileTransfer.Moyo;
+using Liveborn.Tabs.SessionRegistration;
+using Liveborn.Tests.Start;
+using Xamarin.Forms;
+using Xunit;
+using Zalrevel.Moyo.Usb;
+
+namespace Liveborn.Tests.Moyo
+{
+    [Collection("Start")]
+    public class MoyoJobTests : IDisposable
+    {
+        private readonly string _storage = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "moyo-usb-" + Guid.NewGuid())).FullName;
+
+        public MoyoJobTests()
+        {
+            Environment.SetEnvironmentVariable("MOYO_STANDIN_DIR", _storage);
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("MOYO_STANDIN_DIR", null);
+            Directory.Delete(_storage, true);
+        }
+
+        [Fact]
+        public async Task H7_AMoyoEpisodeIsFetchedOverUsbLinkedToTheSessionAndSavedOnce()
+        {
+            File.WriteAllText(Path.Combine(_storage, "20261214_101000.moy"), "MOYO EPISODE 1\nserial=MY123456\nstart=20261214_101000\nfhr=140 141 0 139\n");
+            using (var app = new StartedApp(("START_SESSION", true), ("MOYO_SN_KEY", "MY123456"), ("MOYO_START_TIME_KEY", "20261214_101530")))
+            {
+                App.Settings.TransferRawDataMoyo = true;
+                var page = app.WaitForPage<SessionRegistrationPage>();
+                StartedApp.WaitUntil(() => page.Descendants().OfType<BottomButtons>().Any());
+                StartedApp.Tap(page.Descendants().OfType<BottomButtons>().Single().Descendants().OfType<Label>().Last(l => l.GestureRecognizers.Any()));
+                StartedApp.Answer(AppResources.Yes);
+                var viewer = app.WaitForPage<SessionViewerPage>();
+                MoyoSectionLine line = null;
+                StartedApp.WaitUntil(() => (line = viewer.Descendants().OfType<MoyoSectionLine>().FirstOrDefault()) != null);
+                var lineModel = (MoyoSectionViewModel)line.BindingContext;
+
+                StartedApp.Tap(line.Descendants().OfType<Frame>().Single(f => f.Descendants().OfType<Label>().Any(l => l.Text == AppResources.GetData)));
+                // Plug the Moyo in only once the app waits for it, as the popup asks.
+                var manager = DependencyService.Get<IMoyoUsbManager>();
+                var attachHandlers = typeof(MoyoUsbManager).GetField(nameof(MoyoUsbManager.UsbDeviceAttached), BindingFlags.Instance | BindingFlags.NonPublic);
+                StartedApp.WaitUntil(() =>
+                {
+                    AlertDialog.Open.LastOrDefault(d => d.Choices.Contains("Allow"))?.Click("Allow");
+                    return attachHandlers.GetValue(manager) != null;
+                });
+                File.WriteAllText(Path.Combine(_storage, UsbDeviceMonitor.DeviceFileName), "moyo=true\n");
+                StartedApp.WaitUntil(() => lineModel.MoyoDataDownloaded);
+
+                var link = Assert.Single(await MoyoSessionLivebornSessionDatabaseProvider.Database.GetAllSessionAsync(lineModel.LivebornSessionId.ToString()));
+                Assert.True(link.MoyoSessionDownloaded);
+                Assert.Equal("20261214_101000", link.MoyoSessionTimeStamp);
+                var episode = (await MoyoSessionDatabaseProvider.Database.GetNotUploadedSessionsAsync()).Single(e => e.Id == link.MoyoSessionId);
+                Assert.Equal("MY123456", episode.MoyoSerialNumber);
+
+                // A line added and deleted again leaves nothing behind.
+                StartedApp.Tap(viewer.Descendants().OfType<StackLayout>().First(s => s.GestureRecognizers.Any()
+                    && s.Children.OfType<Label>().Any(l => l.Text == AppResources.AddEpisode)));
+                MoyoSectionLine added = null;
+                StartedApp.WaitUntil(() => (added = viewer.Descendants().OfType<MoyoSectionLine>().FirstOrDefault(l => l != line)) != null);
+                StartedApp.Tap(added.Descendants().OfType<Label>().Single(l => l.GestureRecognizers.Any() && l.Text == Zalrevel.NeoBeat.Forms.Icon.Delete.Symbol.ToString()));
+                StartedApp.Answer(AppResources.Yes);
+                StartedApp.WaitUntil(() => viewer.Descendants().OfType<MoyoSectionLine>().Count() == 1);
+
+                var save = viewer.Descendants().OfType<Button>().Single(b => b.Text == AppResources.ViewerSummarySave);
+                Looper.MainLooper.Send(() => ((IButtonController)save).SendClicked());
+                StartedApp.WaitUntil(() => app.Activity.ShownPage != viewer);
+                Assert.Single(await MoyoSessionLivebornSessionDatabaseProvider.Database.GetAllSessionAsync(lineModel.LivebornSessionId.ToString()));
+            }
+        }
+    }
+}
