@@ -1,10 +1,8 @@
 // Stands in for the Liveborn backend: GET User and POST Observation/NeoBeatEpisode/MoyoEpisode on 127.0.0.1.
 using System;
 using System.IO;
-using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using Android.App;
 using Android.OS;
 using Android.Widget;
@@ -106,6 +107,20 @@ namespace Liveborn.Tests.History
         private static void Click(Button button) => Looper.MainLooper.Send(() => ((IButtonController)button).SendClicked());
 
         private static Session Stored(Session session) => new SessionRepository().GetSessionAsync(session.Id.ToString()).Result;
+
+        /// <summary>
+        /// Waits on the test thread, for conditions that read the database: a blocking read on the
+        /// main thread would wait for the main thread itself.
+        /// </summary>
+        internal static void Poll(Func<bool> condition)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(30);
+            while (!condition())
+            {
+                Assert.True(DateTime.UtcNow < deadline, "Timed out");
+                Thread.Sleep(50);
+            }
+        }
 
         [Fact]
         public void H1_NewestFirstWithStatusIconsAndEachColumnSortsByValueShowingTheOrderInForce()
@@ -258,7 +273,7 @@ namespace Liveborn.Tests.History
                 var texts = DebriefTexts(english);
                 Assert.All(texts, t => Assert.False(string.IsNullOrWhiteSpace(t)));
                 Looper.MainLooper.Send(() => english.Descendants().OfType<DebriefSection>().Single().Descendants().OfType<CheckBox>().Single().IsChecked = true);
-                StartedApp.WaitUntil(() => Stored(session).DebriefPerformed);
+                Poll(() => Stored(session).DebriefPerformed);
 
                 StartedApp.Tap(english.Descendants().OfType<DebriefSection>().Single().Descendants().OfType<Label>().Single(l => l.GestureRecognizers.Any()));
                 var checklist = app.WaitForPage<HBBChecklistPage>();

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -10,9 +11,11 @@ using Liveborn.Localization;
 using Liveborn.Models.Db.LivebornMoyoLink;
 using Liveborn.Models.Db.Moyo;
 using Liveborn.Moyo;
+using Liveborn.Tabs.SessionHistory;
 using Liveborn.Tabs.SessionHistory.SessionViewer;
 using Liveborn.Tabs.SessionHistory.SessionViewer.FileTransfer.Moyo;
 using Liveborn.Tabs.SessionRegistration;
+using Liveborn.Tests.History;
 using Liveborn.Tests.Start;
 using Xamarin.Forms;
 using Xunit;
@@ -83,6 +86,11 @@ namespace Liveborn.Tests.Moyo
                 Looper.MainLooper.Send(() => ((IButtonController)save).SendClicked());
                 StartedApp.WaitUntil(() => app.Activity.ShownPage != viewer);
                 Assert.Single(await MoyoSessionLivebornSessionDatabaseProvider.Database.GetAllSessionAsync(lineModel.LivebornSessionId.ToString()));
+
+                // The history row shows the Moyo episode as downloaded.
+                var list = HistoryJobTests.OpenHistory(app).Descendants().OfType<ListView>().Single();
+                StartedApp.WaitUntil(() => (list.ItemsSource as IEnumerable<SessionHistoryListViewCellViewModel>)?
+                    .SingleOrDefault(r => r.Id == lineModel.LivebornSessionId.ToString())?.MoyoEpisodeStatusImageSource == SessionHistoryListViewImages.MoyoGrey);
             }
         }
     }

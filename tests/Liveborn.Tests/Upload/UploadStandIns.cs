@@ -15,7 +15,8 @@ namespace Liveborn.Tests.Upload
     /// <summary>
     /// The backend stand-in on a free 127.0.0.1 port with its own data folder, the sign-in stand-in
     /// registered, and the app's settings pointing at both. Fresh B2CUserProvider and UploadManager
-    /// instances are registered so the app started next reads these settings.
+    /// instances are registered so the app started next reads these settings. One user and signing
+    /// key serve the whole test run, as MSAL's token cache may outlive a test.
     /// </summary>
     internal sealed class UploadStandIns : IDisposable
     {
@@ -24,12 +25,23 @@ namespace Liveborn.Tests.Upload
             "LIVEBORN_BACKEND_URL", "LIVEBORN_B2C_AUTHORITY", "LIVEBORN_B2C_CLIENT_ID", SignInStandIn.ConfigVariable
         };
 
+        private static readonly Lazy<string> SharedSignIn = new Lazy<string>(() =>
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "signin-" + Guid.NewGuid());
+            LivebornServer.Program.Init(folder, "Jane Doe");
+            AppDomain.CurrentDomain.ProcessExit += (sender, e) => Directory.Delete(folder, true);
+            return folder;
+        });
+
         private WebApplication _server;
 
         public UploadStandIns()
         {
             DataDir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "server-" + Guid.NewGuid())).FullName;
-            LivebornServer.Program.Init(DataDir, "Jane Doe");
+            foreach (string file in new[] { "signin.json", "users.json" })
+            {
+                File.Copy(Path.Combine(SharedSignIn.Value, file), Path.Combine(DataDir, file));
+            }
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             Url = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/";

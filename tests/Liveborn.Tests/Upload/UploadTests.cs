@@ -195,8 +195,8 @@ namespace Liveborn.Tests.Upload
         }
 
         /// <summary>
-        /// The databases live as long as the process, so what earlier tests left waiting is
-        /// removed or marked as sent first.
+        /// The databases and the sign-in live as long as the process, so what earlier tests left
+        /// waiting is removed or marked as sent first, and the user is signed out.
         /// </summary>
         private static void ClearPendingData()
         {
@@ -217,6 +217,7 @@ namespace Liveborn.Tests.Upload
                 MoyoSessionLivebornSessionDatabaseProvider.Database.DeleteSessionAsync(link.Id).Wait();
             }
             App.Settings.HasMarkedPotentiallyFailedObservationsAsNotUploadedNOT153 = false;
+            App.LogOut().Wait();
         }
 
         private static DbSession InsertSession(bool complete, bool uploaded = false, DateTime? start = null, string episodeId = null)

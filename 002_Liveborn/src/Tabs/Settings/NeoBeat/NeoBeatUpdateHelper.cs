@@ -57,6 +57,8 @@ namespace Liveborn.Tabs.Settings.NeoBeat {
                 try {
                     Log.Debug("Connecting to NeoBeat to adjust time", "AdjustTime");
                     await ConnectAndAdjustTimeAndDisconnect(neobeat);
+                    // The bond ticks are read as the last clock set, so the refresh renews them.
+                    MarkAsBondedIfNecessary(neobeat);
                 }
                 catch (Exception e) {
                     Log.Error("adjust_time_neobeat_failed", e, "LN07");
@@ -101,7 +103,7 @@ namespace Liveborn.Tabs.Settings.NeoBeat {
                 ReleaseSemaphore();
                 Log.Debug("Timeout: Released BLE semaphore " + neobeat.Alias + "/" + neobeat.SerialNumber, "Link");
                 
-                tcs.SetResult(false);
+                tcs.TrySetResult(false);
             }
 
             // Failsafe in case something goes wrong
@@ -113,11 +115,11 @@ namespace Liveborn.Tabs.Settings.NeoBeat {
                     // The bond is recorded only if connecting and adjusting finished without an
                     // exception.
                     MarkAsBondedIfNecessary(neobeat);
-                    tcs.SetResult(true);
+                    tcs.TrySetResult(true);
                 }
                 catch (Exception e) {
                     Log.Error("linking_neobeat_failed", e, "LN07");
-                    tcs.SetResult(false);
+                    tcs.TrySetResult(false);
                 }
                 finally {
                     ReleaseSemaphore();
@@ -163,7 +165,7 @@ namespace Liveborn.Tabs.Settings.NeoBeat {
                 await Task.Delay(50);
 
                 Log.Info("NBCON01", new Dictionary<string, string> {
-                    {"diff", $"{neobeat.SerialNumber}: {newTime.Subtract(oldTime).Milliseconds} ms, newTime: {newTime:o}"},
+                    {"diff", $"{neobeat.SerialNumber}: {newTime.Subtract(oldTime).TotalMilliseconds} ms, newTime: {newTime:o}"},
                 }, "ConnectAndAdjustTimeAndDisconnect");
 
                 await EnableLiveStreamingIfNecessaryAsync(chargingNeoBeat, neobeat.SerialNumber);

@@ -262,9 +262,11 @@ namespace Liveborn.Tabs.SessionHistory.SessionViewer.FileTransfer.NeoBeat
 										{
 											_session.NeoBeapEpisodeUploaded = true;
 											dbSession.NeoBeapEpisodeUploaded = true;
+											_session.IsUploaded = true;
+											dbSession.IsUploaded = true;
 											// The same DbSession instance is saved again, so the
 											// saved row holds both the download fields set above
-											// and the uploaded flag.
+											// and the uploaded flags the upload has just set.
 											await sessionRepo.SaveDbSessionToDevice(dbSession);
 										}
 									});
