@@ -28,6 +28,8 @@ namespace Liveborn
             DependencyService.Register<UploadManager>();
             DependencyService.Register<BottomMenuViewModel>();
 
+            // The stored language holds from the first page on, also after a restart.
+            Localization.LocalizationProvider.SetLanguage(Localization.LocalizationProvider.GetLanguage());
             _sessionRegistrationPage = new SessionRegistrationPage();
             MainPage = new NavigationPage(_sessionRegistrationPage);
         }

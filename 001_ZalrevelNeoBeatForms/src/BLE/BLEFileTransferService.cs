@@ -44,6 +44,17 @@ namespace Zalrevel.NeoBeat.Forms.BLE
         {
             _chargingNeoBeat = chargingNeoBeat;
             _remainingTimeEstimator = remainingTimeEstimator;
+            _chargingNeoBeat.Disconnected += (sender, error) => EndTransfer();
+        }
+
+        /// <summary>
+        /// Stops listening and ends the file being downloaded as cancelled; after a cancel or a
+        /// dropped link no packet would complete it.
+        /// </summary>
+        public void EndTransfer()
+        {
+            DetachEventHandlers();
+            _taskCompletion?.TrySetCanceled();
         }
 
         /// <summary>
@@ -87,8 +98,8 @@ namespace Zalrevel.NeoBeat.Forms.BLE
                       await Task.Delay(25);
                       var start = DateTime.UtcNow;
                       Log.Debug($"Sent command to setup file transfer parameters", nameof(TransferFileFromNeoBeatAsync));
-                      // Completes only when the Event part arrives, so this await can hang if that
-                      // part never comes.
+                      // Completes when the Event part arrives, or fails when EndTransfer ends it
+                      // (cancel or dropped link).
                       neoBeatEpisode = await GetPackageBatchAsync(DataTransferCommands.GetFirstPackageOfFileData, totalBytesToDownload, totalBytesDownloadUntilNow,
                                                                   fileInfo.TimeStamp);
                       Log.Debug($"Finished getting file over BLE", nameof(TransferFileFromNeoBeatAsync));

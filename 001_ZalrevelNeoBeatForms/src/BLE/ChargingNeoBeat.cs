@@ -47,12 +47,12 @@ namespace Zalrevel.NeoBeat.Forms.BLE
         }
 
         /// <summary>
-        /// Only detaches the transfer service's handlers; the loop in TransferFilesAsync stops when
+        /// Ends the file being downloaded; the loop in TransferFilesAsync stops when
         /// FileTransferCancelRequested is set.
         /// </summary>
         public void HandleFileTransferCancelRequested()
         {
-            _fileTransferService?.DetachEventHandlers();
+            _fileTransferService?.EndTransfer();
         }
 
         /// <summary>
@@ -166,8 +166,7 @@ namespace Zalrevel.NeoBeat.Forms.BLE
                 _fileTransferService = new BLEFileTransferService(this, remainingTimeEstimator);
                 foreach (var file in filesToDownload)
                 {
-                    // Cancellation is checked only between files; a file already downloading runs
-                    // to the end.
+                    // Cancellation is checked between files and between attempts.
                     if (FileTransferCancelRequested)
                     {
                         break;

@@ -158,54 +158,81 @@ namespace Liveborn.Tests.History
         }
 
         [Fact]
-        public void H3_TimelineShowsEveryRecordedTypeWithTheHeartRatePlotZoomsAndKeepsAComment()
+        public void H3_ARecordedSessionShowsEveryTypeWithTheHeartRatePlotZoomsAndKeepsAComment()
         {
-            using (var app = new StartedApp())
+            var monitors = System.IO.Directory.CreateDirectory(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "monitors-" + Guid.NewGuid())).FullName;
+            Environment.SetEnvironmentVariable("NEOBEAT_STANDIN_DIR", monitors);
+            System.IO.File.WriteAllText(System.IO.Path.Combine(monitors, "NB000033.json"), "{\"SerialNumber\":\"NB000033\",\"Mode\":\"Normal\",\"Rssi\":-50," +
+                "\"Firmware\":\"1.2.7.0\",\"LiveStreaming\":true,\"SignalQuality\":\"Good\",\"HeartRateIntervalMs\":200,\"HeartRateSamples\":[{\"HeartRate\":110,\"SignalQuality\":2}]}");
+            try
             {
-                app.WaitForPage<SessionRegistrationPage>();
-                var start = DateTime.UtcNow.AddMinutes(-10);
-                var session = Save(start, TimeSpan.FromMinutes(3), "H3" + Guid.NewGuid().ToString("N"), fill: s =>
+                using (var app = new StartedApp())
                 {
-                    s.AddActivity(ActivityType.NotBreathing, start, start.AddSeconds(40), false);
-                    s.AddActivity(ActivityType.Breathing, start.AddSeconds(40), start.AddMinutes(3), false);
-                    s.AddActivity(ActivityType.DryStimulate, start.AddSeconds(5), start.AddSeconds(25), false);
-                    s.AddActivity(ActivityType.ClampCord, start.AddSeconds(60));
-                    s.HeartRates = Enumerable.Range(0, 20).Select(i => new Zalrevel.NeoBeat.HeartRateParametrized($"{i};{100 + i};2")).ToList();
-                });
-                var viewer = OpenFromList(app, OpenHistory(app), session);
+                    App.Settings.BondedNeoBeats = new Dictionary<string, long> { ["NB000033"] = DateTime.Now.Ticks };
+                    var home = app.WaitForPage<SessionRegistrationPage>();
+                    StartedApp.Tap(home.Descendants().OfType<StackLayout>().First(s => s.BackgroundColor == StyleGuide.QUATELINGreen && s.GestureRecognizers.Any()));
+                    var registration = (SessionRegistrationViewModel)home.BindingContext;
+                    StartedApp.WaitUntil(() => registration.ConnectedNeoBeatName == "NB000033" && registration.TimeElapsed != "00:00");
+                    var breathing = home.Descendants().OfType<BreathingSelector>().Single();
+                    StartedApp.Tap(breathing.Descendants().OfType<StackLayout>().Where(s => s.GestureRecognizers.Any()).ElementAt(1));
+                    StartedApp.Tap(ActivityButton(home, ActivityType.DryStimulate));
+                    StartedApp.Tap(ActivityButton(home, ActivityType.DryStimulate));
+                    StartedApp.Tap(ActivityButton(home, ActivityType.ClampCord));
+                    StartedApp.Tap(home.Descendants().OfType<BottomButtons>().Single().Descendants().OfType<Label>().Last(l => l.GestureRecognizers.Any()));
+                    StartedApp.Answer(AppResources.Yes);
+                    var viewer = app.WaitForPage<SessionViewerPage>();
+                    var session = SessionDatabaseProvider.Database.GetSessionsSortedByDateDescAsync().Result.First().ToSession();
 
-                var chart = viewer.Descendants().OfType<SessionGanttChart>().Single();
-                var rows = chart.Descendants().OfType<ActivityLayout>().ToDictionary(l => l.ViewModel.Name, l => l.ViewModel.Registrations);
-                Assert.Equal(new[] { ActivityType.NotBreathing, ActivityType.Breathing }, rows[AppResources.ViewerBreathing].Select(r => r.ActivityType));
-                Assert.Single(rows[ActivityDefinitions.GetActivityTypeName(ActivityType.DryStimulate)]);
-                Assert.Single(rows[ActivityDefinitions.GetActivityTypeName(ActivityType.ClampCord)]);
-                var plot = chart.Descendants().OfType<PlotView>().Single();
-                Assert.Equal(20, plot.Model.Series.OfType<OxyPlot.Series.LineSeries>().Sum(s => s.Points.Count));
+                    var chart = viewer.Descendants().OfType<SessionGanttChart>().Single();
+                    var rows = chart.Descendants().OfType<ActivityLayout>().ToDictionary(l => l.ViewModel.Name, l => l.ViewModel.Registrations);
+                    Assert.Equal(new[] { ActivityType.NotBreathing, ActivityType.Breathing }, rows[AppResources.ViewerBreathing].Select(r => r.ActivityType));
+                    Assert.Single(rows[ActivityDefinitions.GetActivityTypeName(ActivityType.DryStimulate)]);
+                    Assert.Single(rows[ActivityDefinitions.GetActivityTypeName(ActivityType.ClampCord)]);
+                    var plot = chart.Descendants().OfType<PlotView>().Single();
+                    Assert.NotEmpty(session.HeartRates);
+                    Assert.Equal(session.HeartRates.Count, plot.Model.Series.OfType<OxyPlot.Series.LineSeries>().Sum(s => s.Points.Count));
 
-                var zoomable = chart.Descendants().OfType<Views.ResizableAbsoluteLayout>().Single();
-                var gridBefore = zoomable.Children.First();
-                Looper.MainLooper.Send(() =>
-                {
-                    var pinch = (IPinchGestureController)zoomable.GestureRecognizers.OfType<PinchGestureRecognizer>().Single();
-                    pinch.SendPinchStarted(zoomable, new Point(0.5, 0.5));
-                    pinch.SendPinch(zoomable, 2, new Point(0.5, 0.5));
-                    pinch.SendPinchEnded(zoomable);
-                });
-                Assert.NotSame(gridBefore, zoomable.Children.First(c => c is Grid));
+                    var zoomable = chart.Descendants().OfType<Views.ResizableAbsoluteLayout>().Single();
+                    var gridBefore = zoomable.Children.First();
+                    Looper.MainLooper.Send(() =>
+                    {
+                        var pinch = (IPinchGestureController)zoomable.GestureRecognizers.OfType<PinchGestureRecognizer>().Single();
+                        pinch.SendPinchStarted(zoomable, new Point(0.5, 0.5));
+                        pinch.SendPinch(zoomable, 2, new Point(0.5, 0.5));
+                        pinch.SendPinchEnded(zoomable);
+                    });
+                    Assert.NotSame(gridBefore, zoomable.Children.First(c => c is Grid));
 
-                var stimulation = chart.Descendants().OfType<ActivityLayout>()
-                    .Single(l => l.ViewModel.Name == ActivityDefinitions.GetActivityTypeName(ActivityType.DryStimulate))
-                    .Children.First(c => c.GestureRecognizers.Any());
-                StartedApp.Tap(stimulation);
-                AlertDialog dialog = null;
-                StartedApp.WaitUntil(() => (dialog = AlertDialog.Open.LastOrDefault(d => d.View is EditText)) != null);
-                ((EditText)dialog.View).Text = "  rubbed the back ";
-                dialog.Click(AppResources.Save);
-                Click(viewer.Descendants().OfType<Button>().Single(b => b.Text == AppResources.ViewerSummarySave));
-                app.WaitForPage<SessionHistoryPage>();
+                    var stimulation = chart.Descendants().OfType<ActivityLayout>()
+                        .Single(l => l.ViewModel.Name == ActivityDefinitions.GetActivityTypeName(ActivityType.DryStimulate))
+                        .Children.First(c => c.GestureRecognizers.Any());
+                    StartedApp.Tap(stimulation);
+                    AlertDialog dialog = null;
+                    StartedApp.WaitUntil(() => (dialog = AlertDialog.Open.LastOrDefault(d => d.View is EditText)) != null);
+                    ((EditText)dialog.View).Text = "  rubbed the back ";
+                    dialog.Click(AppResources.Save);
+                    Click(viewer.Descendants().OfType<Button>().Single(b => b.Text == AppResources.ViewerSummarySave));
+                    app.WaitForPage<SessionRegistrationPage>();
 
-                Assert.Equal("rubbed the back", Stored(session).Activities.Single(a => a.Type == ActivityType.DryStimulate).Note);
+                    Assert.Equal("rubbed the back", Stored(session).Activities.Single(a => a.Type == ActivityType.DryStimulate).Note);
+                    App.Settings.BondedNeoBeats = new Dictionary<string, long>();
+                }
             }
+            finally
+            {
+                Environment.SetEnvironmentVariable("NEOBEAT_STANDIN_DIR", null);
+                System.IO.Directory.Delete(monitors, true);
+            }
+        }
+
+        /// <summary>
+        /// The tappable part of the activity button that shows this activity's name.
+        /// </summary>
+        private static View ActivityButton(Page page, ActivityType type)
+        {
+            var name = ActivityDefinitions.GetActivityTypeName(type);
+            return page.Descendants().OfType<View>().First(v => (v.Parent is ActivityTimeSpanButton || v.Parent is Grid && v is Frame)
+                && v.Descendants().OfType<Label>().Any(l => l.Text == name) && v.GestureRecognizers.OfType<TapGestureRecognizer>().Any());
         }
 
         [Fact]

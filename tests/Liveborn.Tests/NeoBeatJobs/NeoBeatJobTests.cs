@@ -65,10 +65,8 @@ namespace Liveborn.Tests.NeoBeatJobs
                 var rows = (IEnumerable<NeoBeatViewModel>)page.Descendants().OfType<ListView>().Single().ItemsSource;
                 NeoBeatViewModel Row(string serial) => rows.FirstOrDefault(r => r.SerialNumber == serial);
 
-                try {
                 StartedApp.WaitUntil(() => Row("NB410003")?.DiscoveredNeobeat?.HeartRate == 131 && Row("NB410004") != null
                     && Row("NB410001")?.IsOnCharger == true && App.Settings.BondedNeoBeats["NB410001"] > old);
-                } catch (TimeoutException) { foreach (var r in rows) Console.WriteLine($"ROW {r.SerialNumber} dn={r.DiscoveredNeobeat?.Mode} hr={r.DiscoveredNeobeat?.HeartRate} lnr={r.IsLinkedNotInRange} linked={r.HasBeenLinked} conn={r.IsConnecting} charger={r.IsOnCharger}"); Console.WriteLine(string.Join(",", App.Settings.BondedNeoBeats.Select(b => b.Key + "=" + new DateTime(b.Value)))); throw; }
                 Assert.True(Row("NB410002").IsLinkedNotInRange && Row("NB410002").NotInRangeAndNotOnCharger && Row("NB410002").HasBeenLinked);
                 Assert.True(Row("NB410003").IsInRangeAndNotOnCharger && Row("NB410003").DiscoveredNeobeat.HasHeartBeat && !Row("NB410003").HasBeenLinked);
                 Assert.Equal(-55, Row("NB410003").DiscoveredNeobeat.Rssi);
@@ -149,8 +147,115 @@ namespace Liveborn.Tests.NeoBeatJobs
             }
         }
 
+        [Fact]
+        public void H6_CancelWhileAwaitingTheMonitorEndsQuietlyAndAFarEpisodeEndsInTheNotCloseEnoughMessage()
+        {
+            var start = new DateTime(2026, 12, 14, 8, 0, 0, DateTimeKind.Utc);
+            using (var app = new StartedApp())
+            {
+                App.Settings.TransferRawDataNeoBeat = true;
+                var session = History.HistoryJobTests.Save(start, TimeSpan.FromMinutes(5), "H6" + Guid.NewGuid().ToString("N").Substring(0, 6),
+                    fill: s => s.NeoBeatSerialNo = "NB430001");
+                var viewer = History.HistoryJobTests.OpenFromList(app, History.HistoryJobTests.OpenHistory(app), session);
+                var popup = viewer.Descendants().OfType<FileTransferPopup>().Single();
+                var model = (FileTransferPopupViewModel)popup.BindingContext;
+
+                StartedApp.Tap(GetData(viewer));
+                AllowBluetooth(() => model.IsProgressPopupIsVisible);
+                StartedApp.WaitUntil(() => model.IsProgressPopupIsVisible && model.TitleText == "Please place NeoBeat NB430001 on the charging stand");
+                Click(popup, "Cancel");
+                StartedApp.WaitUntil(() => !model.IsProgressPopupIsVisible);
+                Monitor("NB430001", "Off", ",\"episodes\":[" + Episode(start.AddHours(-1), null) + "]");
+                System.Threading.Thread.Sleep(1000);
+                Assert.False(model.IsProgressPopupIsVisible);
+
+                StartedApp.Tap(GetData(viewer));
+                StartedApp.WaitUntil(() => model.IsProgressPopupIsVisible && model.TitleText == "Transfer failed");
+                Assert.Equal(string.Format(AppResources.NeoBeatFileTransferFileNotCloseEnough, start.AddSeconds(-10).ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss"),
+                    3590, start.AddHours(-1).AddMinutes(session.UtcOffset).ToString("yyyy-MM-dd HH:mm:ss"), 1, 120), model.MessageText);
+                Click(popup, "Ok");
+                StartedApp.WaitUntil(() => !model.IsProgressPopupIsVisible);
+                var row = SessionDatabaseProvider.Database.GetSessionAsync(session.Id.ToString()).Result;
+                Assert.False(row.NeoBeapEpisodeDownloaded);
+                Assert.Null(row.NeoBeatEpisodeId);
+            }
+        }
+
+        [Fact]
+        public void TheNearestEpisodeWithinTheLimitIsTakenTheLimitIncluded()
+        {
+            var home = Directory.CreateDirectory(Path.Combine(_monitors, "home")).FullName;
+            var previousHome = Environment.GetEnvironmentVariable("HOME");
+            Environment.SetEnvironmentVariable("HOME", home);
+            try
+            {
+                var start = new DateTime(2026, 12, 14, 8, 0, 0, DateTimeKind.Utc);
+                var files = new[] { -3600, 90, -60, 60 }.Select(s => Listed(start.AddSeconds(s))).ToList();
+                var nearest = NeoBeatEpisodeTimeCalculator.GetNearestFile(files, start, 0);
+                Assert.Same(files[2], nearest.FileInfo);
+                Assert.Equal(60, nearest.TimeDifferenceInSeconds);
+                App.Settings.NeoBeatMaxTimeDeviationSeconds = 60;
+                Assert.True(nearest.NearEnough);
+                App.Settings.NeoBeatMaxTimeDeviationSeconds = 59;
+                Assert.False(nearest.NearEnough);
+                Assert.False(NeoBeatEpisodeTimeCalculator.GetNearestFile(new List<Zalrevel.NeoBeat.Files.FileInfo>(), start, 0).NearEnough);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("HOME", previousHome);
+            }
+        }
+
+        [Fact]
+        public void LinksAndAliasesAreKeptAcrossARestartAndABlankAliasClearsIt()
+        {
+            var home = Directory.CreateDirectory(Path.Combine(_monitors, "home")).FullName;
+            var previousHome = Environment.GetEnvironmentVariable("HOME");
+            Environment.SetEnvironmentVariable("HOME", home);
+            try
+            {
+                var before = new LivebornSettings();
+                before.MarkNeoBeatAsHasBonded("NB440001");
+                before.MarkNeoBeatAsHasBonded("NB440002");
+                before.RemoveBondedNeoBeat("NB440001");
+                before.SetAlias("NB440002", "Crib 2");
+                before.SetAlias("NB440003", "Crib 3");
+                before.SetAlias("NB440003", "  ");
+
+                var after = new LivebornSettings();
+                Assert.Equal(new[] { "NB440002" }, after.BondedNeoBeats.Keys);
+                Assert.InRange(new DateTime(after.BondedNeoBeats["NB440002"]), DateTime.Now.AddMinutes(-1), DateTime.Now);
+                Assert.Equal("Crib 2", after.GetAlias("NB440002"));
+                Assert.Null(after.GetAlias("NB440003"));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("HOME", previousHome);
+            }
+        }
+
+        /// <summary>
+        /// A file as the monitor lists it, starting at this time.
+        /// </summary>
+        private static Zalrevel.NeoBeat.Files.FileInfo Listed(DateTime start)
+        {
+            var reply = new byte[20];
+            BitConverter.GetBytes(TimestampParser.GetTimestampFromDateTime(start)).CopyTo(reply, 3);
+            return Zalrevel.NeoBeat.Files.FileInfo.Parse(reply, new Version(1, 2, 7, 0));
+        }
+
+        /// <summary>
+        /// Clicks the popup button showing this text.
+        /// </summary>
+        private static void Click(FileTransferPopup popup, string text)
+        {
+            Button button = null;
+            StartedApp.WaitUntil(() => (button = popup.Descendants().OfType<Button>().FirstOrDefault(b => b.Text == text && b.IsEnabled)) != null);
+            Looper.MainLooper.Send(() => ((IButtonController)button).SendClicked());
+        }
+
         private static string Episode(DateTime start, string ecg) =>
-            $"{{\"start\":\"{start:o}\",\"lengthSeconds\":300,\"patientSeconds\":240,\"batteryVoltage\":3950,\"postResult\":0,\"heartRate\":[{{\"timeStamp\":0,\"heartRate\":120,\"signalQuality\":2}}],\"ecg\":\"{ecg}\"}}";
+            $"{{\"start\":\"{start:o}\",\"lengthSeconds\":300,\"patientSeconds\":240,\"batteryVoltage\":3950,\"postResult\":0,\"heartRate\":[{{\"timeStamp\":0,\"heartRate\":120,\"signalQuality\":2}}],\"ecg\":{(ecg == null ? "null" : "\"" + ecg + "\"")}}}";
 
         /// <summary>
         /// The "get data" button of the viewer's NeoBeat section.

@@ -37,13 +37,13 @@ namespace Liveborn.Tests.Registration
         }
 
         /// <summary>
-        /// A NeoBeat on a patient, streaming these heart rates with good signal, five a second.
+        /// A NeoBeat in this mode (Normal: on a patient), streaming these heart rates (seconds 1, 2...) with good signal, five a second.
         /// </summary>
-        private void Monitor(string serial, int rssi, params int[] heartRates)
+        private void Monitor(string serial, int rssi, string mode, params int[] heartRates)
         {
-            var samples = string.Join(",", heartRates.Select(hr => $"{{\"HeartRate\":{hr},\"SignalQuality\":2}}"));
+            var samples = string.Join(",", heartRates.Select((hr, i) => $"{{\"TimeStamp\":{i + 1},\"HeartRate\":{hr},\"SignalQuality\":2}}"));
             File.WriteAllText(Path.Combine(_monitors, serial + ".json"),
-                $"{{\"SerialNumber\":\"{serial}\",\"Mode\":\"Normal\",\"Rssi\":{rssi},\"Firmware\":\"1.2.7.0\",\"LiveStreaming\":true," +
+                $"{{\"SerialNumber\":\"{serial}\",\"Mode\":\"{mode}\",\"Rssi\":{rssi},\"Firmware\":\"1.2.7.0\",\"LiveStreaming\":true," +
                 $"\"SignalQuality\":\"Good\",\"HeartRateIntervalMs\":200,\"HeartRateSamples\":[{samples}]}}");
         }
 
@@ -96,6 +96,15 @@ namespace Liveborn.Tests.Registration
             }
         });
 
+        /// <summary>
+        /// Waits for the condition, allowing location access when the app asks for it.
+        /// </summary>
+        private static void WaitAllowing(Func<bool> condition) => StartedApp.WaitUntil(() =>
+        {
+            Android.App.AlertDialog.Open.LastOrDefault(d => d.Choices.Contains("Allow"))?.Click("Allow");
+            return condition();
+        });
+
         private static SessionRegistrationViewModel ViewModel(Page page) => (SessionRegistrationViewModel)page.BindingContext;
 
         private static Models.Session Saved(StartedApp app)
@@ -107,8 +116,8 @@ namespace Liveborn.Tests.Registration
         [Fact]
         public void R1R2R7R8_ALockedStartConnectsTheChosenNeoBeatWhoseHeartRatesAreShownAndSavedWithTheSession()
         {
-            Monitor("NB000001", -50, 101, 102, 103);
-            Monitor("NB000002", -80, 121, 122, 123);
+            Monitor("NB000001", -50, "Normal", 101, 102, 103);
+            Monitor("NB000002", -80, "Normal", 121, 122, 123);
             using (var app = new StartedApp())
             {
                 var page = LinkAndReopenHome(app, "NB000001", "NB000002");
@@ -121,7 +130,7 @@ namespace Liveborn.Tests.Registration
                 TapStart(page);
                 var viewModel = ViewModel(page);
                 var bpm = page.Descendants().OfType<FrontPageTopPanel>().Single().Descendants().OfType<Label>();
-                StartedApp.WaitUntil(() => viewModel.ConnectedNeoBeatName == "NB000002" && bpm.Any(l => l.Text == "122" || l.Text == "123"));
+                WaitAllowing(() => viewModel.ConnectedNeoBeatName == "NB000002" && bpm.Any(l => l.Text == "122" || l.Text == "123"));
                 StartedApp.WaitUntil(() => viewModel.TimeElapsed != "00:00");
                 Assert.True(app.Activity.Window.Flags.HasFlag(Android.Views.WindowManagerFlags.KeepScreenOn));
 
@@ -138,15 +147,15 @@ namespace Liveborn.Tests.Registration
         [Fact]
         public void R1R3_AFirstDetectedStartTakesTheNearestNeoBeatAndTheListSwitchesToAnother()
         {
-            Monitor("NB000003", -50, 90);
-            Monitor("NB000004", -75, 140);
+            Monitor("NB000003", -50, "Normal", 90);
+            Monitor("NB000004", -75, "Normal", 140);
             using (var app = new StartedApp())
             {
                 App.Settings.BondedNeoBeats = new Dictionary<string, long> { ["NB000003"] = 1, ["NB000004"] = 1 };
                 var page = app.WaitForPage<SessionRegistrationPage>();
                 TapStart(page);
                 var viewModel = ViewModel(page);
-                StartedApp.WaitUntil(() => viewModel.ConnectedNeoBeatName == "NB000003" && viewModel.ShowNeoBeatsButton && viewModel.NumberOfNeoBeats == "2");
+                WaitAllowing(() => viewModel.ConnectedNeoBeatName == "NB000003" && viewModel.ShowNeoBeatsButton && viewModel.NumberOfNeoBeats == "2");
 
                 StartedApp.Tap(page.Descendants().OfType<ShowNeoBeatsButton>().Single().Descendants().OfType<Grid>().First());
                 var popup = page.Descendants().OfType<ChangeNeoBeatPopupList>().Single();
@@ -156,6 +165,28 @@ namespace Liveborn.Tests.Registration
 
                 TapBottomButton(page, end: true);
                 Assert.Equal("NB000004", Saved(app).NeoBeatSerialNo);
+                App.Settings.BondedNeoBeats = new Dictionary<string, long>();
+            }
+        }
+
+        [Fact]
+        public void R2_ALinkedNeoBeatPutOnThePatientAfterItWasFirstSeenIsConnected()
+        {
+            Monitor("NB000005", -60, "Debriefing", 80);
+            using (var app = new StartedApp())
+            {
+                App.Settings.BondedNeoBeats = new Dictionary<string, long> { ["NB000005"] = 1 };
+                var page = app.WaitForPage<SessionRegistrationPage>();
+                TapStart(page);
+                var viewModel = ViewModel(page);
+                WaitAllowing(() => page.Descendants().OfType<ModalStartButton>().All(m => !m.IsVisible));
+                System.Threading.Thread.Sleep(1500);
+                Assert.Equal("", viewModel.ConnectedNeoBeatName);
+
+                Monitor("NB000005", -60, "Normal", 80);
+                File.SetLastWriteTimeUtc(Path.Combine(_monitors, "NB000005.json"), DateTime.UtcNow.AddSeconds(5));
+                StartedApp.WaitUntil(() => viewModel.ConnectedNeoBeatName == "NB000005");
+                TapBottomButton(page, end: false);
                 App.Settings.BondedNeoBeats = new Dictionary<string, long>();
             }
         }

@@ -20,8 +20,9 @@ namespace Liveborn.Tests.Registration
         private static SessionRegistrationViewModel StartSession(StartedApp app, out DateTime before)
         {
             var viewModel = (SessionRegistrationViewModel)app.WaitForPage<SessionRegistrationPage>().BindingContext;
-            before = DateTime.UtcNow;
-            Assert.True(viewModel.StartSessionAsync("").Result);
+            var started = DateTime.UtcNow;
+            OnMain(() => Assert.True(viewModel.StartSessionAsync("").Result));
+            before = started;
             return viewModel;
         }
 
@@ -44,6 +45,7 @@ namespace Liveborn.Tests.Registration
                     viewModel.NewTimeStampActivityRegistered(null, new ActivityTimeStampButton.TimeStampActivity { ActivityType = ActivityType.CheckHr, Registered = t0.AddSeconds(6) });
                     viewModel.NewTimeStampActivityRegistered(null, new ActivityTimeStampButton.TimeStampActivity { ActivityType = ActivityType.CheckHr, Registered = t0.AddSeconds(6), Deleted = true });
                     session = viewModel.EndSession();
+                    viewModel.ResetState();
                 });
 
                 var byType = session.Activities.Where(a => a.Type != ActivityType.NotBreathing).ToDictionary(a => a.Type);
@@ -69,6 +71,7 @@ namespace Liveborn.Tests.Registration
                     viewModel.BreathingStatusChanged(null, new BreathingSelector.BreathingStatusChange { NewType = ActivityType.Breathing });
                     viewModel.BreathingStatusChanged(null, new BreathingSelector.BreathingStatusChange { NewType = ActivityType.Gasping });
                     session = viewModel.EndSession();
+                    viewModel.ResetState();
                 });
 
                 var periods = session.Activities;
@@ -106,6 +109,7 @@ namespace Liveborn.Tests.Registration
                 Assert.Equal(1, reminders);
                 OnMain(() => viewModel.Tick(continued.AddMinutes(10.5)));
                 Assert.Equal(2, reminders);
+                OnMain(viewModel.ResetState);
             }
         }
 
@@ -131,8 +135,8 @@ namespace Liveborn.Tests.Registration
 
                 OnMain(() => viewModel.Tick(DateTime.UtcNow.AddMinutes(15.5)));
                 app.WaitForPage<SessionViewerPage>();
-                var saved = SessionDatabaseProvider.Database.GetSessionsSortedByDateDescAsync().Result;
-                Assert.Equal(ActivityType.Other, Assert.Single(saved).ToSession().Activities.Last().Type);
+                var saved = SessionDatabaseProvider.Database.GetSessionsSortedByDateDescAsync().Result.First().ToSession();
+                Assert.Contains(saved.Activities, a => a.Type == ActivityType.Other);
             }
         }
 

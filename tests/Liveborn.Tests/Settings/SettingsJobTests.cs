@@ -1,6 +1,9 @@
 using System;
 using System.Linq;
+using Android.App;
+using Android.Content;
 using Android.OS;
+using Liveborn.Droid;
 using Liveborn.Localization;
 using Liveborn.Models;
 using Liveborn.Models.Db;
@@ -36,7 +39,7 @@ namespace Liveborn.Tests.Settings
 
         private static void Type(Entry entry, string text) => Looper.MainLooper.Send(() => entry.Text = text);
 
-        private static void Toggle(View section, bool on, int index = 0) =>
+        private static void Toggle(Element section, bool on, int index = 0) =>
             Looper.MainLooper.Send(() => section.Descendants().OfType<CustomSwitch>().ElementAt(index).IsToggled = on);
 
         [Fact]
@@ -53,13 +56,21 @@ namespace Liveborn.Tests.Settings
                     StartedApp.WaitUntil(() => App.Settings.Language == Language.French);
                     Assert.NotEqual(englishTitle, AppResources.SettingsUserStatusTitle);
                     StartedApp.WaitUntil(() => page.Descendants().OfType<Label>().Any(l => l.Text == AppResources.SettingsUserStatusTitle));
-                    Assert.Equal(Language.French, new LivebornSettings().Language);
-
                     var home = page.Descendants().OfType<BottomMenu>().Single().Descendants().OfType<View>()
                         .First(v => v.GestureRecognizers.OfType<TapGestureRecognizer>().Any() && Grid.GetColumn(v) == 0);
                     StartedApp.Tap(home);
                     var registration = app.WaitForPage<SessionRegistrationPage>();
-                    StartedApp.WaitUntil(() => registration.Descendants().OfType<Label>().Any(l => l.Text == AppResources.MenuSettings));
+                    var menuSettings = AppResources.MenuSettings;
+                    StartedApp.WaitUntil(() => registration.Descendants().OfType<Label>().Any(l => l.Text == menuSettings));
+
+                    AppResources.Culture = null;
+                    var restarted = new MainActivity { Intent = new Intent("android.intent.action.MAIN") };
+                    var instrumentation = new Instrumentation();
+                    instrumentation.CallActivityOnCreate(restarted, null);
+                    instrumentation.CallActivityOnStart(restarted);
+                    instrumentation.CallActivityOnResume(restarted);
+                    StartedApp.WaitUntil(() => restarted.ShownPage is SessionRegistrationPage restartedHome
+                        && restartedHome.Descendants().OfType<Label>().Any(l => l.Text == menuSettings));
                 }
                 finally
                 {
@@ -143,7 +154,10 @@ namespace Liveborn.Tests.Settings
                     Toggle(debug, true, 0);
                     Toggle(debug, true, 1);
                     Assert.True(new LivebornSettings().IsInDebugMode);
-                    Assert.True(App.DebugRainbow);
+                    Looper.MainLooper.Send(() => debug.Navigation.PopAsync(false));
+                    StartedApp.WaitUntil(() => app.Activity.ShownPage == page && ((Layout)page.Content).BackgroundColor == Color.Red.MultiplyAlpha(0.4));
+                    StartedApp.Tap(title);
+                    debug = app.WaitForPage<Tabs.Settings.DebugPage.DebugPage>();
                 }
                 finally
                 {

@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Threading.Tasks;
 using Liveborn.Models.Db;
 using Liveborn.Tabs.SessionHistory;
 using Liveborn.Tabs.SessionHistory.SessionViewer;
@@ -48,7 +49,7 @@ namespace Liveborn.Tests.Start
         }
 
         [Fact]
-        public void LaunchExtrasStartASessionThatCarriesThemIntoTheViewer()
+        public async Task LaunchExtrasStartASessionThatCarriesThemIntoTheViewer()
         {
             using (var app = new StartedApp(("START_SESSION", true), ("STUDY_ID_KEY", "S-17"), ("OBSERVER_ID_KEY", "OBS-4"),
                 ("MOYO_SN_KEY", "MY123456"), ("MOYO_START_TIME_KEY", "20261214_103000")))
@@ -69,7 +70,7 @@ namespace Liveborn.Tests.Start
                 Assert.Equal(new System.DateTime(2026, 12, 14), line.StartDate?.Date);
                 Assert.Equal(new System.TimeSpan(10, 30, 0), line.StartTime);
 
-                var stored = SessionDatabaseProvider.Database.GetSessionsSortedByDateDescAsync().Result.First();
+                var stored = await SessionDatabaseProvider.Database.GetSessionAsync(line.LivebornSessionId.ToString());
                 Assert.Equal("S-17", stored.StudyId);
                 Assert.Equal("OBS-4", stored.ObserverId);
             }

@@ -195,9 +195,9 @@ namespace Liveborn.Tabs.SessionHistory
 
                 var allMoyoLinks = await MoyoSessionLivebornSessionDatabaseProvider.Database.GetAllAsync();
 
-                // Counts every not-uploaded Moyo link, including links whose session is not in the
-                // loaded list.
-                _moyoEpisodesNotUploaded = allMoyoLinks.Count(m => m.MoyoSessionUploaded == false);
+                // Counts every downloaded, not-uploaded Moyo link, including links whose session is
+                // not in the loaded list.
+                _moyoEpisodesNotUploaded = allMoyoLinks.Count(m => m.MoyoSessionDownloaded && m.MoyoSessionUploaded == false);
                 
                 // Each session scans all links, so the cost grows with sessions times links.
                 allSessionHistoryViewModels.ForEach(sessionViewModel =>

@@ -231,14 +231,14 @@ namespace Liveborn.Tabs.SessionHistory.SessionViewer
 
             // A Moyo-only session always gets at least one entry so the user can enter a serial
             // number and time.
-            if (session.MoyoOnly && !viewModels.Any() && session.MoyoStartTime == null)
+            if (session.MoyoOnly && !viewModels.Any())
             {
                 viewModels.Add(new MoyoSectionViewModel(session.Id));
             }
 
-            // A Moyo start time recorded during the session adds an entry, whose date and
-            // time-of-day come from that single timestamp, until a saved link holds it.
-            if (session.MoyoStartTime != null && !viewModels.Any())
+            // A Moyo start time recorded during the session adds one more entry, whose date and
+            // time-of-day come from that single timestamp.
+            if (session.MoyoStartTime != null)
             {
                 var moyoSerialFromEvent = new MoyoSectionViewModel(session.Id)
                 {

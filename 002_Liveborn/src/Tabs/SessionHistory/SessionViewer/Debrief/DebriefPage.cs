@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Threading.Tasks;
 using AsyncAwaitBestPractices;
 using Liveborn.Localization;
@@ -32,9 +33,19 @@ namespace Liveborn.Tabs.SessionHistory.SessionViewer.Debrief
 
             container.Children.Add(new SessionViewerHeader(session, AppResources.Debrief, isDebrief: true));
 
+            var gantt = new SessionGanttChart(session);
+            // A comment edited here lands on the shared session, which the viewer's Save stores.
+            gantt.CommentChanged += (sender, commented) =>
+            {
+                var activity = session.Activities.FirstOrDefault(a => a.Type == commented.ActivityType && a.Start == commented.Start);
+                if (activity != null)
+                {
+                    activity.Note = commented.Comment;
+                }
+            };
             var debriefRow = new Frame
             {
-                Content = new SessionGanttChart(session),
+                Content = gantt,
                 Visual = VisualMarker.Material,
                 HasShadow = false,
                 BackgroundColor = Color.White

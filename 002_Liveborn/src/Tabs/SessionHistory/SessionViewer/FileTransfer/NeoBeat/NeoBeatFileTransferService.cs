@@ -99,11 +99,13 @@ namespace Liveborn.Tabs.SessionHistory.SessionViewer.FileTransfer.NeoBeat
                         });
 
                         // Replaces the earlier cancel action for the duration of the transfer.
-                        // Cancelling hides the popup and drops the connection, which interrupts
-                        // TransferFilesAsync.
+                        // Cancelling hides the popup, ends the wait with nothing saved and drops
+                        // the connection, which ends TransferFilesAsync without further attempts.
                         _fileTransferPopupViewModel.RightButtonCommand = new Command(() =>
                         {
                             _fileTransferPopupViewModel.IsProgressPopupIsVisible = false;
+                            _episodeDownloadTaskCompletionSource.TrySetResult(null);
+                            _chargingNeoBeat.FileTransferCancelRequested = true;
                             StopScanningAndDisconnect();
                         });
 
@@ -181,12 +183,17 @@ namespace Liveborn.Tabs.SessionHistory.SessionViewer.FileTransfer.NeoBeat
 
                     // Completes the awaiting DownloadAndSaveFileAsync call. The result is null
                     // when no recording was near enough, so callers must treat null as "nothing
-                    // saved". In the catch path this line is never reached.
-                    _episodeDownloadTaskCompletionSource.SetResult(episode);
+                    // saved".
+                    _episodeDownloadTaskCompletionSource.TrySetResult(episode);
                 }
                 catch (Exception ex)
                 {
                         Log.Error("NeoBeat file transfer failed", ex, "NBFTR01");
+                        // After a cancel the wait has already ended and the popup stays closed.
+                        if (!_episodeDownloadTaskCompletionSource.TrySetResult(null))
+                        {
+                            return;
+                        }
                         _fileTransferPopupViewModel.UpdateViewModelState(new FileTransferStatus()
                         {
                             SessionFileTransferMode = SessionFileTransferMode.NeoBeatFileTransferFailed,
@@ -223,6 +230,7 @@ namespace Liveborn.Tabs.SessionHistory.SessionViewer.FileTransfer.NeoBeat
                 _fileTransferPopupViewModel.RightButtonCommand = new Command(() =>
                 {
                     _fileTransferPopupViewModel.IsProgressPopupIsVisible = false;
+                    _episodeDownloadTaskCompletionSource.TrySetResult(null);
                     StopScanningAndDisconnect();
                 });
                 _discoverer = new Discoverer();
@@ -234,9 +242,8 @@ namespace Liveborn.Tabs.SessionHistory.SessionViewer.FileTransfer.NeoBeat
                 // task completion source above.
                 _discoverer.CheckPermissionsAndStartScanning().SafeFireAndForget();
 
-                // The awaiting caller only resumes when the background handler sets a result. If
-                // the popup's cancel button is used before a matching device connects, nothing
-                // completes this task.
+                // The awaiting caller resumes when the background handler sets a result, or
+                // with null when the popup's cancel button is used.
                 return await _episodeDownloadTaskCompletionSource.Task;
             }
 
