@@ -203,7 +203,7 @@ namespace Zalrevel.NeoBeat.Forms.BLE
                                     Log.Error($"Failed at attempt {attempts}: {r.ErrorMessage}");
                                 }
                             }
-                        } while (attempts < 4 && !fileDataMatches);
+                        } while (attempts < 4 && !fileDataMatches && !FileTransferCancelRequested);
 
                         if (!fileDataMatches)
                         {

@@ -151,9 +151,8 @@ namespace Liveborn.Models
                 // offset before the duplicate and restart checks.
                 heartRateParametrized.AddTimeStampOffset(_neobeatEpisodeOffset);
 
-                // Repeated readings with the same corrected timestamp are dropped. An initial
-                // reading of 0 is also dropped, because the previous value starts at 0.
-                if (_previousNeoBeatTimeStamp == heartRateParametrized.TimeStamp)
+                // Repeated readings with the same corrected timestamp are dropped.
+                if (HeartRates.Any() && _previousNeoBeatTimeStamp == heartRateParametrized.TimeStamp)
                 {
                     return;
                 }

@@ -35,17 +35,17 @@ namespace Android.App
 
     public class Activity : Context
     {
-        private int _theme;
-
         public Intent Intent { get; set; }
 
         public Window Window { get; } = new Window();
 
         public Resources Resources => Resources.System;
 
+        /// <summary>
+        /// A theme styles native views; pages have none here.
+        /// </summary>
         public void SetTheme(int resId)
         {
-            _theme = resId;
         }
 
         protected virtual void OnCreate(Bundle savedInstanceState)

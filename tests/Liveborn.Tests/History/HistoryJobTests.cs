@@ -168,11 +168,17 @@ namespace Liveborn.Tests.History
             {
                 using (var app = new StartedApp())
                 {
-                    App.Settings.BondedNeoBeats = new Dictionary<string, long> { ["NB000033"] = DateTime.Now.Ticks };
+                    App.Settings.BondedNeoBeats = new Dictionary<string, long> { ["NB000033"] = 1 };
                     var home = app.WaitForPage<SessionRegistrationPage>();
                     StartedApp.Tap(home.Descendants().OfType<StackLayout>().First(s => s.BackgroundColor == StyleGuide.QUATELINGreen && s.GestureRecognizers.Any()));
                     var registration = (SessionRegistrationViewModel)home.BindingContext;
-                    StartedApp.WaitUntil(() => registration.ConnectedNeoBeatName == "NB000033" && registration.TimeElapsed != "00:00");
+                    StartedApp.WaitUntil(() =>
+                    {
+                        // The location permission that scanning needs is granted when asked for.
+                        AlertDialog.Open.FirstOrDefault(d => d.Choices.Contains("Allow"))?.Click("Allow");
+                        return registration.ConnectedNeoBeatName == "NB000033" && registration.TimeElapsed != "00:00"
+                            && home.Descendants().OfType<FrontPageTopPanel>().Single().Descendants().OfType<Label>().Any(l => l.Text == "110");
+                    });
                     var breathing = home.Descendants().OfType<BreathingSelector>().Single();
                     StartedApp.Tap(breathing.Descendants().OfType<StackLayout>().Where(s => s.GestureRecognizers.Any()).ElementAt(1));
                     StartedApp.Tap(ActivityButton(home, ActivityType.DryStimulate));
@@ -188,10 +194,6 @@ namespace Liveborn.Tests.History
                     Assert.Equal(new[] { ActivityType.NotBreathing, ActivityType.Breathing }, rows[AppResources.ViewerBreathing].Select(r => r.ActivityType));
                     Assert.Single(rows[ActivityDefinitions.GetActivityTypeName(ActivityType.DryStimulate)]);
                     Assert.Single(rows[ActivityDefinitions.GetActivityTypeName(ActivityType.ClampCord)]);
-                    var plot = chart.Descendants().OfType<PlotView>().Single();
-                    Assert.NotEmpty(session.HeartRates);
-                    Assert.Equal(session.HeartRates.Count, plot.Model.Series.OfType<OxyPlot.Series.LineSeries>().Sum(s => s.Points.Count));
-
                     var zoomable = chart.Descendants().OfType<Views.ResizableAbsoluteLayout>().Single();
                     var gridBefore = zoomable.Children.First();
                     Looper.MainLooper.Send(() =>
@@ -215,6 +217,12 @@ namespace Liveborn.Tests.History
                     app.WaitForPage<SessionRegistrationPage>();
 
                     Assert.Equal("rubbed the back", Stored(session).Activities.Single(a => a.Type == ActivityType.DryStimulate).Note);
+
+                    // Samples 2 to 4 have no heart rate, so the curve is drawn in two pieces.
+                    var withHeartRates = Save(DateTime.UtcNow.AddHours(-1), TimeSpan.FromMinutes(1), "H3" + Guid.NewGuid().ToString("N"), fill: s =>
+                        s.HeartRates = Enumerable.Range(0, 20).Select(i => new Zalrevel.NeoBeat.HeartRateParametrized($"{i};{(i >= 2 && i <= 4 ? 0 : 100 + i)};2")).ToList());
+                    var plot = OpenFromList(app, OpenHistory(app), withHeartRates).Descendants().OfType<PlotView>().Single();
+                    Assert.Equal(new[] { 2, 15 }, plot.Model.Series.OfType<OxyPlot.Series.LineSeries>().Select(s => s.Points.Count));
                     App.Settings.BondedNeoBeats = new Dictionary<string, long>();
                 }
             }

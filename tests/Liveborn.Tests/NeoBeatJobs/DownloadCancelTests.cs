@@ -26,7 +26,14 @@ namespace Liveborn.Tests.NeoBeatJobs
             _folder.Describe(new
             {
                 serialNumber = "NB450001", mode = "Off", firmware = "1.2.7.0",
-                episodes = new[] { new { start = new DateTime(2026, 12, 14, 9, 0, 0, DateTimeKind.Utc), lengthSeconds = 300, ecg = Convert.ToBase64String(new byte[20000]) } }
+                episodes = new[]
+                {
+                    new
+                    {
+                        start = new DateTime(2026, 12, 14, 9, 0, 0, DateTimeKind.Utc), lengthSeconds = 300, ecg = Convert.ToBase64String(new byte[20000]),
+                        heartRate = new[] { new { timeStamp = 0, heartRate = 120, signalQuality = 2 } }
+                    }
+                }
             });
             var monitor = new ChargingNeoBeat(await MonitorFolder.DiscoverAsync("NB450001"));
             await monitor.ConnectAndSetupCommandCharacteristicsAsync();

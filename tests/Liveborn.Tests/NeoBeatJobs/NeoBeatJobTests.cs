@@ -70,6 +70,8 @@ namespace Liveborn.Tests.NeoBeatJobs
                 Assert.True(Row("NB410002").IsLinkedNotInRange && Row("NB410002").NotInRangeAndNotOnCharger && Row("NB410002").HasBeenLinked);
                 Assert.True(Row("NB410003").IsInRangeAndNotOnCharger && Row("NB410003").DiscoveredNeobeat.HasHeartBeat && !Row("NB410003").HasBeenLinked);
                 Assert.Equal(-55, Row("NB410003").DiscoveredNeobeat.Rssi);
+                var nearby = Cell(page, Row("NB410003"));
+                Assert.True(nearby.HeartRateLabel.IsVisible && nearby.HeartRateLabel.Text == "131" && nearby.NeoBeatIcon.NeoImage.IsVisible);
                 Assert.True(Row("NB410004").IsOnCharger && !Row("NB410004").HasBeenLinked);
 
                 var cell = Cell(page, Row("NB410004"));

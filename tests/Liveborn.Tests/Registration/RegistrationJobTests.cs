@@ -37,14 +37,14 @@ namespace Liveborn.Tests.Registration
         }
 
         /// <summary>
-        /// A NeoBeat in this mode (Normal: on a patient), streaming these heart rates (seconds 1, 2...) with good signal, five a second.
+        /// A NeoBeat in this mode (Normal: on a patient), streaming these heart rates in turn with good signal, one a second.
         /// </summary>
         private void Monitor(string serial, int rssi, string mode, params int[] heartRates)
         {
-            var samples = string.Join(",", heartRates.Select((hr, i) => $"{{\"TimeStamp\":{i + 1},\"HeartRate\":{hr},\"SignalQuality\":2}}"));
+            var samples = string.Join(",", heartRates.Select(hr => $"{{\"HeartRate\":{hr},\"SignalQuality\":2}}"));
             File.WriteAllText(Path.Combine(_monitors, serial + ".json"),
                 $"{{\"SerialNumber\":\"{serial}\",\"Mode\":\"{mode}\",\"Rssi\":{rssi},\"Firmware\":\"1.2.7.0\",\"LiveStreaming\":true," +
-                $"\"SignalQuality\":\"Good\",\"HeartRateIntervalMs\":200,\"HeartRateSamples\":[{samples}]}}");
+                $"\"SignalQuality\":\"Good\",\"HeartRateSamples\":[{samples}]}}");
         }
 
         /// <summary>
@@ -127,8 +127,10 @@ namespace Liveborn.Tests.Registration
                 StartedApp.Tap(selector.Descendants().OfType<Plugin.InputKit.Shared.Controls.RadioButton>().Single(b => b.Text.Contains("NB000002")));
                 Assert.Equal(new[] { "NB000002" }, choices.Where(c => c.Selected).Select(c => c.Serial));
 
-                TapStart(page);
                 var viewModel = ViewModel(page);
+                var shown = new System.Collections.Concurrent.ConcurrentDictionary<ushort, int>();
+                viewModel.NewHeartRate += (s, hr) => shown.TryAdd(hr.TimeStamp, hr.HeartRate);
+                TapStart(page);
                 var bpm = page.Descendants().OfType<FrontPageTopPanel>().Single().Descendants().OfType<Label>();
                 WaitAllowing(() => viewModel.ConnectedNeoBeatName == "NB000002" && bpm.Any(l => l.Text == "122" || l.Text == "123"));
                 StartedApp.WaitUntil(() => viewModel.TimeElapsed != "00:00");
@@ -137,8 +139,8 @@ namespace Liveborn.Tests.Registration
                 TapBottomButton(page, end: true);
                 var session = Saved(app);
                 Assert.Equal("NB000002", session.NeoBeatSerialNo);
-                Assert.NotEmpty(session.HeartRates);
-                Assert.All(session.HeartRates, hr => Assert.InRange((int)hr.HeartRate, 121, 123));
+                // Every second shown, the first one too, is in the session (a repeated second once).
+                Assert.Equal(shown.OrderBy(p => p.Key), session.HeartRates.Select(hr => new KeyValuePair<ushort, int>(hr.TimeStamp, hr.HeartRate)));
                 StartedApp.WaitUntil(() => !app.Activity.Window.Flags.HasFlag(Android.Views.WindowManagerFlags.KeepScreenOn));
                 App.Settings.BondedNeoBeats = new Dictionary<string, long>();
             }

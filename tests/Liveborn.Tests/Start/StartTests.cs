@@ -1,5 +1,7 @@
 using System.Linq;
 using System.Threading.Tasks;
+using Android.Bluetooth;
+using Liveborn.Localization;
 using Liveborn.Models.Db;
 using Liveborn.Tabs.SessionHistory;
 using Liveborn.Tabs.SessionHistory.SessionViewer;
@@ -9,6 +11,7 @@ using Liveborn.Tabs.SessionRegistration.BeforeStart;
 using Liveborn.Tabs.Settings;
 using Xamarin.Forms;
 using Xunit;
+using Zalrevel.NeoBeat.Forms.Util;
 
 namespace Liveborn.Tests.Start
 {
@@ -61,7 +64,7 @@ namespace Liveborn.Tests.Start
 
                 var end = page.Descendants().OfType<BottomButtons>().Single().Descendants().OfType<Label>().Last(l => l.GestureRecognizers.Any());
                 StartedApp.Tap(end);
-                StartedApp.Answer(Localization.AppResources.Yes);
+                StartedApp.Answer(AppResources.Yes);
 
                 var viewer = app.WaitForPage<SessionViewerPage>();
                 MoyoSectionViewModel line = null;
@@ -73,6 +76,35 @@ namespace Liveborn.Tests.Start
                 var stored = await SessionDatabaseProvider.Database.GetSessionAsync(line.LivebornSessionId.ToString());
                 Assert.Equal("S-17", stored.StudyId);
                 Assert.Equal("OBS-4", stored.ObserverId);
+            }
+        }
+
+        [Fact]
+        public async Task BluetoothIsReportedOnOnlyWhenTheUserAllowsTheSystemPrompt()
+        {
+            using (var app = new StartedApp())
+            {
+                app.WaitForPage<SessionRegistrationPage>();
+                var permissions = DependencyService.Get<IPermissionHelper>();
+                BluetoothAdapter.DefaultAdapter.Disable();
+                try
+                {
+                    var denied = permissions.CheckBluetoothEnabledAsync();
+                    StartedApp.Answer(AppResources.OK);
+                    StartedApp.Answer("Deny");
+                    Assert.False(await denied);
+                    Assert.False(BluetoothAdapter.DefaultAdapter.IsEnabled);
+
+                    var allowed = permissions.CheckBluetoothEnabledAsync();
+                    StartedApp.Answer(AppResources.OK);
+                    StartedApp.Answer("Allow");
+                    Assert.True(await allowed);
+                    Assert.True(await permissions.CheckBluetoothEnabledAsync());
+                }
+                finally
+                {
+                    BluetoothAdapter.DefaultAdapter.Enable();
+                }
             }
         }
 

@@ -83,6 +83,10 @@ namespace Liveborn.Tabs.SessionRegistration.ChangeNeoBeat
 
         private void _discoverer_DeviceDiscovered(object sender, DiscoveredNeobeatViewModel neoBeat)
         {
+            // A monitor in firmware-update mode advertises no serial number and is never connected.
+            if (neoBeat.SerialNumber == null)
+                return;
+
             // Replaces any earlier entry for the same serial so each sensor appears once with its
             // latest signal strength.
             _seenNeoBeats.RemoveAll(n => n.SerialNumber == neoBeat.SerialNumber);
