@@ -117,6 +117,7 @@ namespace Liveborn.Tests.NeoBeatJobs
                 standIns.StartServerAsync().Wait();
                 using (var app = new StartedApp())
                 {
+                    App.LogOut().Wait();
                     App.LoginAsync().Wait();
                     App.Settings.TransferRawDataNeoBeat = true;
                     var session = History.HistoryJobTests.Save(start, TimeSpan.FromMinutes(5), "H6" + Guid.NewGuid().ToString("N").Substring(0, 6),

@@ -172,7 +172,7 @@ namespace Liveborn.Tests.Registration
         }
 
         [Fact]
-        public void R2_ALinkedNeoBeatPutOnThePatientAfterItWasFirstSeenIsConnected()
+        public void R2_ALinkedNeoBeatPutOnThePatientAfterItWasFirstSeenIsConnectedAndItsLossResetsTheDisplay()
         {
             Monitor("NB000005", -60, "Debriefing", 80);
             using (var app = new StartedApp())
@@ -188,6 +188,11 @@ namespace Liveborn.Tests.Registration
                 Monitor("NB000005", -60, "Normal", 80);
                 File.SetLastWriteTimeUtc(Path.Combine(_monitors, "NB000005.json"), DateTime.UtcNow.AddSeconds(5));
                 StartedApp.WaitUntil(() => viewModel.ConnectedNeoBeatName == "NB000005");
+
+                // Out of reach: the connection drops and the heart rate display is reset.
+                File.Delete(Path.Combine(_monitors, "NB000005.json"));
+                var labels = page.Descendants().OfType<FrontPageTopPanel>().Single().Descendants().OfType<Label>();
+                StartedApp.WaitUntil(() => viewModel.ConnectedNeoBeatName == "" && labels.Any(l => l.Text == " "));
                 TapBottomButton(page, end: false);
                 App.Settings.BondedNeoBeats = new Dictionary<string, long>();
             }
