@@ -36,6 +36,8 @@ namespace AndroidHost
             Looper.Failed += e => Console.Error.WriteLine(e);
             AlertDialog.Shown += d => Console.WriteLine($"alert: {d.Title} | {d.Message} [{string.Join(", ", d.Choices)}]");
             SignIn.SignInStandIn.RegisterFromEnvironment();
+            // Android gives every app its files folder, which SpecialFolder.Personal names.
+            System.IO.Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.Personal, Environment.SpecialFolderOption.DoNotVerify));
             var activity = new MainActivity { Intent = intent };
             activity.PageShown += (s, page) => Console.WriteLine($"page: {page.GetType().FullName}");
 

@@ -132,7 +132,7 @@ namespace Liveborn.Tests.History
                 var now = DateTime.UtcNow;
                 Save(now.AddHours(-3), new TimeSpan(0, 59, 59), tag + "a", uploaded: true);
                 Save(now.AddHours(-2), new TimeSpan(1, 2, 5), tag + "b", complete: false);
-                Save(now.AddHours(-1), TimeSpan.FromSeconds(30), tag + "c");
+                var newest = Save(now.AddHours(-1), TimeSpan.FromSeconds(30), tag + "c");
                 var page = OpenHistory(app);
 
                 var rows = Rows(page, tag, 3);
@@ -154,6 +154,13 @@ namespace Liveborn.Tests.History
                 TapHeader(page, "DateTimeColumnId");
                 Assert.Equal(new[] { "a", "b", "c" }, Rows(page, tag, 3).Select(r => r.CaseId.Substring(8)));
                 Assert.Equal(up, SortIcon(page, "DateTimeColumnId"));
+
+                // Back from a session the list is loaded anew, newest first, and says so.
+                TapHeader(page, "DurationColumnId");
+                var viewer = OpenFromList(app, page, newest);
+                Looper.MainLooper.Send(() => viewer.Navigation.PopAsync(false));
+                StartedApp.WaitUntil(() => app.Activity.ShownPage == page && SortIcon(page, "DateTimeColumnId") == down && SortIcon(page, "DurationColumnId") == null);
+                Assert.Equal(new[] { "c", "b", "a" }, Rows(page, tag, 3).Select(r => r.CaseId.Substring(8)));
             }
         }
 

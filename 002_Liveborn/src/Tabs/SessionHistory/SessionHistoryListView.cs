@@ -62,9 +62,15 @@ namespace Liveborn.Tabs.SessionHistory
             // there and are null until then.
             Children.Add(CreateHeader());
             Children.Add(_sessionsListView);
+            ShowDateOrder();
+        }
+
+        private void ShowDateOrder()
+        {
             ResetSortLabels();
             // The list starts out sorted by date, so only the date header shows its sort icon at
             // first.
+            _sortHelper.SortColumns[$"{SortPriority.ByDate}"] = true;
             var icon = _sortHelper.GetIconForSortPriority($"{SortPriority.ByDate}");
             _sortByDateTimeLabel.Text = icon.Symbol.ToString();
             _sortByDateTimeLabel.FontFamily = icon.FontName;
@@ -214,7 +220,7 @@ namespace Liveborn.Tabs.SessionHistory
                     sortLabel.Text = icon.Symbol.ToString();
                     sortLabel.FontFamily = icon.FontName;
                     sortLabel.IsVisible = true;
-                    SetData(_sortHelper.Sort(_sessions, (SortPriority)sortPriority));
+                    ShowSessions(_sortHelper.Sort(_sessions, (SortPriority)sortPriority));
                 }
             }
         }
@@ -287,10 +293,19 @@ namespace Liveborn.Tabs.SessionHistory
         }
 
         /// <summary>
+        /// Shows sessions as loaded, newest first, with the date header's icon.
+        /// </summary>
+        public void SetData(List<SessionHistoryListViewCellViewModel> sessions)
+        {
+            Device.BeginInvokeOnMainThread(ShowDateOrder);
+            ShowSessions(sessions);
+        }
+
+        /// <summary>
         /// The list is stored at once so a later sort uses it, while ItemsSource is set on the main
         /// thread so this can be called from a background thread.
         /// </summary>
-        public void SetData(List<SessionHistoryListViewCellViewModel> sessions)
+        private void ShowSessions(List<SessionHistoryListViewCellViewModel> sessions)
         {
             _sessions = sessions;
             Device.BeginInvokeOnMainThread(() =>
