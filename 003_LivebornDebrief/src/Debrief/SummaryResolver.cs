@@ -37,13 +37,13 @@ namespace Liveborn.Debrief.Debrief
 
         public static SessionSummary GetSummary(List<Activity> allActivities, List<HeartRateParametrized> heartRates, int sessionTimeOfFirstHeartRate)
         {
-            // Checked before filtering, so a list of only deleted activities goes on and fails
-            // later at Max, which throws on an empty sequence.
-            if (!allActivities.Any())
-                return new SessionSummary();
-
             // If the activities have been deleted, don't include them in the summary
             List<Activity> activities = allActivities.Where(a => !a.Deleted).ToList();
+
+            // Checked after filtering, so a list of only deleted activities never reaches Max,
+            // which throws on an empty sequence.
+            if (!activities.Any())
+                return new SessionSummary();
 
             var summary = new SessionSummary();
 

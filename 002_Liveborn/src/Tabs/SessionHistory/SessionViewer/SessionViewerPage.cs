@@ -99,7 +99,7 @@ namespace Liveborn.Tabs.SessionHistory.SessionViewer
             {
                 Device.BeginInvokeOnMainThread(async () =>
                 {
-                    var summary = Liveborn.Debrief.Debrief.SummaryResolver.GetSummary(session.Activities.Where(a => !a.Deleted).ToList());
+                    var summary = Liveborn.Debrief.Debrief.SummaryResolver.GetSummary(session.Activities);
                     var page = new DebriefPage(session, summary);
                     await Navigation.PushAsync(page);
                 });
