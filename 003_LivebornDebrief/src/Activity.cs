@@ -22,8 +22,9 @@ namespace Liveborn.Debrief
 		public string ToCsv()
 		{
 			// Commas must not survive: the parser treats any line containing a comma as the old
-			// comma-delimited format. Newlines are escaped so the record stays one line.
-			var note = (Note ?? "").Replace(",", ":").Replace("\n", "#newline#");
+			// comma-delimited format; nor semicolons, the field separator. Newlines are escaped so
+			// the record stays one line.
+			var note = (Note ?? "").Replace(",", ":").Replace(";", ":").Replace("\n", "#newline#");
 			note = Regex.Replace(note, @"\p{C}+", string.Empty);
 			return string.Format("{0};{1};{2};{3};{4}",
 				(int)Type, Start, Stop, note, SerializaBool(Deleted));

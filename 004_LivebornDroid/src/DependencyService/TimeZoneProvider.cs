@@ -8,8 +8,8 @@ namespace Liveborn.Droid.DependencyService
     {
         public string GetLocalIanaTimezoneName()
         {
-            // Returns the standard-time name of the device's local zone.
-            return TimeZoneInfo.Local.StandardName;
+            // The zone's id, such as "Europe/Oslo"; StandardName is only a display name.
+            return TimeZoneInfo.Local.Id;
         }
     }
 }

@@ -29,7 +29,7 @@ namespace Liveborn.Droid.Renderers
                 input.SetLines(10);
             }
 
-            input.InputType = InputTypes.TextFlagCapSentences;
+            input.InputType = InputTypes.ClassText | InputTypes.TextFlagCapSentences | (popup.IsMultiline ? InputTypes.TextFlagMultiLine : 0);
             input.Text = popup.InputBoxText;
             alertDialog.SetView(input);
 

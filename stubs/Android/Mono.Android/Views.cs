@@ -150,7 +150,8 @@ namespace Android.Text
     public enum InputTypes
     {
         ClassText = 1,
-        TextFlagCapSentences = 0x4000
+        TextFlagCapSentences = 0x4000,
+        TextFlagMultiLine = 0x20000
     }
 }
 

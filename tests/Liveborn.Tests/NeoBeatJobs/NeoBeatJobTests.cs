@@ -210,6 +210,22 @@ namespace Liveborn.Tests.NeoBeatJobs
         }
 
         [Fact]
+        public void AMonitorInFirmwareUpdateModeGetsNoRowAndTheListKeepsFollowingTheOthers()
+        {
+            Monitor("NB410005", "Off", ",\"name\":\"NeoBeat Dfu\"");
+            Monitor("NB410006", "Normal", ",\"heartRate\":120");
+            using (var app = new StartedApp())
+            {
+                var page = OpenNeoBeatList(app);
+                var rows = (IEnumerable<NeoBeatViewModel>)page.Descendants().OfType<ListView>().Single().ItemsSource;
+                StartedApp.WaitUntil(() => rows.Any(r => r.SerialNumber == "NB410006"));
+                Monitor("NB410006", "Normal", ",\"heartRate\":99");
+                StartedApp.WaitUntil(() => rows.First(r => r.SerialNumber == "NB410006").DiscoveredNeobeat.HeartRate == 99);
+                Assert.DoesNotContain(rows, r => r.SerialNumber == null);
+            }
+        }
+
+        [Fact]
         public void LinksAndAliasesAreKeptAcrossARestartAndABlankAliasClearsIt()
         {
             var home = Directory.CreateDirectory(Path.Combine(_monitors, "home")).FullName;

@@ -74,6 +74,9 @@ namespace Liveborn.Tabs.Settings.NeoBeat
         /// </summary>
         private void NeoBeatDiscoveredOrPutOnCharger(object sender, DiscoveredNeobeatViewModel neobeat) 
         {
+            // A monitor in firmware-update mode advertises no serial number and gets no row.
+            if (neobeat.SerialNumber == null) return;
+
             //If a linked NeoBeat has been found, update its model
             var linkedItem = _neoBeats.FirstOrDefault(n => n.IsLinkedNotInRange && n.SerialNumber == neobeat.SerialNumber);
 

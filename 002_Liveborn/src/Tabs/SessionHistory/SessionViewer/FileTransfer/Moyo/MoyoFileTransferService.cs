@@ -71,9 +71,10 @@ namespace Liveborn.Tabs.SessionHistory.SessionViewer.FileTransfer.Moyo
                 
                 Device.BeginInvokeOnMainThread(() =>
                 {
-                    // The left button cancels the wait for the device, before any file transfer
-                    // has started.
+                    // The left button cancels the wait for the device, and the right one the
+                    // later waits, before any file transfer has started.
                     _fileTransferPopupViewModel.LeftButtonCommand = new Command(CancelFileTransfer);
+                    _fileTransferPopupViewModel.RightButtonCommand = new Command(CancelFileTransfer);
                 });
                 
                 var hasPermission = await DependencyService.Get<IPermissionHelper>().CheckStoragePermissionAsync().ConfigureAwait(false);
@@ -122,9 +123,13 @@ namespace Liveborn.Tabs.SessionHistory.SessionViewer.FileTransfer.Moyo
                     }
                 );
 
-                // This wait has no cancellation token or timeout; if the storage never mounts, the
-                // transfer stays here until the event fires.
-                var moyoMountPath = await WaitForMoyoMountAsync().ConfigureAwait(false);
+                // Waits until the storage mounts or the transfer is cancelled.
+                var moyoMountPath = await WaitForMoyoMountAsync(_cancellationToken.Token).ConfigureAwait(false);
+                if (_cancellationToken.IsCancellationRequested)
+                {
+                    taskCompletionSource.TrySetResult(null);
+                    return;
+                }
                 
                 FileTransferStatusChanged?.Invoke(
                     this,
@@ -173,7 +178,7 @@ namespace Liveborn.Tabs.SessionHistory.SessionViewer.FileTransfer.Moyo
             return result;
         }
 
-        private Task<string> WaitForMoyoMountAsync()
+        private Task<string> WaitForMoyoMountAsync(CancellationToken cancellationToken)
         {
             var taskCompletionSource = new TaskCompletionSource<string>();
             
@@ -186,6 +191,11 @@ namespace Liveborn.Tabs.SessionHistory.SessionViewer.FileTransfer.Moyo
             }
 
             _moyoUsbManager.MediaMounted += Handler;
+            cancellationToken.Register(() =>
+            {
+                _moyoUsbManager.MediaMounted -= Handler;
+                taskCompletionSource.TrySetResult(null);
+            });
             
             return taskCompletionSource.Task;
         }
