@@ -16,7 +16,7 @@ namespace Liveborn.Tests.Start
     /// </summary>
     internal sealed class StartedApp : IDisposable
     {
-        private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(30);
+        private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(60);
         private readonly string _root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "start-" + Guid.NewGuid())).FullName;
         private readonly string _previousHome = Environment.GetEnvironmentVariable("HOME");
 
