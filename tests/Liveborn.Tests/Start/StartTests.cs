@@ -13,6 +13,9 @@ using Xamarin.Forms;
 using Xunit;
 using Zalrevel.NeoBeat.Forms.Util;
 
+// The tests share process-wide state (Forms, DependencyService, the stand-ins' environment variables).
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Liveborn.Tests.Start
 {
     /// <summary>
