@@ -52,6 +52,8 @@ namespace Liveborn.Tests.Settings
                 try
                 {
                     var french = Section<LanguageSwitcher>(page).Descendants().OfType<Image>().ElementAt(1);
+                    using (var flag = ((StreamImageSource)french.Source).Stream(System.Threading.CancellationToken.None).Result)
+                        Assert.True(flag.ReadByte() >= 0);
                     StartedApp.Tap(french);
                     StartedApp.WaitUntil(() => App.Settings.Language == Language.French);
                     Assert.NotEqual(englishTitle, AppResources.SettingsUserStatusTitle);
