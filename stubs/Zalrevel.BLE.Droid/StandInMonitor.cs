@@ -28,12 +28,12 @@ namespace Zalrevel.BLE.Droid
 
         private readonly Adapter _adapter;
         private readonly BlockingCollection<Action> _work = new BlockingCollection<Action>();
-        private readonly Dictionary<Guid, Service> _services;
-        private readonly Characteristic _firmware;
-        private readonly Characteristic _authentication;
-        private readonly Characteristic _command;
-        private readonly Characteristic _response;
-        private readonly Characteristic _slowData;
+        private Dictionary<Guid, Service> _services;
+        private Characteristic _firmware;
+        private Characteristic _authentication;
+        private Characteristic _command;
+        private Characteristic _response;
+        private Characteristic _slowData;
         private readonly HashSet<uint> _downloaded = new HashSet<uint>();
         private BlockingCollection<Action> _callbacks;
         private MonitorDescription _description;
@@ -61,19 +61,6 @@ namespace Zalrevel.BLE.Droid
             {
                 ID = new Guid(md5.ComputeHash(Encoding.UTF8.GetBytes(description.SerialNumber)));
             }
-
-            _firmware = new Characteristic(this, BleConstants.Characteristic.DeviceInformation.FirmwareRevisionString);
-            _authentication = new Characteristic(this, AuthenticationDevice.AuthenticationCharacteristic);
-            _command = new Characteristic(this, NeoBeat.BLE.NeoBeatCommandCharacteristic);
-            _response = new Characteristic(this, NeoBeat.BLE.NeoBeatResponseCharacteristic);
-            _slowData = new Characteristic(this, NeoBeat.BLE.NeoBeatSlowDataCharacteristic);
-            _services = new[]
-            {
-                new Service(BleConstants.Service.DeviceInformation, _firmware),
-                new Service(AuthenticationDevice.AuthenticationService, _authentication),
-                new Service(NeoBeat.BLE.NeoBeatService, _command, _response),
-                new Service(NeoBeat.BLE.NeoBeatSlowDataService, _slowData)
-            }.ToDictionary(s => s.ID);
 
             _callbacks = StartThread("monitor callbacks");
             var work = new Thread(() =>
@@ -108,8 +95,27 @@ namespace Zalrevel.BLE.Droid
             _description = description;
         }
 
+        /// <summary>
+        /// A new link gets its own services and characteristics, as a phone's GATT connection does,
+        /// so writes through those of a closed link fail.
+        /// </summary>
         public void Connect()
         {
+            if (State != DeviceState.Connected)
+            {
+                _firmware = new Characteristic(this, BleConstants.Characteristic.DeviceInformation.FirmwareRevisionString);
+                _authentication = new Characteristic(this, AuthenticationDevice.AuthenticationCharacteristic);
+                _command = new Characteristic(this, NeoBeat.BLE.NeoBeatCommandCharacteristic);
+                _response = new Characteristic(this, NeoBeat.BLE.NeoBeatResponseCharacteristic);
+                _slowData = new Characteristic(this, NeoBeat.BLE.NeoBeatSlowDataCharacteristic);
+                _services = new[]
+                {
+                    new Service(BleConstants.Service.DeviceInformation, _firmware),
+                    new Service(AuthenticationDevice.AuthenticationService, _authentication),
+                    new Service(NeoBeat.BLE.NeoBeatService, _command, _response),
+                    new Service(NeoBeat.BLE.NeoBeatSlowDataService, _slowData)
+                }.ToDictionary(s => s.ID);
+            }
             State = DeviceState.Connected;
             _authenticated = false;
         }
@@ -257,9 +263,9 @@ namespace Zalrevel.BLE.Droid
         {
             if (State != DeviceState.Connected)
             {
-                return;
+                WriteDone(characteristic, data, BleConstants.GattCallbackStatus.Failure);
             }
-            if (characteristic == _authentication)
+            else if (characteristic == _authentication)
             {
                 byte[] expected;
                 using (var sha = SHA256.Create())

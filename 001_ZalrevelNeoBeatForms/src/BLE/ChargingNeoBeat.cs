@@ -190,6 +190,10 @@ namespace Zalrevel.NeoBeat.Forms.BLE
                                 var waitTime = waitMs * (attempts + 1);
                                 Log.Debug($"Failed previous attempt, so waiting {waitTime} milliseconds.", "TransferFilesAsync");
                                 await Task.Delay(waitTime);
+                                if (FileTransferCancelRequested)
+                                {
+                                    break;
+                                }
                             }
                             episode = await _fileTransferService.TransferFileFromNeoBeatAsync(file, totalFileSize, totalDownloadedBytes);
                             attempts++;
@@ -207,7 +211,7 @@ namespace Zalrevel.NeoBeat.Forms.BLE
 
                         if (!fileDataMatches)
                         {
-                            Log.Error("Gave up downloading after 4 attempts...");
+                            Log.Error($"Gave up downloading after {attempts} attempts...");
                         }
                         else
                         {

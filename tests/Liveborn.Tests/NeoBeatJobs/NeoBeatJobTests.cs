@@ -185,6 +185,52 @@ namespace Liveborn.Tests.NeoBeatJobs
         }
 
         [Fact]
+        public void H6_CancelDuringTheWaitAfterADamagedDownloadThenGetDataAgainStoresTheEpisodeWithTheSession()
+        {
+            var start = new DateTime(2026, 12, 14, 8, 0, 0, DateTimeKind.Utc);
+            var ecg = Convert.ToBase64String(Enumerable.Range(0, 20000).Select(i => (byte)i).ToArray());
+            Monitor("NB450001", "Off", ",\"corruptTransfers\":2,\"episodes\":[" + Episode(start.AddSeconds(20), ecg) + "]");
+            var console = Console.Out;
+            var written = new StringWriter();
+            var log = TextWriter.Synchronized(written);
+            Console.SetOut(log);
+            try
+            {
+                using (var app = new StartedApp())
+                {
+                    App.Settings.TransferRawDataNeoBeat = true;
+                    var session = History.HistoryJobTests.Save(start, TimeSpan.FromMinutes(5), "H6" + Guid.NewGuid().ToString("N").Substring(0, 6),
+                        fill: s => s.NeoBeatSerialNo = "NB450001");
+                    var viewer = History.HistoryJobTests.OpenFromList(app, History.HistoryJobTests.OpenHistory(app), session);
+                    var popup = viewer.Descendants().OfType<FileTransferPopup>().Single();
+                    var model = (FileTransferPopupViewModel)popup.BindingContext;
+
+                    StartedApp.Tap(GetData(viewer));
+                    AllowBluetooth(() => model.IsProgressPopupIsVisible);
+                    StartedApp.WaitUntil(() => { lock (log) return written.ToString().Contains("Failed previous attempt"); });
+                    Click(popup, "Cancel");
+                    StartedApp.WaitUntil(() => !model.IsProgressPopupIsVisible);
+                    int cancelled;
+                    lock (log) cancelled = written.GetStringBuilder().Length;
+                    StartedApp.Tap(GetData(viewer));
+
+                    StartedApp.WaitUntil(() => SessionDatabaseProvider.Database.GetSessionAsync(session.Id.ToString()).Result.NeoBeapEpisodeDownloaded);
+                    // The cancelled download sends nothing more: only the new one's two attempts follow.
+                    System.Threading.Thread.Sleep(2000);
+                    lock (log) Assert.Equal(2, written.ToString().Substring(cancelled).Split("Running command: Set file data transfer parameters").Length - 1);
+                    var row = SessionDatabaseProvider.Database.GetSessionAsync(session.Id.ToString()).Result;
+                    var episode = Assert.Single(SessionDatabaseProvider.Database.GetNotUploadedEpisodesAsync().Result, e => e.LivebornSessionId == row.Id);
+                    Assert.Equal(row.NeoBeatEpisodeId, episode.Id);
+                    Assert.False(model.IsProgressPopupIsVisible);
+                }
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+        }
+
+        [Fact]
         public void TheNearestEpisodeWithinTheLimitIsTakenTheLimitIncluded()
         {
             var home = Directory.CreateDirectory(Path.Combine(_monitors, "home")).FullName;

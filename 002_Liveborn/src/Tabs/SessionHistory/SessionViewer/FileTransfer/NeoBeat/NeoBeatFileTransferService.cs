@@ -65,14 +65,16 @@ namespace Liveborn.Tabs.SessionHistory.SessionViewer.FileTransfer.NeoBeat
             // discoveries stop arriving during the transfer.
             StopScanning();
 
+            // The task keeps its own wait and monitor: a "Get data" after a cancel replaces the fields.
+            var episodeDownloadTaskCompletionSource = _episodeDownloadTaskCompletionSource;
             Task.Run(async () =>
             {
                 try
                 {
 
                     _fileTransferPopupViewModel.UpdateViewModelState(new FileTransferStatus() { SessionFileTransferMode = SessionFileTransferMode.NeoBeatFileTransferConnecting });
-                    _chargingNeoBeat = new ChargingNeoBeat(discoveredNeobeat);
-                    await _chargingNeoBeat.ConnectAndSetupCommandCharacteristicsAsync();
+                    var chargingNeoBeat = _chargingNeoBeat = new ChargingNeoBeat(discoveredNeobeat);
+                    await chargingNeoBeat.ConnectAndSetupCommandCharacteristicsAsync();
                     
                     await Task.Delay(500);
 
@@ -80,7 +82,7 @@ namespace Liveborn.Tabs.SessionHistory.SessionViewer.FileTransfer.NeoBeat
 
                     // A null filter is passed, so every file on the device is listed. The
                     // nearest-file search below then picks one candidate from the whole list.
-                    List<FileInfo> Files = await _chargingNeoBeat.SyncTimeAndListFilesAsync(null, App.Settings.DeviceId);
+                    List<FileInfo> Files = await chargingNeoBeat.SyncTimeAndListFilesAsync(null, App.Settings.DeviceId);
                     // The session start is given in UTC together with the session's offset, so the
                     // device timestamps and the session time are compared on the same basis.
                     var closestMatchingFile = NeoBeatEpisodeTimeCalculator.GetNearestFile(Files, _livebornSession.GetNeoBeatSessionStartTimeUTC(), _livebornSession.UtcOffset);
@@ -95,7 +97,7 @@ namespace Liveborn.Tabs.SessionHistory.SessionViewer.FileTransfer.NeoBeat
                             SessionFileTransferMode = SessionFileTransferMode.NeoBeatFileTransferInProgress,
                             FileName = 
                                 TimestampParser.GetDateWithOffsetFromTimeStamp(closestMatchingFile.FileInfo.TimeStamp, _livebornSession.UtcOffset).ToString(DateTimeDisplayFormat),
-                            DeviceSerialNumber = _chargingNeoBeat.SerialNumber
+                            DeviceSerialNumber = chargingNeoBeat.SerialNumber
                         });
 
                         // Replaces the earlier cancel action for the duration of the transfer.
@@ -104,8 +106,8 @@ namespace Liveborn.Tabs.SessionHistory.SessionViewer.FileTransfer.NeoBeat
                         _fileTransferPopupViewModel.RightButtonCommand = new Command(() =>
                         {
                             _fileTransferPopupViewModel.IsProgressPopupIsVisible = false;
-                            _episodeDownloadTaskCompletionSource.TrySetResult(null);
-                            _chargingNeoBeat.FileTransferCancelRequested = true;
+                            episodeDownloadTaskCompletionSource.TrySetResult(null);
+                            chargingNeoBeat.FileTransferCancelRequested = true;
                             StopScanningAndDisconnect();
                         });
 
@@ -135,14 +137,14 @@ namespace Liveborn.Tabs.SessionHistory.SessionViewer.FileTransfer.NeoBeat
                         };
                         // Exactly one file is requested, so the code below reads only the first
                         // returned entry.
-                        var episodes = await _chargingNeoBeat.TransferFilesAsync(new List<FileInfo>() { closestMatchingFile.FileInfo }, timeEstimator, null);
+                        var episodes = await chargingNeoBeat.TransferFilesAsync(new List<FileInfo>() { closestMatchingFile.FileInfo }, timeEstimator, null);
 
                         Log.Debug("Got new file from NeoBeat, storing it into sqlite.");
                         string alias = DependencyService.Get<LivebornSettings>().GetAlias(_serialNumber);
                         // The recording is rebuilt with the device alias and firmware version so
                         // the stored episode carries where it came from.
-                        Zalrevel.NeoBeat.Files.Episode lodEpisode = new Zalrevel.NeoBeat.Files.Episode(closestMatchingFile.FileInfo, episodes[0].FileContents, _serialNumber, alias, _chargingNeoBeat.FirmwareVersion);
-                        episode = new DbEpisode(lodEpisode, _chargingNeoBeat.FirmwareVersion, _livebornSession.Id.ToString()) { NeoBeatEpisodeDownloaded = true };
+                        Zalrevel.NeoBeat.Files.Episode lodEpisode = new Zalrevel.NeoBeat.Files.Episode(closestMatchingFile.FileInfo, episodes[0].FileContents, _serialNumber, alias, chargingNeoBeat.FirmwareVersion);
+                        episode = new DbEpisode(lodEpisode, chargingNeoBeat.FirmwareVersion, _livebornSession.Id.ToString()) { NeoBeatEpisodeDownloaded = true };
 
                         // The episode is persisted before the result is signalled, so the caller
                         // always receives a row that is already saved.
@@ -184,13 +186,13 @@ namespace Liveborn.Tabs.SessionHistory.SessionViewer.FileTransfer.NeoBeat
                     // Completes the awaiting DownloadAndSaveFileAsync call. The result is null
                     // when no recording was near enough, so callers must treat null as "nothing
                     // saved".
-                    _episodeDownloadTaskCompletionSource.TrySetResult(episode);
+                    episodeDownloadTaskCompletionSource.TrySetResult(episode);
                 }
                 catch (Exception ex)
                 {
                         Log.Error("NeoBeat file transfer failed", ex, "NBFTR01");
                         // After a cancel the wait has already ended and the popup stays closed.
-                        if (!_episodeDownloadTaskCompletionSource.TrySetResult(null))
+                        if (!episodeDownloadTaskCompletionSource.TrySetResult(null))
                         {
                             return;
                         }
@@ -208,10 +210,14 @@ namespace Liveborn.Tabs.SessionHistory.SessionViewer.FileTransfer.NeoBeat
                 finally
                 {
                     // This runs on success, rejection and exception alike, so the link is always
-                    // released. StopScanning is safe to repeat because removing a handler that is
-                    // not attached has no effect.
-                    StopScanningAndDisconnect();
-                    _isConnecting = false;
+                    // released, unless a later "Get data" owns the scan and the monitor by now.
+                    // StopScanning is safe to repeat because removing a handler that is not
+                    // attached has no effect.
+                    if (episodeDownloadTaskCompletionSource == _episodeDownloadTaskCompletionSource)
+                    {
+                        StopScanningAndDisconnect();
+                        _isConnecting = false;
+                    }
                 }
             }).SafeFireAndForget();
         }
