@@ -21,6 +21,7 @@ namespace Liveborn.Droid.Renderers
             // called.
             var alertDialog = new AlertDialog.Builder(MainActivity.Instance);
             alertDialog.SetTitle(popup.Title);
+            alertDialog.SetMessage(popup.Text);
 
             EditText input = new EditText(MainActivity.Instance);
             if (popup.IsMultiline)

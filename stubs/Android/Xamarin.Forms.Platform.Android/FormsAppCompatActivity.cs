@@ -52,15 +52,16 @@ namespace Xamarin.Forms.Platform.Android
         }
 
         /// <summary>
-        /// Pages under the element get a platform, so their alerts are shown, and are watched for
-        /// a change of their current page.
+        /// Pages and views under the element get a platform, so alerts are shown and layouts measure
+        /// and place their children; pages are watched for a change of their current page.
         /// </summary>
         private void Track(Element element)
         {
-            foreach (var page in element.Descendants().Prepend(element).OfType<Page>().Where(p => !p.IsPlatformEnabled))
+            foreach (var visual in element.Descendants().Prepend(element).OfType<VisualElement>().Where(p => !p.IsPlatformEnabled))
             {
-                page.IsPlatformEnabled = true;
-                page.PropertyChanged += OnPagePropertyChanged;
+                visual.IsPlatformEnabled = true;
+                if (visual is Page)
+                    visual.PropertyChanged += OnPagePropertyChanged;
             }
         }
 
@@ -89,6 +90,10 @@ namespace Xamarin.Forms.Platform.Android
 
             ShownPage?.SendDisappearing();
             ShownPage = page;
+            // Android's renderers give the pages the screen's size; here the main page is laid out
+            // at that size, which sizes the page in front and its layouts.
+            _application.MainPage?.Layout(new Rectangle(Point.Zero, Device.Info.ScaledScreenSize));
+            _application.MainPage?.ForceLayout();
             page?.SendAppearing();
             PageShown?.Invoke(this, page);
         }

@@ -201,8 +201,9 @@ namespace Liveborn.Tests.History
                     Assert.Equal(new[] { ActivityType.NotBreathing, ActivityType.Breathing }, rows[AppResources.ViewerBreathing].Select(r => r.ActivityType));
                     Assert.Single(rows[ActivityDefinitions.GetActivityTypeName(ActivityType.DryStimulate)]);
                     Assert.Single(rows[ActivityDefinitions.GetActivityTypeName(ActivityType.ClampCord)]);
+                    var titles = ((Grid)chart.Content).Children.First(c => Grid.GetColumn(c) == 0);
+                    StartedApp.WaitUntil(() => rows.Keys.All(name => titles.Descendants().OfType<Label>().Any(l => l.Text == name)));
                     var zoomable = chart.Descendants().OfType<Views.ResizableAbsoluteLayout>().Single();
-                    var gridBefore = zoomable.Children.First();
                     Looper.MainLooper.Send(() =>
                     {
                         var pinch = (IPinchGestureController)zoomable.GestureRecognizers.OfType<PinchGestureRecognizer>().Single();
@@ -210,7 +211,7 @@ namespace Liveborn.Tests.History
                         pinch.SendPinch(zoomable, 2, new Point(0.5, 0.5));
                         pinch.SendPinchEnded(zoomable);
                     });
-                    Assert.NotSame(gridBefore, zoomable.Children.First(c => c is Grid));
+                    StartedApp.WaitUntil(() => zoomable.Width > 0 && zoomable.Children.First(c => c is Grid).Width > zoomable.Width);
 
                     var stimulation = chart.Descendants().OfType<ActivityLayout>()
                         .Single(l => l.ViewModel.Name == ActivityDefinitions.GetActivityTypeName(ActivityType.DryStimulate))

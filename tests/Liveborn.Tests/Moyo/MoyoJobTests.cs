@@ -73,25 +73,51 @@ namespace Liveborn.Tests.Moyo
                 var episode = (await MoyoSessionDatabaseProvider.Database.GetNotUploadedSessionsAsync()).Single(e => e.Id == link.MoyoSessionId);
                 Assert.Equal("MY123456", episode.MoyoSerialNumber);
 
+                // A line added by hand fetches an episode of the session's (clinical) type.
+                File.Delete(Path.Combine(_storage, UsbDeviceMonitor.DeviceFileName));
+                File.WriteAllText(Path.Combine(_storage, "20261214_113000.moy"), "MOYO EPISODE 1\nserial=MY123456\nstart=20261214_113000\nfhr=150 151\n");
+                var added = AddLine(viewer, line);
+                var addedModel = (MoyoSectionViewModel)added.BindingContext;
+                Looper.MainLooper.Send(() =>
+                {
+                    added.Descendants().OfType<Entry>().Single().Text = "MY123456";
+                    added.Descendants().OfType<DatePicker>().Single().Date = new DateTime(2026, 12, 14);
+                    added.Descendants().OfType<TimePicker>().Single().Time = new TimeSpan(11, 30, 0);
+                });
+                StartedApp.WaitUntil(() => !manager.GetDevices().Any());
+                StartedApp.Tap(added.Descendants().OfType<Frame>().Single(f => f.Descendants().OfType<Label>().Any(l => l.Text == AppResources.GetData)));
+                StartedApp.WaitUntil(() => attachHandlers.GetValue(manager) != null);
+                File.WriteAllText(Path.Combine(_storage, UsbDeviceMonitor.DeviceFileName), "moyo=true\n");
+                StartedApp.WaitUntil(() => addedModel.MoyoDataDownloaded);
+                var links = await MoyoSessionLivebornSessionDatabaseProvider.Database.GetAllSessionAsync(lineModel.LivebornSessionId.ToString());
+                var fetched = (await MoyoSessionDatabaseProvider.Database.GetNotUploadedSessionsAsync()).Single(e => e.Id == links.Single(l => l.MoyoSessionTimeStamp == "20261214_113000").MoyoSessionId);
+                Assert.Equal(1, fetched.SessionType);
+
                 // A line added and deleted again leaves nothing behind.
-                StartedApp.Tap(viewer.Descendants().OfType<StackLayout>().First(s => s.GestureRecognizers.Any()
-                    && s.Children.OfType<Label>().Any(l => l.Text == AppResources.AddEpisode)));
-                MoyoSectionLine added = null;
-                StartedApp.WaitUntil(() => (added = viewer.Descendants().OfType<MoyoSectionLine>().FirstOrDefault(l => l != line)) != null);
+                added = AddLine(viewer, line, added);
                 StartedApp.Tap(added.Descendants().OfType<Label>().Single(l => l.GestureRecognizers.Any() && l.Text == Zalrevel.NeoBeat.Forms.Icon.Delete.Symbol.ToString()));
                 StartedApp.Answer(AppResources.Yes);
-                StartedApp.WaitUntil(() => viewer.Descendants().OfType<MoyoSectionLine>().Count() == 1);
+                StartedApp.WaitUntil(() => viewer.Descendants().OfType<MoyoSectionLine>().Count() == 2);
 
                 var save = viewer.Descendants().OfType<Button>().Single(b => b.Text == AppResources.ViewerSummarySave);
                 Looper.MainLooper.Send(() => ((IButtonController)save).SendClicked());
                 StartedApp.WaitUntil(() => app.Activity.ShownPage != viewer);
-                Assert.Single(await MoyoSessionLivebornSessionDatabaseProvider.Database.GetAllSessionAsync(lineModel.LivebornSessionId.ToString()));
+                Assert.Equal(2, (await MoyoSessionLivebornSessionDatabaseProvider.Database.GetAllSessionAsync(lineModel.LivebornSessionId.ToString())).Count);
 
                 // The history row shows the Moyo episode as downloaded.
                 var list = HistoryJobTests.OpenHistory(app).Descendants().OfType<ListView>().Single();
                 StartedApp.WaitUntil(() => (list.ItemsSource as IEnumerable<SessionHistoryListViewCellViewModel>)?
                     .SingleOrDefault(r => r.Id == lineModel.LivebornSessionId.ToString())?.MoyoEpisodeStatusImageSource == SessionHistoryListViewImages.MoyoGrey);
             }
+        }
+
+        private static MoyoSectionLine AddLine(Page viewer, params MoyoSectionLine[] shown)
+        {
+            StartedApp.Tap(viewer.Descendants().OfType<StackLayout>().First(s => s.GestureRecognizers.Any()
+                && s.Children.OfType<Label>().Any(l => l.Text == AppResources.AddEpisode)));
+            MoyoSectionLine added = null;
+            StartedApp.WaitUntil(() => (added = viewer.Descendants().OfType<MoyoSectionLine>().FirstOrDefault(l => !shown.Contains(l))) != null);
+            return added;
         }
     }
 }

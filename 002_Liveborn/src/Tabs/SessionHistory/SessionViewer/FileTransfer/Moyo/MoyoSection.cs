@@ -169,7 +169,7 @@ namespace Liveborn.Tabs.SessionHistory.SessionViewer.FileTransfer.Moyo
         {
             // A new line is tied only to the session id; no database row exists until
             // SaveMoyoLivebornLinkDataAsync inserts one.
-            var vm = new MoyoSectionViewModel(_session.Id);
+            var vm = new MoyoSectionViewModel(_session.Id) { SessionType = _session.SessionType };
             _viewModels.Add(vm);
             _moyoInputSectionContainer.Children.Add(
                 new MoyoSectionLine(vm, DownloadMoyoData, DeleteMoyoData));
