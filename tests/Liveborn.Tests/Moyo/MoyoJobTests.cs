@@ -55,17 +55,7 @@ namespace Liveborn.Tests.Moyo
                 StartedApp.WaitUntil(() => (line = viewer.Descendants().OfType<MoyoSectionLine>().FirstOrDefault()) != null);
                 var lineModel = (MoyoSectionViewModel)line.BindingContext;
 
-                StartedApp.Tap(line.Descendants().OfType<Frame>().Single(f => f.Descendants().OfType<Label>().Any(l => l.Text == AppResources.GetData)));
-                // Plug the Moyo in only once the app waits for it, as the popup asks.
-                var manager = DependencyService.Get<IMoyoUsbManager>();
-                var attachHandlers = typeof(MoyoUsbManager).GetField(nameof(MoyoUsbManager.UsbDeviceAttached), BindingFlags.Instance | BindingFlags.NonPublic);
-                StartedApp.WaitUntil(() =>
-                {
-                    AlertDialog.Open.LastOrDefault(d => d.Choices.Contains("Allow"))?.Click("Allow");
-                    return attachHandlers.GetValue(manager) != null;
-                });
-                File.WriteAllText(Path.Combine(_storage, UsbDeviceMonitor.DeviceFileName), "moyo=true\n");
-                StartedApp.WaitUntil(() => lineModel.MoyoDataDownloaded);
+                GetData(line);
 
                 var link = Assert.Single(await MoyoSessionLivebornSessionDatabaseProvider.Database.GetAllSessionAsync(lineModel.LivebornSessionId.ToString()));
                 Assert.True(link.MoyoSessionDownloaded);
@@ -77,18 +67,14 @@ namespace Liveborn.Tests.Moyo
                 File.Delete(Path.Combine(_storage, UsbDeviceMonitor.DeviceFileName));
                 File.WriteAllText(Path.Combine(_storage, "20261214_113000.moy"), "MOYO EPISODE 1\nserial=MY123456\nstart=20261214_113000\nfhr=150 151\n");
                 var added = AddLine(viewer, line);
-                var addedModel = (MoyoSectionViewModel)added.BindingContext;
                 Looper.MainLooper.Send(() =>
                 {
                     added.Descendants().OfType<Entry>().Single().Text = "MY123456";
                     added.Descendants().OfType<DatePicker>().Single().Date = new DateTime(2026, 12, 14);
                     added.Descendants().OfType<TimePicker>().Single().Time = new TimeSpan(11, 30, 0);
                 });
-                StartedApp.WaitUntil(() => !manager.GetDevices().Any());
-                StartedApp.Tap(added.Descendants().OfType<Frame>().Single(f => f.Descendants().OfType<Label>().Any(l => l.Text == AppResources.GetData)));
-                StartedApp.WaitUntil(() => attachHandlers.GetValue(manager) != null);
-                File.WriteAllText(Path.Combine(_storage, UsbDeviceMonitor.DeviceFileName), "moyo=true\n");
-                StartedApp.WaitUntil(() => addedModel.MoyoDataDownloaded);
+                StartedApp.WaitUntil(() => !DependencyService.Get<IMoyoUsbManager>().GetDevices().Any());
+                GetData(added);
                 var links = await MoyoSessionLivebornSessionDatabaseProvider.Database.GetAllSessionAsync(lineModel.LivebornSessionId.ToString());
                 var fetched = (await MoyoSessionDatabaseProvider.Database.GetNotUploadedSessionsAsync()).Single(e => e.Id == links.Single(l => l.MoyoSessionTimeStamp == "20261214_113000").MoyoSessionId);
                 Assert.Equal(1, fetched.SessionType);
@@ -109,6 +95,24 @@ namespace Liveborn.Tests.Moyo
                 StartedApp.WaitUntil(() => (list.ItemsSource as IEnumerable<SessionHistoryListViewCellViewModel>)?
                     .SingleOrDefault(r => r.Id == lineModel.LivebornSessionId.ToString())?.MoyoEpisodeStatusImageSource == SessionHistoryListViewImages.MoyoGrey);
             }
+        }
+
+        /// <summary>
+        /// Taps the line's "Get data", grants storage access if asked, plugs the Moyo in once the app
+        /// waits for it (as the popup asks) and waits until the line shows the data downloaded.
+        /// </summary>
+        private void GetData(MoyoSectionLine line)
+        {
+            StartedApp.Tap(line.Descendants().OfType<Frame>().Single(f => f.Descendants().OfType<Label>().Any(l => l.Text == AppResources.GetData)));
+            var manager = DependencyService.Get<IMoyoUsbManager>();
+            var attachHandlers = typeof(MoyoUsbManager).GetField(nameof(MoyoUsbManager.UsbDeviceAttached), BindingFlags.Instance | BindingFlags.NonPublic);
+            StartedApp.WaitUntil(() =>
+            {
+                AlertDialog.Open.LastOrDefault(d => d.Choices.Contains("Allow"))?.Click("Allow");
+                return attachHandlers.GetValue(manager) != null;
+            });
+            File.WriteAllText(Path.Combine(_storage, UsbDeviceMonitor.DeviceFileName), "moyo=true\n");
+            StartedApp.WaitUntil(() => ((MoyoSectionViewModel)line.BindingContext).MoyoDataDownloaded);
         }
 
         private static MoyoSectionLine AddLine(Page viewer, params MoyoSectionLine[] shown)
