@@ -41,7 +41,9 @@ namespace Liveborn.Droid.Renderers
                     // Multiply mode tints the drawable's own shading rather than painting over it.
                     Control.ThumbDrawable.SetColorFilter(_customSwitch.IsToggled ? _tintColor : new Android.Graphics.Color(242, 242, 242), PorterDuff.Mode.Multiply);
                     Control.TrackDrawable.SetColorFilter(_customSwitch.IsToggled ? _tintColor : Android.Graphics.Color.Black, PorterDuff.Mode.Multiply);
-                    // Only CustomSwitch elements get this handler, and Dispose removes it.
+                    // Only CustomSwitch elements get this handler, once however often the element
+                    // changes, and Dispose removes it.
+                    Control.CheckedChange -= OnCheckedChange;
                     Control.CheckedChange += OnCheckedChange;
                 }
             }
@@ -63,7 +65,8 @@ namespace Liveborn.Droid.Renderers
 
         protected override void Dispose(bool disposing)
         {
-            Control.CheckedChange -= OnCheckedChange;
+            if (Control != null)
+                Control.CheckedChange -= OnCheckedChange;
             base.Dispose(disposing);
         }
     }

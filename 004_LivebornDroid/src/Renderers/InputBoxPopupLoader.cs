@@ -12,10 +12,10 @@ namespace Liveborn.Droid.Renderers
     {
         public void ShowPopup(InputBoxDefinition popup, bool isSecure)
         {
-            CreateSingleLineInputBox(popup);
+            CreateSingleLineInputBox(popup, isSecure);
         }
 
-        void CreateSingleLineInputBox(InputBoxDefinition popup)
+        void CreateSingleLineInputBox(InputBoxDefinition popup, bool isSecure)
         {
             // The dialog is built on MainActivity.Instance, which must be set before this is
             // called.
@@ -30,7 +30,7 @@ namespace Liveborn.Droid.Renderers
                 input.SetLines(10);
             }
 
-            input.InputType = InputTypes.ClassText | InputTypes.TextFlagCapSentences | (popup.IsMultiline ? InputTypes.TextFlagMultiLine : 0);
+            input.InputType = InputTypes.ClassText | InputTypes.TextFlagCapSentences | (popup.IsMultiline ? InputTypes.TextFlagMultiLine : 0) | (isSecure ? InputTypes.TextVariationPassword : 0);
             input.Text = popup.InputBoxText;
             alertDialog.SetView(input);
 

@@ -150,6 +150,7 @@ namespace Android.Text
     public enum InputTypes
     {
         ClassText = 1,
+        TextVariationPassword = 0x80,
         TextFlagCapSentences = 0x4000,
         TextFlagMultiLine = 0x20000
     }
