@@ -92,8 +92,8 @@ namespace Liveborn
             
             var stack = new StackLayout { HorizontalOptions = LayoutOptions.CenterAndExpand, Children = { iconLabel, textLabel } };
 
-            // Every icon is enlarged when the Home page is current, not just the Home one.
-            if (_currentMenuItem == MenuItem.Home) iconLabel.Scale = 1.3;
+            // The Home icon is enlarged on every page.
+            if (menuItem == MenuItem.Home) iconLabel.Scale = 1.3;
             
             // The current item gets no tap listener, so tapping it does nothing instead of
             // reloading the page.

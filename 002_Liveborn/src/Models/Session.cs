@@ -163,15 +163,18 @@ namespace Liveborn.Models
                 // never fires.
                 if (heartRateParametrized.TimeStamp < _previousNeoBeatTimeStamp - 5)
                 {
+                    ushort restartOffset = 0;
                     if (_dateTimeOfFirstNeoBeatTimeStamp != null)
                     {                        
-                        // The new offset is the elapsed wall-clock seconds since the first reading
-                        // added to the first monitor timestamp, minus the incoming timestamp. For
-                        // example, first 100, 30 s elapsed, incoming 2 gives an offset of 128. The
+                        // The restart's step is the elapsed wall-clock seconds since the first
+                        // reading added to the first monitor timestamp, minus the incoming (already
+                        // shifted) timestamp; it adds to the offsets of earlier restarts. For
+                        // example, first 100, 30 s elapsed, incoming 2 gives a step of 128. The
                         // cast to ushort wraps if the result is negative or above 65535.
                         var secondsFromOriginalEpisodeStart = (int)DateTime.UtcNow.Subtract((DateTime)_dateTimeOfFirstNeoBeatTimeStamp).TotalSeconds;
                         var neoBeatCurrentTimestamp = _firstNeoBeatTimeStamp + secondsFromOriginalEpisodeStart;
-                        _neobeatEpisodeOffset = (ushort)(neoBeatCurrentTimestamp - heartRateParametrized.TimeStamp);
+                        restartOffset = (ushort)(neoBeatCurrentTimestamp - heartRateParametrized.TimeStamp);
+                        _neobeatEpisodeOffset += restartOffset;
                     }
 
                     var existingCount = HeartRates.Count;                    
@@ -185,9 +188,9 @@ namespace Liveborn.Models
                         ["SessionId"] = Id.ToString()
                     }, "AddHeartRate");
 
-                    // The stale offset was already added above, so this adds the new offset on top
-                    // of it. It does not replace it.
-                    heartRateParametrized.AddTimeStampOffset(_neobeatEpisodeOffset);
+                    // The earlier offset was already added above, so only this restart's step is
+                    // added on top of it.
+                    heartRateParametrized.AddTimeStampOffset(restartOffset);
                 }
 
                 HeartRates.Add(heartRateParametrized);
@@ -223,8 +226,7 @@ namespace Liveborn.Models
                 HeartRates.Clear();
                 _previousNeoBeatTimeStamp = 0;
                 _firstNeoBeatTimeStamp = 0;
-                // _neobeatEpisodeOffset is not cleared here, so later readings keep the last
-                // offset.
+                _neobeatEpisodeOffset = 0;
                 _dateTimeOfFirstNeoBeatTimeStamp = default(DateTime?);
             }            
         }

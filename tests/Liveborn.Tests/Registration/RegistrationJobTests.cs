@@ -172,6 +172,27 @@ namespace Liveborn.Tests.Registration
         }
 
         [Fact]
+        public void R1_AFirstDetectedStartChoosesOnceAmongNeoBeatsSeenTogether()
+        {
+            Monitor("NB000006", -50, "Normal", 90);
+            Monitor("NB000007", -70, "Normal", 100);
+            using (var app = new StartedApp())
+            {
+                App.Settings.BondedNeoBeats = new Dictionary<string, long> { ["NB000006"] = 1, ["NB000007"] = 1 };
+                app.WaitForPage<SessionRegistrationPage>();
+                var selector = new NeoBeatConnectionSelectorService();
+                var chosen = new System.Collections.Concurrent.ConcurrentQueue<string>();
+                selector.DeviceToConnectToDiscovered += (s, neoBeat) => chosen.Enqueue(neoBeat.SerialNumber);
+                Looper.MainLooper.Send(() => selector.CheckPermissionsAndStartScanning(null));
+                WaitAllowing(() => chosen.Count > 0);
+                System.Threading.Thread.Sleep(1500);
+                Looper.MainLooper.Send(selector.Reset);
+                Assert.Equal(new[] { "NB000006" }, chosen);
+                App.Settings.BondedNeoBeats = new Dictionary<string, long>();
+            }
+        }
+
+        [Fact]
         public void R2_ALinkedNeoBeatPutOnThePatientAfterItWasFirstSeenIsConnectedAndItsLossResetsTheDisplay()
         {
             Monitor("NB000005", -60, "Debriefing", 80);
@@ -265,6 +286,32 @@ namespace Liveborn.Tests.Registration
                 Assert.Equal(new[] { ActivityType.NotBreathing, ActivityType.Breathing, ActivityType.NotBreathing }, recorded);
                 Assert.Null(viewModel.EndSession());
                 Assert.Equal(before, SessionDatabaseProvider.Database.GetSessionsSortedByDateDescAsync().Result.Count);
+            }
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void R7_EndingFromTheLengthReminderOrTheInactivityMessageStopsTheRunningActivityOnTheMainThreadAndSaves(bool reminder)
+        {
+            using (var app = new StartedApp())
+            {
+                App.Settings.SessionDurationReminderEnabled = reminder;
+                App.Settings.SessionDurationReminderAfterMinutes = 5;
+                var page = app.WaitForPage<SessionRegistrationPage>();
+                TapStart(page);
+                StartedApp.WaitUntil(() => page.Descendants().OfType<ModalStartButton>().All(m => !m.IsVisible));
+                bool? stoppedOnMain = null;
+                page.Descendants().OfType<ActivityButtonsPanel>().Single().NewActivityRegistered += (s, e) => stoppedOnMain = Looper.MainLooper.IsCurrentThread;
+                StartedApp.Tap(ActivityButton(page, ActivityType.Suction));
+
+                // The length reminder comes after 5 minutes, the inactivity message after 10.
+                Looper.MainLooper.Send(() => ViewModel(page).Tick(DateTime.UtcNow.AddMinutes(reminder ? 5.5 : 10.5)));
+                StartedApp.Answer(AppResources.RegistrationReminderCancel);
+                var session = Saved(app);
+                Assert.True(stoppedOnMain);
+                Assert.False(session.Activities.Single(a => a.Type == ActivityType.Suction).Deleted);
+                App.Settings.SessionDurationReminderEnabled = false;
             }
         }
 

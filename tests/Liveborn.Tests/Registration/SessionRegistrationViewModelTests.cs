@@ -8,6 +8,7 @@ using Liveborn.Tabs.SessionHistory.SessionViewer;
 using Liveborn.Tabs.SessionRegistration;
 using Liveborn.Tests.Start;
 using Xunit;
+using Zalrevel.NeoBeat;
 
 namespace Liveborn.Tests.Registration
 {
@@ -137,6 +138,32 @@ namespace Liveborn.Tests.Registration
                 app.WaitForPage<SessionViewerPage>();
                 var saved = SessionDatabaseProvider.Database.GetSessionsSortedByDateDescAsync().Result.First().ToSession();
                 Assert.Contains(saved.Activities, a => a.Type == ActivityType.Other);
+            }
+        }
+
+        [Fact]
+        public void HeartRatesKeepTheOffsetOfEachMonitorRestartAndAnotherMonitorStartsWithoutIt()
+        {
+            using (var app = new StartedApp())
+            {
+                app.WaitForPage<SessionRegistrationPage>();
+                var session = new Session { StartUTC = DateTime.UtcNow };
+                void Add(params int[] timeStamps)
+                {
+                    foreach (var timeStamp in timeStamps)
+                        session.AddHeartRate(new HeartRateParametrized($"{timeStamp};120;2"));
+                }
+
+                Add(10, 11, 12, 13, 14, 15, 16, 17, 18, 19, 20);
+                // The monitor restarts twice, its seconds starting again from 1.
+                Add(1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12);
+                Add(1, 2, 3);
+                var afterSecondRestart = session.HeartRates.Skip(23).Select(hr => (int)hr.TimeStamp).ToArray();
+                Assert.Equal(Enumerable.Range(afterSecondRestart[0], 3), afterSecondRestart);
+
+                session.ResetHeartRates();
+                Add(5, 6);
+                Assert.Equal(new ushort[] { 5, 6 }, session.HeartRates.Select(hr => hr.TimeStamp));
             }
         }
 

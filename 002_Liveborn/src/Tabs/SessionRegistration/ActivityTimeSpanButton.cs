@@ -445,8 +445,12 @@ namespace Liveborn.Tabs.SessionRegistration
                 await _imageFrame.TranslateTo(_imageFrame.Width * -1, 0, 250);
                 await _imageFrame.FadeTo(0, 250);
                 await System.Threading.Tasks.Task.Delay(200);
-                CancelAnimation();
-                _imageFrame.BackgroundColor = InactiveBackgroundColor;
+                // A tap during the animation has started the activity again; it keeps its look.
+                if (!ActivityStart.HasValue)
+                {
+                    CancelAnimation();
+                    _imageFrame.BackgroundColor = InactiveBackgroundColor;
+                }
                 _imageFrame.TranslationX = 0;
                 await _imageFrame.FadeTo(1, 250);
                 _deleteFrame.IsVisible = false;

@@ -39,8 +39,8 @@ namespace Liveborn.Tabs.SessionRegistration
         /// </summary>
         private readonly Timer _snowTimer;
         /// <summary>
-        /// Set by the first timer tick, not when the timer starts, and cleared by any reading that
-        /// stops the animation.
+        /// Set when the timer starts (and by its ticks), and cleared by any reading that stops the
+        /// animation and by the resets.
         /// </summary>
         private bool _snowAnimationTimerIsRunning;
 
@@ -217,11 +217,10 @@ namespace Liveborn.Tabs.SessionRegistration
                     heartRateParametrized.SignalQuality == Signal.Unknown) &&
                     heartRateParametrized.HeartRate < 1)
                 {
-                    // The flag stays false until the first tick, so readings within 200 ms of each
-                    // other can subscribe the handler more than once. Each extra subscription adds
-                    // another text swap per tick.
+                    // The flag is set as the handler is subscribed, so it is subscribed once.
                     if (!_snowAnimationTimerIsRunning)
                     {
+                        _snowAnimationTimerIsRunning = true;
                         _snowTimer.Elapsed += Timer_Elapsed;
                         _snowTimer.Start();
                     }
@@ -277,26 +276,29 @@ namespace Liveborn.Tabs.SessionRegistration
         };
         
         /// <summary>
-        /// Puts the panel back to its idle state at session reset. Unlike ResetBpm this also
-        /// unsubscribes the tick handler, and it expects to be called on the main thread.
+        /// Puts the panel back to its idle state at session reset. It expects to be called on the
+        /// main thread.
         /// </summary>
         internal void Reset()
         {
             _bpmValue.Text = "--";
+            _snowAnimationTimerIsRunning = false;
             _snowTimer.Stop();
             _snowTimer.Elapsed -= Timer_Elapsed;
             _switchNeoBeatSemaphore.Release();
         }
 
         /// <summary>
-        /// Used on monitor disconnect. It blanks the value but leaves the tick handler subscribed,
-        /// so the next animated reading adds another subscription.
+        /// Used on monitor disconnect. It blanks the value and stops the animation, so the next
+        /// animated reading starts it again.
         /// </summary>
         public void ResetBpm()
         {
             _snowTimer.Stop();
             Device.BeginInvokeOnMainThread(() =>
             {
+                _snowAnimationTimerIsRunning = false;
+                _snowTimer.Elapsed -= Timer_Elapsed;
                 _bpmValue.Text = " ";
             });
         }

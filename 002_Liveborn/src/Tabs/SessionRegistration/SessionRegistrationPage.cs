@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using AsyncAwaitBestPractices;
 using Liveborn.Debrief;
 using Liveborn.Localization;
 using Zalrevel.BLE;
@@ -44,8 +45,10 @@ namespace Liveborn.Tabs.SessionRegistration
         
             InitUiComponents();
             
-            // These handlers are attached once per page. Handlers attached in InitUiComponents are
-            // added again on every language change.
+            // These handlers are attached once per page; they reach the panels through the fields,
+            // so after a language change they serve the new panels.
+            _sessionRegistrationViewModel.NewHeartRate += (sender, heartRateParametrized) => _frontPageTopPanel.UpdateNeoBeatData(heartRateParametrized);
+            _sessionRegistrationViewModel.NeoBeatDisconnected += (sender, args) => _frontPageTopPanel.ResetBpm();
             _sessionRegistrationViewModel.SessionDurationReminderShouldBeShown += (sender, args) => ShowSessionReminder();
             _sessionRegistrationViewModel.InactivityMessageShouldBeShown += (sender, args) => ShowSessionInactivityMessage();
             // The inactivity timeout ends the session with no confirmation.
@@ -82,11 +85,6 @@ namespace Liveborn.Tabs.SessionRegistration
 
 
             _frontPageTopPanel = new FrontPageTopPanel();
-
-            // Each rebuild adds another handler to the same view model events, so older, detached
-            // panels keep receiving heart rate updates.
-            _sessionRegistrationViewModel.NewHeartRate += (sender, heartRateParametrized) => _frontPageTopPanel.UpdateNeoBeatData(heartRateParametrized);
-            _sessionRegistrationViewModel.NeoBeatDisconnected += (sender, args) => _frontPageTopPanel.ResetBpm();
 
            
             _frontPageTopPanel.TimeValueLabel.SetBinding(Label.TextProperty, "TimeElapsed");
@@ -268,7 +266,8 @@ namespace Liveborn.Tabs.SessionRegistration
                             await EndSession();
                         else
                             _sessionRegistrationViewModel.RegisterUserActivity();
-                    }));
+                    }, TaskScheduler.FromCurrentSynchronizationContext()).Unwrap()
+                    .SafeFireAndForget(ex => Log.Error("Ending the session failed", ex, "SRP01")));
         }
 
         private void ShowSessionInactivityMessage()
@@ -288,7 +287,8 @@ namespace Liveborn.Tabs.SessionRegistration
                             return;
                         }
                         _sessionRegistrationViewModel.RegisterUserActivity();
-                    }));
+                    }, TaskScheduler.FromCurrentSynchronizationContext()).Unwrap()
+                    .SafeFireAndForget(ex => Log.Error("Ending the session failed", ex, "SRP02")));
         }
     }
 }

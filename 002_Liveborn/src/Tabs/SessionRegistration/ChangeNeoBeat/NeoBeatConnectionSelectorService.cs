@@ -89,8 +89,11 @@ namespace Liveborn.Tabs.SessionRegistration.ChangeNeoBeat
 
             // Replaces any earlier entry for the same serial so each sensor appears once with its
             // latest signal strength.
-            _seenNeoBeats.RemoveAll(n => n.SerialNumber == neoBeat.SerialNumber);
-            _seenNeoBeats.Add(neoBeat);
+            lock (_seenNeoBeats)
+            {
+                _seenNeoBeats.RemoveAll(n => n.SerialNumber == neoBeat.SerialNumber);
+                _seenNeoBeats.Add(neoBeat);
+            }
             
             // Alias is set before listeners run so displayed names include it.
             neoBeat.Alias = App.Settings.GetAlias(neoBeat.SerialNumber);
@@ -137,19 +140,27 @@ namespace Liveborn.Tabs.SessionRegistration.ChangeNeoBeat
 
         /// <summary>
         /// Runs on a thread-pool continuation, so DeviceToConnectToDiscovered may fire off the main
-        /// thread.
+        /// thread. Each sighting within the delay schedules one; the first that finds a sensor
+        /// decides, and the later ones, or those after a manual choice, leave it.
         /// </summary>
         private void SelectNearestNeoBeat(Task task)
         {
-            // Evaluated at decision time, so sensors that became unconnectable during the delay
-            // are skipped.
-            var neoBeatToConnectTo = _seenNeoBeats.Where(IsConnectable).OrderByDescending(nb => nb.Rssi).FirstOrDefault();
+            DiscoveredNeobeatViewModel neoBeatToConnectTo;
+            lock (_seenNeoBeats)
+            {
+                if (IsLockedToNeoBeat || _hasConnectedToANeoBeat)
+                    return;
 
-            if (neoBeatToConnectTo == null)
-                return;
+                // Evaluated at decision time, so sensors that became unconnectable during the delay
+                // are skipped.
+                neoBeatToConnectTo = _seenNeoBeats.Where(IsConnectable).OrderByDescending(nb => nb.Rssi).FirstOrDefault();
 
-            _hasConnectedToANeoBeat = true;
-            _lockedNeoBeatSerial = neoBeatToConnectTo.SerialNumber;
+                if (neoBeatToConnectTo == null)
+                    return;
+
+                _hasConnectedToANeoBeat = true;
+                _lockedNeoBeatSerial = neoBeatToConnectTo.SerialNumber;
+            }
             DeviceToConnectToDiscovered?.Invoke(this, neoBeatToConnectTo);
             SeenNeoBeatsChanged?.Invoke(this, _seenNeoBeats);
         }
