@@ -212,6 +212,17 @@ namespace Liveborn.Tests.History
                         pinch.SendPinchEnded(zoomable);
                     });
                     StartedApp.WaitUntil(() => zoomable.Width > 0 && zoomable.Children.First(c => c is Grid).Width > zoomable.Width);
+                    // A pan after the zoom goes on from where the zoom left the chart.
+                    var zoomed = zoomable.Children.First(c => c is Grid);
+                    var offset = zoomed.TranslationX;
+                    Looper.MainLooper.Send(() =>
+                    {
+                        var pan = (IPanGestureController)zoomable.GestureRecognizers.OfType<PanGestureRecognizer>().Single();
+                        pan.SendPanStarted(zoomable, 1);
+                        pan.SendPan(zoomable, -10, 0, 1);
+                        pan.SendPanCompleted(zoomable, 1);
+                    });
+                    Assert.True(offset < 0 && zoomed.TranslationX == offset - 10, $"{offset} then {zoomed.TranslationX}");
 
                     var stimulation = chart.Descendants().OfType<ActivityLayout>()
                         .Single(l => l.ViewModel.Name == ActivityDefinitions.GetActivityTypeName(ActivityType.DryStimulate))

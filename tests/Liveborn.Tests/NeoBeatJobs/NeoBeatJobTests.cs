@@ -75,8 +75,16 @@ namespace Liveborn.Tests.NeoBeatJobs
                 Assert.True(Row("NB410004").IsOnCharger && !Row("NB410004").HasBeenLinked);
 
                 var cell = Cell(page, Row("NB410004"));
+                // The row's link state, which the screen shows, changes on the main thread only.
+                var connectingSetOnMainThread = new List<bool>();
+                Row("NB410004").PropertyChanged += (sender, e) =>
+                {
+                    if (e.PropertyName == nameof(NeoBeatViewModel.IsConnecting))
+                        lock (connectingSetOnMainThread) connectingSetOnMainThread.Add(Looper.MainLooper.IsCurrentThread);
+                };
                 StartedApp.Tap(cell.NeoBeatLinkedStatusClickable);
                 StartedApp.WaitUntil(() => Row("NB410004").HasBeenLinked && !Row("NB410004").IsConnecting && App.Settings.HasNeoBeatBeenBonded("NB410004"));
+                lock (connectingSetOnMainThread) Assert.Equal(new[] { true, true }, connectingSetOnMainThread);
                 StartedApp.Tap(Cell(page, Row("NB410003")).NeoBeatLinkedStatusClickable);
                 StartedApp.Answer(AppResources.OK);
                 Assert.False(App.Settings.HasNeoBeatBeenBonded("NB410003"));
@@ -268,6 +276,26 @@ namespace Liveborn.Tests.NeoBeatJobs
                 Monitor("NB410006", "Normal", ",\"heartRate\":99");
                 StartedApp.WaitUntil(() => rows.First(r => r.SerialNumber == "NB410006").DiscoveredNeobeat.HeartRate == 99);
                 Assert.DoesNotContain(rows, r => r.SerialNumber == null);
+            }
+        }
+
+        [Fact]
+        public void S4_AfterAnotherPageWasInFrontTheListFollowsTheMonitorsAgain()
+        {
+            Monitor("NB410007", "Normal", ",\"heartRate\":120");
+            using (var app = new StartedApp())
+            {
+                var page = OpenNeoBeatList(app);
+                var rows = (IEnumerable<NeoBeatViewModel>)page.Descendants().OfType<ListView>().Single().ItemsSource;
+                StartedApp.WaitUntil(() => rows.Any(r => r.SerialNumber == "NB410007"));
+                Looper.MainLooper.Send(() => page.Navigation.PushAsync(new ContentPage(), false));
+                StartedApp.WaitUntil(() => app.Activity.ShownPage != page);
+                Looper.MainLooper.Send(() => page.Navigation.PopAsync(false));
+                StartedApp.WaitUntil(() => app.Activity.ShownPage == page);
+
+                Monitor("NB410008", "Normal", ",\"heartRate\":110");
+                AllowBluetooth(() => rows.Any(r => r.SerialNumber == "NB410008"));
+                StartedApp.WaitUntil(() => rows.Any(r => r.SerialNumber == "NB410008"));
             }
         }
 

@@ -118,8 +118,17 @@ namespace Liveborn.Tabs.SessionHistory
             }
             else
             {
-                // It can happen if upload is disabled, that we need to refresh however
-                UpdateUploadStatus(false);
+                // It can happen if upload is disabled, that we need to refresh however; the counts
+                // wait for a running reload so they never read its half-built list.
+                await _dataLoadingSemaphore.WaitAsync();
+                try
+                {
+                    UpdateUploadStatus(false);
+                }
+                finally
+                {
+                    _dataLoadingSemaphore.Release();
+                }
             }
         }
 
@@ -221,6 +230,11 @@ namespace Liveborn.Tabs.SessionHistory
             catch (Exception e)
             {
                 Log.Error("Failed updating data", e, "LDF03");
+                // A failed reload hides the overlay too, so the page stays usable.
+                Device.BeginInvokeOnMainThread(() =>
+                {
+                    _loadingOverlay.IsVisible = false;
+                });
             }
             finally
             {
@@ -277,13 +291,13 @@ namespace Liveborn.Tabs.SessionHistory
 
         private void ListOfSessions_ItemTapped(object sender, ItemTappedEventArgs e)
         {
-            // Shown at once to block more taps while the session loads; hidden again only after
-            // navigation.
+            // Shown at once to block more taps while the session loads; hidden again after
+            // navigation, or when the load fails.
             _loadingOverlay.IsVisible = true;
 
             var selectedItem = (SessionHistoryListViewCellViewModel)e.Item;
 
-            LoadSessionFromDatabaseAndGotoViewerPage(selectedItem).SafeFireAndForget();
+            LoadSessionFromDatabaseAndGotoViewerPage(selectedItem).SafeFireAndForget(ex => Device.BeginInvokeOnMainThread(() => _loadingOverlay.IsVisible = false));
         }
 
         private async Task LoadSessionFromDatabaseAndGotoViewerPage(SessionHistoryListViewCellViewModel vm)

@@ -110,7 +110,6 @@ namespace Liveborn.Tabs.SessionHistory
                 OnPropertyChanged(nameof(SessionStatusColor));
                 OnPropertyChanged(nameof(IsUploadPossible));
                 OnPropertyChanged(nameof(ShowUserNotLoggedInWarning));
-                OnPropertyChanged(nameof(NumberOfIncompleteSessionsText));
             }
         }
 
@@ -134,6 +133,7 @@ namespace Liveborn.Tabs.SessionHistory
                 OnPropertyChanged(nameof(HasIncompleteSessions));
                 OnPropertyChanged(nameof(IsUploadPossible));
                 OnPropertyChanged(nameof(ShowMessagePanel));
+                OnPropertyChanged(nameof(NumberOfIncompleteSessionsText));
             }
         }
 

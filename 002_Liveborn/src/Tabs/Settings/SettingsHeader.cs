@@ -184,8 +184,8 @@ namespace Liveborn.Tabs.Settings
 
         /// <summary>
         /// Toggles the session: signs out when a user is signed in, otherwise signs in, then tries
-        /// to upload and refreshes the header. Failures are only logged, and the header is then not
-        /// refreshed.
+        /// to upload and refreshes the header. A failure is logged, and the header is refreshed all
+        /// the same.
         /// </summary>
         private async Task LoginLogoutPressedAsync(Frame frm)
         {
@@ -223,6 +223,7 @@ namespace Liveborn.Tabs.Settings
             catch (Exception exception)
             {
                 Log.Error($"Login or logout failed", exception, "LGN01");
+                SetupLoginLogout();
             }
         }
 

@@ -61,7 +61,7 @@ namespace Liveborn.Tabs.Settings.DebugPage
             {
                 // Start times fall on whole days from today back to 24 days ago, since the
                 // remainder of a non-negative draw is 0 to 24.
-                var time = DateTime.Now.AddDays(-1 * (random.Next() % 25));
+                var time = DateTime.UtcNow.AddDays(-1 * (random.Next() % 25));
                 // About one session in four is marked downloaded, and only those can be marked
                 // uploaded, so uploaded without downloaded never occurs.
                 var uploaded = random.Next() % 4 == 0;

@@ -30,6 +30,7 @@ namespace Liveborn.Tabs.Settings.NeoBeat
         private readonly ObservableCollection<NeoBeatViewModel> _neoBeats;
         private Dictionary<string, long> _bondedNeoBeats;
         private readonly NeoBeatUpdateHelper _neoBeatUpdateHelper;
+        private bool _scanStopped;
 
         public NeoBeatsPage()                                                        
         {
@@ -59,12 +60,39 @@ namespace Liveborn.Tabs.Settings.NeoBeat
             LoadData();                                                                
         }
 
+        /// <summary>
+        /// The scan stopped when the page was hidden starts again when it shows once more.
+        /// </summary>
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
+
+            if (_scanStopped)
+            {
+                _scanStopped = false;
+                _discoverer.CheckPermissionsAndStartScanning().SafeFireAndForget();
+            }
+        }
+
         protected override void OnDisappearing()                                     
         {
             base.OnDisappearing();                                                   
 
             _discoverer.StopScanning();
-            _discoverer.Dispose();
+            _scanStopped = true;
+        }
+
+        /// <summary>
+        /// Taken off the navigation stack, the page is done: its scanner is released.
+        /// </summary>
+        protected override void OnParentSet()
+        {
+            base.OnParentSet();
+
+            if (Parent == null)
+            {
+                _discoverer.Dispose();
+            }
         }
 
         /// <summary>
@@ -388,18 +416,19 @@ namespace Liveborn.Tabs.Settings.NeoBeat
         }
 
         /// <summary>
-        /// The link runs off the UI thread. IsConnecting is set before awaiting Link so the switch
-        /// hides straight away.
+        /// The link runs off the UI thread; the row updates go to the main thread, which the
+        /// screen reads them on. IsConnecting is set before awaiting Link so the switch hides
+        /// straight away.
         /// </summary>
         private void Neobeat_BondNeoBeatClicked(object sender, DiscoveredNeobeatViewModel neobeat)                          
         {
             Task.Run(async () =>
             {
-                UpdateNeobeatViewmodel(neobeat.SerialNumber, isConnecting:true, isLinked:false);                    
+                Device.BeginInvokeOnMainThread(() => UpdateNeobeatViewmodel(neobeat.SerialNumber, isConnecting:true, isLinked:false));
                 var isLinked = await _neoBeatUpdateHelper.Link(neobeat);                                            
 
                 // A failed link leaves the switch off.
-                UpdateNeobeatViewmodel(neobeat.SerialNumber, false, isLinked);    
+                Device.BeginInvokeOnMainThread(() => UpdateNeobeatViewmodel(neobeat.SerialNumber, false, isLinked));
             }).SafeFireAndForget();
         }
 

@@ -314,9 +314,10 @@ namespace Liveborn.Tabs.Settings.NeoBeat
                         this.NeoBeatLinkedStatus.IsToggled = !this.NeoBeatLinkedStatus.IsToggled;
                         if (this.NeoBeatLinkedStatus.IsToggled)
                         {
-                            // Linking is refused while the sensor is off its stand: the switch is
-                            // flipped back before the alert so it never shows as linked.
-                            if (viewModel.DiscoveredNeobeat.IsNotOnStand)
+                            // Linking is refused while the sensor is off its stand or not seen at
+                            // all: the switch is flipped back before the alert so it never shows as
+                            // linked.
+                            if (viewModel.DiscoveredNeobeat == null || viewModel.DiscoveredNeobeat.IsNotOnStand)
                             {
                                 this.NeoBeatLinkedStatus.IsToggled = !this.NeoBeatLinkedStatus.IsToggled;
                                 // If there is no main page the null-conditional yields a null task

@@ -88,7 +88,7 @@ namespace Liveborn.Tabs.SessionHistory.SessionViewer.ActivityView
 				}
 				
 				// show comment popup
-				if (!viewModel.IsUploaded || (!registration.Comment.Equals("") && viewModel.IsUploaded))
+				if (!viewModel.IsUploaded || (!string.IsNullOrEmpty(registration.Comment) && viewModel.IsUploaded))
 				{
 					mainView.GestureRecognizers.Add(new TapGestureRecognizer
 					{

@@ -58,8 +58,8 @@ namespace Liveborn.Tabs.SessionHistory.SessionViewer.ActivityView
                     case GestureStatus.Completed:
                         var gantGridView = _zoomableLayout.Children.First();
                         var ganttGridWidth = Math.Max(gantGridView.Bounds.Width * (_currentScale + 1), _zoomableLayout.Width);
-                        var zoomScale = _zoomableLayout.Width / ganttGridWidth;
                         ganttGridWidth = Math.Min(ganttGridWidth, _zoomableLayout.Width * 7);
+                        var zoomScale = _zoomableLayout.Width / ganttGridWidth;
                         var centerOfScreenPosNormalized = ((gantGridView.TranslationX - _zoomableLayout.Width / 2) / gantGridView.Bounds.Width);
                         var newTranslationX = (ganttGridWidth * centerOfScreenPosNormalized) + _zoomableLayout.Width / 2;
                         _currentScale = 0;
@@ -73,6 +73,7 @@ namespace Liveborn.Tabs.SessionHistory.SessionViewer.ActivityView
                         {
                             grid.TranslationX = newTranslationX;
                         }
+                        _x = grid.TranslationX;
                         absLayout.Children.Add(zoomAnimation, new Rectangle(0, 0, 1, 1),
                             AbsoluteLayoutFlags.All);
                         break;

@@ -32,7 +32,11 @@ namespace Liveborn.Tabs.SessionHistory.SessionViewer.Debrief.HBBChecklist
 				Padding = new Thickness(App.IsPhone ? 2 : SessionHistoryListViewCell.Padding)
 			};
 			content.Children.Add(section);
-			Content = content;
+			// Wrapped in a ScrollView because the checklist rows can exceed the screen height.
+			Content = new ScrollView
+			{
+				Content = content
+			};
 		}
 	}
 }
