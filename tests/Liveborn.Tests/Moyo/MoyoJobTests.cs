@@ -13,10 +13,13 @@ using Liveborn.Models.Db.Moyo;
 using Liveborn.Moyo;
 using Liveborn.Tabs.SessionHistory;
 using Liveborn.Tabs.SessionHistory.SessionViewer;
+using Liveborn.Tabs.SessionHistory.SessionViewer.FileTransfer;
 using Liveborn.Tabs.SessionHistory.SessionViewer.FileTransfer.Moyo;
 using Liveborn.Tabs.SessionRegistration;
 using Liveborn.Tests.History;
 using Liveborn.Tests.Start;
+using Liveborn.Tests.Upload;
+using Liveborn.Upload;
 using Xamarin.Forms;
 using Xunit;
 using Zalrevel.Moyo.Usb;
@@ -97,11 +100,96 @@ namespace Liveborn.Tests.Moyo
             }
         }
 
+        [Fact]
+        public void H7_AnEpisodeThatCannotBeStoredEndsTheFetchWithTheFailureMessageAndTheNextFetchStoresIt()
+        {
+            File.WriteAllText(Path.Combine(_storage, "20261214_101000.moy"), "MOYO EPISODE 1\nserial=MY123456\nstart=20261214_101000\nfhr=140 141\n");
+            using (var app = new StartedApp())
+            {
+                App.Settings.TransferRawDataMoyo = true;
+                app.WaitForPage<SessionRegistrationPage>();
+                var session = HistoryJobTests.Save(new DateTime(2026, 12, 14, 9, 0, 0, DateTimeKind.Utc), TimeSpan.FromMinutes(5), "H7" + Guid.NewGuid().ToString("N").Substring(0, 6));
+                var viewer = HistoryJobTests.OpenFromList(app, HistoryJobTests.OpenHistory(app), session);
+                var popup = viewer.Descendants().OfType<FileTransferPopup>().Single();
+                var model = (FileTransferPopupViewModel)popup.BindingContext;
+                var line = AddLine(viewer);
+                Looper.MainLooper.Send(() =>
+                {
+                    line.Descendants().OfType<Entry>().Single().Text = "MY123456";
+                    line.Descendants().OfType<DatePicker>().Single().Date = new DateTime(2026, 12, 14);
+                    line.Descendants().OfType<TimePicker>().Single().Time = new TimeSpan(10, 15, 0);
+                });
+
+                // Another connection holds the episode database while the episode is copied, so storing it fails.
+                var episodes = (SQLite.SQLiteAsyncConnection)typeof(MoyoSessionDatabase).GetField("_connection", BindingFlags.Instance | BindingFlags.NonPublic)
+                    .GetValue(MoyoSessionDatabaseProvider.Database);
+                using (var holder = new SQLite.SQLiteConnection(episodes.DatabasePath))
+                {
+                    holder.Execute("BEGIN EXCLUSIVE");
+                    GetData(line, downloaded: false);
+                    StartedApp.WaitUntil(() => model.IsProgressPopupIsVisible && model.TitleText == "Transfer failed");
+                    holder.Execute("ROLLBACK");
+                }
+                Assert.StartsWith(string.Format(AppResources.UnexpectedError, ""), model.MessageText);
+                Looper.MainLooper.Send(() => ((IButtonController)popup.Descendants().OfType<Button>().Single(b => b.Text == "Ok")).SendClicked());
+                StartedApp.WaitUntil(() => !model.IsProgressPopupIsVisible);
+                Assert.False(((MoyoSectionViewModel)line.BindingContext).MoyoDataDownloaded);
+
+                File.Delete(Path.Combine(_storage, UsbDeviceMonitor.DeviceFileName));
+                StartedApp.WaitUntil(() => !DependencyService.Get<IMoyoUsbManager>().GetDevices().Any());
+                GetData(line);
+                var link = Assert.Single(MoyoSessionLivebornSessionDatabaseProvider.Database.GetAllSessionAsync(session.Id.ToString()).Result);
+                Assert.Equal("20261214_101000", link.MoyoSessionTimeStamp);
+            }
+        }
+
+        [Fact]
+        public void H7_AnUploadMarksOnlyTheLineOfTheUploadedEpisodeNotAnotherLineOfTheSameMoyo()
+        {
+            File.WriteAllText(Path.Combine(_storage, "20261214_101000.moy"), "MOYO EPISODE 1\nserial=MY123456\nstart=20261214_101000\nfhr=140 141\n");
+            using (var standIns = new UploadStandIns())
+            {
+                standIns.StartServerAsync().Wait();
+                using (var app = new StartedApp())
+                {
+                    App.LogOut().Wait();
+                    App.Settings.TransferRawDataMoyo = true;
+                    app.WaitForPage<SessionRegistrationPage>();
+                    var session = HistoryJobTests.Save(new DateTime(2026, 12, 14, 9, 0, 0, DateTimeKind.Utc), TimeSpan.FromMinutes(5), "H7" + Guid.NewGuid().ToString("N").Substring(0, 6));
+                    // A second episode of the same Moyo, saved earlier and not fetched yet.
+                    MoyoSessionLivebornSessionDatabaseProvider.Database.InsertMoyoLivebornLinkAsync(new DbMoyoSessionLivebornSession
+                    {
+                        LivebornSessionId = session.Id.ToString(), MoyoSerialNumber = "MY123456", MoyoSessionTimeStamp = "20261214_113000"
+                    }).Wait();
+                    var viewer = HistoryJobTests.OpenFromList(app, HistoryJobTests.OpenHistory(app), session);
+                    MoyoSectionLine waiting = null;
+                    StartedApp.WaitUntil(() => (waiting = viewer.Descendants().OfType<MoyoSectionLine>().FirstOrDefault()) != null);
+                    var fetched = AddLine(viewer, waiting);
+                    Looper.MainLooper.Send(() =>
+                    {
+                        fetched.Descendants().OfType<Entry>().Single().Text = "MY123456";
+                        fetched.Descendants().OfType<DatePicker>().Single().Date = new DateTime(2026, 12, 14);
+                        fetched.Descendants().OfType<TimePicker>().Single().Time = new TimeSpan(10, 15, 0);
+                    });
+                    GetData(fetched);
+
+                    // Signed in later, the background upload sends the fetched episode.
+                    App.LoginAsync().Wait();
+                    HistoryJobTests.Poll(() => standIns.Received("MoyoEpisode").Any()
+                        || DependencyService.Get<UploadManager>().UploadCompleteMoyoSessionsInBackgroundIfLoggedInAsync().Result > 0);
+                    StartedApp.WaitUntil(() => ((MoyoSectionViewModel)fetched.BindingContext).IsUploaded);
+                    var waitingModel = (MoyoSectionViewModel)waiting.BindingContext;
+                    Assert.False(waitingModel.IsUploaded);
+                    Assert.True(waitingModel.InputEnabled);
+                }
+            }
+        }
+
         /// <summary>
         /// Taps the line's "Get data", grants storage access if asked, plugs the Moyo in once the app
-        /// waits for it (as the popup asks) and waits until the line shows the data downloaded.
+        /// waits for it (as the popup asks) and, unless told not to, waits until the line shows the data downloaded.
         /// </summary>
-        private void GetData(MoyoSectionLine line)
+        private void GetData(MoyoSectionLine line, bool downloaded = true)
         {
             StartedApp.Tap(line.Descendants().OfType<Frame>().Single(f => f.Descendants().OfType<Label>().Any(l => l.Text == AppResources.GetData)));
             var manager = DependencyService.Get<IMoyoUsbManager>();
@@ -112,7 +200,7 @@ namespace Liveborn.Tests.Moyo
                 return attachHandlers.GetValue(manager) != null;
             });
             File.WriteAllText(Path.Combine(_storage, UsbDeviceMonitor.DeviceFileName), "moyo=true\n");
-            StartedApp.WaitUntil(() => ((MoyoSectionViewModel)line.BindingContext).MoyoDataDownloaded);
+            StartedApp.WaitUntil(() => !downloaded || ((MoyoSectionViewModel)line.BindingContext).MoyoDataDownloaded);
         }
 
         private static MoyoSectionLine AddLine(Page viewer, params MoyoSectionLine[] shown)

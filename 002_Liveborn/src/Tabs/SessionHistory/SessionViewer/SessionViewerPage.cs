@@ -297,9 +297,9 @@ namespace Liveborn.Tabs.SessionHistory.SessionViewer
             // later.
             if (App.Settings.TransferRawDataMoyo)
             {
-                // Throws if the setting is on but the Moyo section has not finished loading, since
-                // _moyoSection is still null.
-                if (!await MoyoSectionIsValid())
+                // Until the Moyo section has loaded, the page shows none of what it saves, so the
+                // tap is ignored.
+                if (_moyoSection == null || !await MoyoSectionIsValid())
                 {
                     return;
                 }

@@ -56,8 +56,8 @@ namespace Liveborn.Tabs.SessionHistory.SessionViewer.FileTransfer.Moyo
             _cancellationToken = new CancellationTokenSource();
 
             // Work runs off the calling thread so waiting for the USB attach and mount events does
-            // not block the caller; exceptions are swallowed by SafeFireAndForget, so an exception
-            // thrown inside leaves the awaited result unset.
+            // not block the caller; an exception thrown inside fails the transfer through FailTask,
+            // like the other failures, so the awaited result is always set.
             Task.Run(async () =>
             {
                 FileTransferStatusChanged?.Invoke(
@@ -169,7 +169,7 @@ namespace Liveborn.Tabs.SessionHistory.SessionViewer.FileTransfer.Moyo
                 {
                     FailTask(moyoResponse.ErrorMessage, taskCompletionSource, moyoResponse.GetLogMessage());
                 }
-            }).SafeFireAndForget();
+            }).SafeFireAndForget(ex => FailTask(string.Format(AppResources.UnexpectedError, ex.Message), taskCompletionSource, ex.ToString()));
             
             // The caller's await ends only when the background task sets this result: an episode
             // on success, null on cancel or failure. Every exit path in the worker must complete

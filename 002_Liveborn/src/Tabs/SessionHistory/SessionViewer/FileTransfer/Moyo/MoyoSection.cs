@@ -36,8 +36,8 @@ namespace Liveborn.Tabs.SessionHistory.SessionViewer.FileTransfer.Moyo
             _fileTransferPopupViewModel = fileTransferPopupViewModel;
             _moyoFileTransferService = new MoyoFileTransferService(fileTransferPopupViewModel, popupCallback);
 
-            // The callback matches rows to lines by serial number alone, so every line sharing a
-            // serial takes the uploaded flag of each matching row, and the last matching row wins.
+            // The callback matches each uploaded row to the line saved as that row; a line copied
+            // in this viewer has no row id, so it takes the row of this session with its serial.
             // It runs over _viewModels, which AddNewMoyoLine and DeleteMoyoData also change, with
             // no lock.
             MoyoSessionLivebornSessionDatabaseProvider.Database.SubscribeNumberOfUploadedEpisodes((conn, moyoEpisodes) =>
@@ -46,7 +46,9 @@ namespace Liveborn.Tabs.SessionHistory.SessionViewer.FileTransfer.Moyo
                 {
                     moyoEpisodes.ForEach(databaseMoyoEpisode =>
                     {
-                        if (existingViewModel.MoyoSerialNo == databaseMoyoEpisode.MoyoSerialNumber)
+                        if (existingViewModel.SqliteId.HasValue ? existingViewModel.SqliteId == databaseMoyoEpisode.Id
+                            : existingViewModel.MoyoDataDownloaded && existingViewModel.MoyoSerialNo == databaseMoyoEpisode.MoyoSerialNumber
+                                && existingViewModel.LivebornSessionId.ToString() == databaseMoyoEpisode.LivebornSessionId)
                             existingViewModel.IsUploaded = databaseMoyoEpisode.MoyoSessionUploaded;
                     });
                 });
