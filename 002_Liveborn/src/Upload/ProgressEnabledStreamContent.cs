@@ -41,10 +41,9 @@ namespace Liveborn.Upload
                 byte[] buffer = new byte[_bufferSize];
 
                 Zalrevel.BLE.Log.Debug("Starting upload", "SerializeToStreamAsync");
-                // The source stream is disposed once it has been copied, so this content can only
-                // be sent once unless PrepareContent rewinds it first, which needs a seekable
-                // stream.
-                using (_content)
+                // The source stream is left open after the copy (Dispose closes it), so a second
+                // send, after a redirect or an authentication challenge, can have PrepareContent
+                // rewind it.
                 {
                     while (true)
                     {

@@ -260,8 +260,9 @@ namespace Liveborn.Tabs.SessionHistory.SessionViewer.FileTransfer.NeoBeat
 										// in) leaves the flag false until a later upload.
 										if (uploadedSessionGuids != null && uploadedSessionGuids.Contains(_session.Id))
 										{
-											_session.NeoBeapEpisodeUploaded = true;
-											dbSession.NeoBeapEpisodeUploaded = true;
+											// The episode upload may have failed, so its own row says whether it went through.
+											_session.NeoBeapEpisodeUploaded = (await SessionDatabaseProvider.Database.GetEpisodeAsync(neoBeatEpisode.Id))?.IsUploaded == true;
+											dbSession.NeoBeapEpisodeUploaded = _session.NeoBeapEpisodeUploaded;
 											_session.IsUploaded = true;
 											dbSession.IsUploaded = true;
 											// The same DbSession instance is saved again, so the
