@@ -133,7 +133,9 @@ namespace Zalrevel.NeoBeat.Forms
                 _rssiValuesReceived += 1;
                 // This is the number of readings since creation divided by the elapsed seconds,
                 // truncated. For example, 25 readings in 10 s gives 2.
-                RssiPerSecond = (int) (_rssiValuesReceived / DateTime.UtcNow.Subtract(_created).TotalSeconds);
+                // No time elapsed yet gives 0 rather than dividing by zero.
+                var secondsSinceCreated = DateTime.UtcNow.Subtract(_created).TotalSeconds;
+                RssiPerSecond = secondsSinceCreated > 0 ? (int) (_rssiValuesReceived / secondsSinceCreated) : 0;
                 OnPropertyChanged(nameof(LastRssi));
                 OnPropertyChanged(nameof(RssiPerSecond));
 
@@ -246,6 +248,7 @@ namespace Zalrevel.NeoBeat.Forms
         {
             OnPropertyChanged(nameof(StillActive));
             OnPropertyChanged(nameof(Connected));
+            OnPropertyChanged(nameof(HasHeartBeat));
         }
 
         /// <summary>
@@ -283,6 +286,7 @@ namespace Zalrevel.NeoBeat.Forms
                 {
                     _serialNumber = value;
                     OnPropertyChanged(nameof(SerialNumber));
+                    OnPropertyChanged(nameof(DisplayName));
                 }
             }
         }

@@ -261,6 +261,8 @@ namespace Zalrevel.NeoBeat.Forms
                 _isDiscovering = false;
                 _adapter.StopScanningForDevices();
                 _adapter.DeviceDiscovered -= _adapter_DeviceDiscovered;
+                _adapter.DeviceConnectTimeout -= _adapter_DeviceDisconnected;
+                _adapter.DeviceDisconnected -= _adapter_DeviceDisconnected;
                 _isDisposed = true;
                 Log.Debug("Disposed BLE discoverer.",nameof(Dispose));
             }

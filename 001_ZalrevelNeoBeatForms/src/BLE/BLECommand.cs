@@ -103,9 +103,9 @@ namespace Zalrevel.NeoBeat.Forms.BLE
                     neoBeat.CommandCharacteristic.Write(BitConverter.GetBytes((ushort)command.CommandId));
                 }
 
-                // Wait blocks the calling thread until a callback completes the task or the
+                // The calling thread stays free until a callback completes the task or the
                 // timeout passes.
-                if (!taskCompletion.Task.Wait(TimeSpan.FromMilliseconds(timeoutMs)))
+                if (await Task.WhenAny(taskCompletion.Task, Task.Delay(TimeSpan.FromMilliseconds(timeoutMs))) != taskCompletion.Task)
                 {
                     // Both handlers are detached before any retry, so only the next attempt's
                     // handlers stay attached.

@@ -156,8 +156,9 @@ namespace Zalrevel.NeoBeat.Forms.BLE
             {
                 Log.Error($"File transfer failed for file {fileTimeStamp}", e, "FT21");
 
-                // After a failure this still waits on the completion source, so it only returns if
-                // a callback completes it.
+                // No callback completes the task after a failed write, so it is failed here.
+                DetachEventHandlers(fileTimeStamp);
+                _taskCompletion.TrySetException(e);
                 return await _taskCompletion.Task;
             }
         }

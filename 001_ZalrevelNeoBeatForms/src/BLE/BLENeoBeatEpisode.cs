@@ -44,8 +44,11 @@ namespace Zalrevel.NeoBeat.Forms.BLE
                 return new EpisodeMatchCheckResult(false, "Missing Parametrized data.");
             }
 
-            // The indexer throws KeyNotFoundException when no Accelerometer part was received.
-            var accelerometerBytes = FileContents[FileType.Accelerometer].Length;
+            if (!FileContents.TryGetValue(FileType.Accelerometer, out var accelerometer))
+            {
+                return new EpisodeMatchCheckResult(false, "Missing Accelerometer data.");
+            }
+            var accelerometerBytes = accelerometer.Length;
             var ecgBytes = 0;
             if (FileContents.TryGetValue(FileType.Ecg, out var sda) )
             {

@@ -115,8 +115,8 @@ namespace Zalrevel.NeoBeat.Forms.BLE
                 if (c.NeedsAdjusting)
                 {
                     Log.Info("correcting_clock_drift", new Dictionary<string, string>() { { "details", $"{_serialNumber}:{c}({deviceId})" } }, "SyncTimeAndListFilesAsync");
-                    // Sets local time, while the clock check compares UTC values.
-                    await BLECommand.SendCommandWithValueAsync<DateTime, DateTime>(ConfigCommands.SetRTCDateTime, this, DateTime.Now);
+                    // Sets UTC, as the clock check compares UTC values.
+                    await BLECommand.SendCommandWithValueAsync<DateTime, DateTime>(ConfigCommands.SetRTCDateTime, this, DateTime.UtcNow);
                 }
                 while (fileInfo.FileStatus != FileStatus.END_OF_QUEUE)
                 {
@@ -297,11 +297,18 @@ namespace Zalrevel.NeoBeat.Forms.BLE
                     _device = e.Device;
                     ConnectAndSetupCommandCharacteristicsAsync().ContinueWith(task =>
                     {
-                        // IsCompleted is true even when the connect faulted, so the await ends
-                        // either way.
-                        tcs.SetResult(task.IsCompleted);
-                        Log.Debug("Reconnected(or not... connect is finished anyways", "ExitTestModeAndReconnectIfNeeded");
+                        // Cleared first, as the awaiting caller may resume as soon as the task is
+                        // set. A failed connect faults the await, so callers do not go on unconnected.
                         IsReconnecting = false;
+                        if (task.IsFaulted)
+                        {
+                            tcs.SetException(task.Exception.InnerExceptions);
+                        }
+                        else
+                        {
+                            tcs.SetResult(true);
+                        }
+                        Log.Debug("Reconnected(or not... connect is finished anyways", "ExitTestModeAndReconnectIfNeeded");
                     });
                 };
                 // The handler is attached before the command and the scan so the rediscovery is

@@ -40,6 +40,7 @@ namespace Zalrevel.NeoBeat.Forms.BLE
             if (status != AuthenticationStatus.Authenticated)
             {
                 Log.Error("Failed to authenticate to NeoBeat", null, "AUTHER01");
+                DetachDisconnectEventHandler();
                 throw new Exception("Failed to authenticate to NeoBeat");
             }
             Log.Debug("Connected and authenticated to NeoBeat", "ConnectAndAuthenticateAsync");
@@ -101,6 +102,7 @@ namespace Zalrevel.NeoBeat.Forms.BLE
             if (e.Device.ID == _device.ID && !IsReconnecting)
             {
                 _device.CharacteristicChanged -= _device_CharacteristicChanged;
+                DetachDisconnectEventHandler();
                 Disconnected?.Invoke(this, e.ErrorMessage);
             }
         }

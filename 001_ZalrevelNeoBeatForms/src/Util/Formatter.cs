@@ -13,7 +13,7 @@ namespace Zalrevel.NeoBeat.Forms.Util
         public static string FormatSecondsToMinutesAndSeconds(double seconds)
         {
             var timeSpan = TimeSpan.FromSeconds(Math.Round(seconds));
-            return seconds >= ONE_HOUR_IN_SECONDS ? timeSpan.ToString(@"hh\:mm\:ss") : timeSpan.ToString(@"mm\:ss");
+            return timeSpan.TotalSeconds >= ONE_HOUR_IN_SECONDS ? timeSpan.ToString(@"hh\:mm\:ss") : timeSpan.ToString(@"mm\:ss");
         }
 
         public static string ConvertValueToPercentString(int value)

@@ -132,6 +132,9 @@ namespace Zalrevel.NeoBeat.Forms.Views
         {
             Device.BeginInvokeOnMainThread(() =>
             {
+                // Placed at the start, the foreground is laid out at its width request, so the
+                // request keeps the progress when the container lays out again.
+                ProgressForeground.WidthRequest = Width * progress;
                 ProgressForeground.LayoutTo(new Rectangle(ProgressForeground.X, ProgressForeground.Y, Width * progress, ProgressForeground.Height), 10, Easing.Linear);
             });
         }

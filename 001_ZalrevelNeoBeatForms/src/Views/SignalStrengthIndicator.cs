@@ -10,15 +10,14 @@ namespace Zalrevel.NeoBeat.Forms.Views
     public class SignalStrengthIndicator : Grid
     {
         /// <summary>
-        /// The default of -100 maps to zero bars. Only changes made through these bindable
-        /// properties run the change callbacks. The plain Rssi and Connected properties below are
-        /// separate.
+        /// The default of -100 maps to zero bars. The Rssi and Connected properties below read and
+        /// write these bindable properties, so setting them runs the change callbacks.
         /// </summary>
         public static readonly BindableProperty RssiProperty = BindableProperty.Create("Rssi", typeof(int), typeof(SignalStrengthIndicator), -100, BindingMode.TwoWay, null, RssiPropertyChanged);
         public static readonly BindableProperty ConnectedProperty = BindableProperty.Create("Connected", typeof(bool), typeof(SignalStrengthIndicator), false, BindingMode.TwoWay, null, ConnectedPropertyChanged);
 
-        public int Rssi { get; set; }
-        public bool Connected { get; set; }
+        public int Rssi { get => (int)GetValue(RssiProperty); set => SetValue(RssiProperty, value); }
+        public bool Connected { get => (bool)GetValue(ConnectedProperty); set => SetValue(ConnectedProperty, value); }
 
         #region properties
 

@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
+using Liveborn.Tests.Start;
 using NeoBeat.Util;
+using Xamarin.Forms;
 using Xunit;
 using Zalrevel.NeoBeat;
 using Zalrevel.NeoBeat.Commands;
@@ -10,6 +13,7 @@ using Zalrevel.NeoBeat.Files;
 using Zalrevel.NeoBeat.Files.EventData;
 using Zalrevel.NeoBeat.Forms;
 using Zalrevel.NeoBeat.Forms.BLE;
+using Zalrevel.NeoBeat.Forms.Views;
 using Zalrevel.NeoBeat.Util;
 
 namespace Liveborn.Tests.NeoBeat
@@ -162,6 +166,22 @@ namespace Liveborn.Tests.NeoBeat
         }
 
         [Fact]
+        public async Task A_command_sent_from_the_main_thread_leaves_it_free_while_awaiting_the_reply()
+        {
+            _folder.Describe(Monitor("NB000010"));
+            var neoBeat = await ConnectOnStandAsync("NB000010");
+            Task<bool> command = null;
+            var sent = DateTime.UtcNow;
+
+            // On this firmware the monitor leaves test mode by dropping the link, so no reply comes.
+            Android.OS.Looper.MainLooper.Send(() => command = BLECommand.SendCommandAsync(TestCommands.ExitTestMode, neoBeat, null, 1500));
+
+            Assert.InRange((DateTime.UtcNow - sent).TotalSeconds, 0, 1);
+            await Task.WhenAny(command, Task.Delay(10000));
+            Assert.Contains("Timed out", Assert.IsType<AggregateException>(command.Exception).InnerException.Message);
+        }
+
+        [Fact]
         public async Task Leaving_test_mode_on_newer_firmware_reconnects_to_the_same_monitor()
         {
             _folder.Describe(Monitor("NB000009"));
@@ -217,10 +237,13 @@ namespace Liveborn.Tests.NeoBeat
             var neoBeat = await ConnectOnStandAsync("NB000007");
             var files = await neoBeat.SyncTimeAndListFilesAsync(null, "test-phone");
             var estimator = new RemainingTimeEstimator("Cancelling", "{0} left");
+            var partShown = new Label { BindingContext = estimator };
+            partShown.SetBinding(Label.TextProperty, nameof(estimator.PartIndexString));
             var transferred = new List<BLENeoBeatEpisode>();
 
             var episodes = await MonitorFolder.WithinAsync(neoBeat.TransferFilesAsync(files, estimator, transferred.Add), 60);
             neoBeat.Disconnect();
+            StartedApp.WaitUntil(() => partShown.Text == "1/1");
 
             var episode = Assert.Single(episodes);
             Assert.Equal(episodes, transferred);
@@ -240,6 +263,16 @@ namespace Liveborn.Tests.NeoBeat
             Assert.Contains(new KeyValuePair<string, string>("FWVERSION", "1.2.7.0"), events);
             Assert.Contains(new KeyValuePair<string, string>("BATTERY_VOLTAGE", "3950"), events);
             Assert.Equal(26, Convert.ToInt32(events.Single(e => e.Key == "POST_RESULT").Value, 16));
+        }
+
+        [Fact]
+        public void An_episode_whose_accelerometer_part_did_not_arrive_does_not_match()
+        {
+            var parts = new Dictionary<FileType, byte[]> { { FileType.Parametrized, new byte[] { 0, 0, 0, 0, 120, 0, 2 } }, { FileType.Event, new byte[] { 0, 0, 0, 0, 0, 0 } } };
+
+            var result = new BLENeoBeatEpisode(parts, new Dictionary<FileType, uint>(), null).EpisodeMatchesAskedForFile();
+
+            Assert.False(result.IsMatch);
         }
 
         [Fact]
@@ -276,6 +309,53 @@ namespace Liveborn.Tests.NeoBeat
             }
             _folder.Remove("NB000008");
             await MonitorFolder.WithinAsync(disconnected.Task, 10);
+        }
+
+        [Fact]
+        public async Task A_monitor_connected_again_after_a_drop_reports_its_next_drop_once()
+        {
+            var drops = 0;
+            _folder.Describe(Monitor("NB000011", mode: "Normal"));
+            var neoBeat = new Zalrevel.NeoBeat.Forms.BLE.NeoBeat((await MonitorFolder.DiscoverAsync("NB000011")).Device);
+            neoBeat.Disconnected += (sender, error) => Interlocked.Increment(ref drops);
+            for (var connects = 1; connects <= 2; connects++)
+            {
+                _folder.Describe(Monitor("NB000011", mode: "Normal"));
+                await neoBeat.ConnectAndSubscribeToHeartRateAsync();
+                _folder.Remove("NB000011");
+                StartedApp.WaitUntil(() => Volatile.Read(ref drops) >= connects);
+            }
+            await Task.Delay(1000);
+
+            Assert.Equal(2, drops);
+        }
+
+        [Fact]
+        public void A_progress_bar_starts_empty_and_keeps_its_progress_when_laid_out_again()
+        {
+            var bar = new Zalrevel.NeoBeat.Forms.Views.ProgressBar { HeightRequest = 40 };
+            var page = new ContentPage { Content = new StackLayout { Children = { bar } } };
+            // As the host does for the app's pages: the views get a platform, the page the screen's size.
+            foreach (var view in page.Descendants().Prepend(page).OfType<VisualElement>())
+            {
+                view.IsPlatformEnabled = true;
+            }
+            Android.OS.Looper.MainLooper.Send(() => page.Layout(new Rectangle(0, 0, 360, 640)));
+            Assert.Equal(0, bar.ProgressForeground.Width);
+
+            bar.PublishProgress(0.5);
+            StartedApp.WaitUntil(() => bar.ProgressForeground.Width == bar.Width / 2);
+            Android.OS.Looper.MainLooper.Send(() => bar.ProgressContainer.ForceLayout());
+
+            Assert.Equal(bar.Width / 2, bar.ProgressForeground.Width);
+        }
+
+        [Fact]
+        public void A_signal_strength_indicator_given_its_rssi_in_code_shows_its_bars()
+        {
+            var indicator = new SignalStrengthIndicator { Rssi = -70, Connected = true };
+
+            Assert.Equal(3, indicator.Children.OfType<Label>().Skip(1).Count(bar => bar.IsVisible));
         }
     }
 }

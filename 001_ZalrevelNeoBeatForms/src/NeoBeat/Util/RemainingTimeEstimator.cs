@@ -72,6 +72,7 @@ namespace NeoBeat.Util
             {
                 _currentlyDownloadedParts = value;
                 NotifyPropertyChanged(nameof(CurrentlyDownloadedParts));
+                NotifyPropertyChanged(nameof(PartIndexString));
             }
         }
 

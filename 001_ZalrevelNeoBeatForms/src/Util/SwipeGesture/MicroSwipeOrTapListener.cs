@@ -42,6 +42,9 @@ namespace Zalrevel.NeoBeat.Forms.Util.SwipeGesture
         {
             switch (e.StatusType) {
                 case GestureStatus.Started:
+                    // A pan without Running updates is checked with no travel, not the last pan's.
+                    _translatedX = 0;
+                    _translatedY = 0;
                     break;
                 case GestureStatus.Running:
                     // Completed checks the totals saved by the last Running update.
