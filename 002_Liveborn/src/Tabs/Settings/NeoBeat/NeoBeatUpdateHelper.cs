@@ -158,7 +158,7 @@ namespace Liveborn.Tabs.Settings.NeoBeat {
 
                 // The phone time is read after the device time, so the logged difference also
                 // includes the round trip and the 25 ms pause.
-                var newTime = DateTime.Now;
+                var newTime = DateTime.UtcNow;
                 
                 await BLECommand.SendCommandWithValueAsync(ConfigCommands.SetRTCDateTime, chargingNeoBeat, newTime, chargingNeoBeat.FirmwareVersion);
 
