@@ -84,6 +84,9 @@ namespace Liveborn.Tests.Start
 
         public void Dispose()
         {
+            // A dialog left open belongs to this app: a later test must not answer it.
+            foreach (var dialog in AlertDialog.Open)
+                dialog.Dismiss();
             Environment.SetEnvironmentVariable("HOME", _previousHome);
             Directory.Delete(_root, true);
         }
