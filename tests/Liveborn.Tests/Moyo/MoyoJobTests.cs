@@ -70,12 +70,7 @@ namespace Liveborn.Tests.Moyo
                 File.Delete(Path.Combine(_storage, UsbDeviceMonitor.DeviceFileName));
                 File.WriteAllText(Path.Combine(_storage, "20261214_113000.moy"), "MOYO EPISODE 1\nserial=MY123456\nstart=20261214_113000\nfhr=150 151\n");
                 var added = AddLine(viewer, line);
-                Looper.MainLooper.Send(() =>
-                {
-                    added.Descendants().OfType<Entry>().Single().Text = "MY123456";
-                    added.Descendants().OfType<DatePicker>().Single().Date = new DateTime(2026, 12, 14);
-                    added.Descendants().OfType<TimePicker>().Single().Time = new TimeSpan(11, 30, 0);
-                });
+                Fill(added, new TimeSpan(11, 30, 0));
                 StartedApp.WaitUntil(() => !DependencyService.Get<IMoyoUsbManager>().GetDevices().Any());
                 GetData(added);
                 var links = await MoyoSessionLivebornSessionDatabaseProvider.Database.GetAllSessionAsync(lineModel.LivebornSessionId.ToString());
@@ -113,12 +108,7 @@ namespace Liveborn.Tests.Moyo
                 var popup = viewer.Descendants().OfType<FileTransferPopup>().Single();
                 var model = (FileTransferPopupViewModel)popup.BindingContext;
                 var line = AddLine(viewer);
-                Looper.MainLooper.Send(() =>
-                {
-                    line.Descendants().OfType<Entry>().Single().Text = "MY123456";
-                    line.Descendants().OfType<DatePicker>().Single().Date = new DateTime(2026, 12, 14);
-                    line.Descendants().OfType<TimePicker>().Single().Time = new TimeSpan(10, 15, 0);
-                });
+                Fill(line, new TimeSpan(10, 15, 0));
 
                 // Another connection holds the episode database while the episode is copied, so storing it fails.
                 var episodes = (SQLite.SQLiteAsyncConnection)typeof(MoyoSessionDatabase).GetField("_connection", BindingFlags.Instance | BindingFlags.NonPublic)
@@ -165,12 +155,7 @@ namespace Liveborn.Tests.Moyo
                     MoyoSectionLine waiting = null;
                     StartedApp.WaitUntil(() => (waiting = viewer.Descendants().OfType<MoyoSectionLine>().FirstOrDefault()) != null);
                     var fetched = AddLine(viewer, waiting);
-                    Looper.MainLooper.Send(() =>
-                    {
-                        fetched.Descendants().OfType<Entry>().Single().Text = "MY123456";
-                        fetched.Descendants().OfType<DatePicker>().Single().Date = new DateTime(2026, 12, 14);
-                        fetched.Descendants().OfType<TimePicker>().Single().Time = new TimeSpan(10, 15, 0);
-                    });
+                    Fill(fetched, new TimeSpan(10, 15, 0));
                     GetData(fetched);
 
                     // Signed in later, the background upload sends the fetched episode.
@@ -183,6 +168,19 @@ namespace Liveborn.Tests.Moyo
                     Assert.True(waitingModel.InputEnabled);
                 }
             }
+        }
+
+        /// <summary>
+        /// Types the Moyo MY123456 and 14 December 2026 at this time into the line.
+        /// </summary>
+        private static void Fill(MoyoSectionLine line, TimeSpan time)
+        {
+            Looper.MainLooper.Send(() =>
+            {
+                line.Descendants().OfType<Entry>().Single().Text = "MY123456";
+                line.Descendants().OfType<DatePicker>().Single().Date = new DateTime(2026, 12, 14);
+                line.Descendants().OfType<TimePicker>().Single().Time = time;
+            });
         }
 
         /// <summary>
