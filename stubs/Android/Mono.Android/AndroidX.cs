@@ -1,4 +1,4 @@
-// Stands in for AndroidX.Core (ContextCompat, ActivityCompat) and the namespaces 004 imports without using.
+// Stands in for AndroidX.Core (ContextCompat, ActivityCompat) and the namespaces Liveborn.Droid imports without using.
 using Android.App;
 using Android.Content;
 using Android.Content.PM;

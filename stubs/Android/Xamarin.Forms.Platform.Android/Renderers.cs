@@ -1,4 +1,4 @@
-// Stands in for Xamarin.Forms' Android renderer types that 004 builds on (SwitchRenderer, ToAndroid).
+// Stands in for Xamarin.Forms' Android renderer types that Liveborn.Droid builds on (SwitchRenderer, ToAndroid).
 using System;
 using Android.Content;
 
