@@ -256,19 +256,19 @@ namespace Zalrevel.NeoBeat.Forms
         /// matched by position, are more than 5 higher here. On Android 5*3/4 = 3, so all 4 kept
         /// samples must differ. Elsewhere 10*3/4 = 7, so 8 of 9 must differ.
         /// </summary>
-        public bool CloserThan(DiscoveredNeobeatViewModel manikin2)
+        public bool CloserThan(DiscoveredNeobeatViewModel other)
         {
-            if (Math.Abs(Rssi - manikin2.Rssi) < 11)
+            if (Math.Abs(Rssi - other.Rssi) < 11)
             {
                 return false; //Not significantly closer
             }
             else
             {
                 int numberOfDiffs = 0;
-                int comparableCount = Math.Min(_lastRssis.Count, manikin2._lastRssis.Count);
+                int comparableCount = Math.Min(_lastRssis.Count, other._lastRssis.Count);
                 for (int i = 0; i < comparableCount; i++)
                 {
-                    if (_lastRssis[i] > manikin2._lastRssis[i] + 5)
+                    if (_lastRssis[i] > other._lastRssis[i] + 5)
                     {
                         numberOfDiffs++;
                     }

@@ -200,17 +200,17 @@ namespace Zalrevel.NeoBeat.Forms
         private void RemoveInactiveDevices()
         {
             // ConcurrentDictionary allows removal while it is being enumerated.
-            foreach (var discovMani in _discoveredDevices)
+            foreach (var discoveredDevice in _discoveredDevices)
             {
-                discovMani.Value.RefreshStillActive();
-                if (!discovMani.Value.StillActive)
+                discoveredDevice.Value.RefreshStillActive();
+                if (!discoveredDevice.Value.StillActive)
                 {
-                    Log.Debug("Forgot device after not seeing it for a while: " + discovMani.Value.SerialNumber,nameof(RemoveInactiveDevices));
+                    Log.Debug("Forgot device after not seeing it for a while: " + discoveredDevice.Value.SerialNumber,nameof(RemoveInactiveDevices));
                     // Removing the device from both collections lets it be reported as new if it
                     // returns.
-                    _ignoredDevices.TryRemove(discovMani.Key, out var _);
-                    _discoveredDevices.TryRemove(discovMani.Key, out var _);
-                    DeviceNotSeenLastFewSeconds?.Invoke(this, discovMani.Value);
+                    _ignoredDevices.TryRemove(discoveredDevice.Key, out var _);
+                    _discoveredDevices.TryRemove(discoveredDevice.Key, out var _);
+                    DeviceNotSeenLastFewSeconds?.Invoke(this, discoveredDevice.Value);
                 }
             }
         }

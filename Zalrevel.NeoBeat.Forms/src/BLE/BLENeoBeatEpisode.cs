@@ -50,9 +50,9 @@ namespace Zalrevel.NeoBeat.Forms.BLE
             }
             var accelerometerBytes = accelerometer.Length;
             var ecgBytes = 0;
-            if (FileContents.TryGetValue(FileType.Ecg, out var sda) )
+            if (FileContents.TryGetValue(FileType.Ecg, out var ecg) )
             {
-                ecgBytes = sda.Length;
+                ecgBytes = ecg.Length;
             }
 
             // A missing or empty ECG part is allowed; only a present but short one fails.

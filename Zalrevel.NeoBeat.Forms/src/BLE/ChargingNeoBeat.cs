@@ -109,12 +109,12 @@ namespace Zalrevel.NeoBeat.Forms.BLE
                 byte filter = 2;
                 var fileInfo = await BLECommand.SendCommandWithValueAsync<FileInfo, byte>(DataTransferCommands.GetInfoForFirstEpisode, this, filter);
                 Log.Debug($"Read info for first unread episode: {fileInfo}", "SyncTimeAndListFilesAsync");
-                var c = await GetClockStatus();
+                var clockStatus = await GetClockStatus();
                 // Only a monitor clock more than 2 seconds behind the phone is corrected; see
                 // NeoBeatClockStatus.NeedsAdjusting.
-                if (c.NeedsAdjusting)
+                if (clockStatus.NeedsAdjusting)
                 {
-                    Log.Info("correcting_clock_drift", new Dictionary<string, string>() { { "details", $"{_serialNumber}:{c}({deviceId})" } }, "SyncTimeAndListFilesAsync");
+                    Log.Info("correcting_clock_drift", new Dictionary<string, string>() { { "details", $"{_serialNumber}:{clockStatus}({deviceId})" } }, "SyncTimeAndListFilesAsync");
                     // Sets UTC, as the clock check compares UTC values.
                     await BLECommand.SendCommandWithValueAsync<DateTime, DateTime>(ConfigCommands.SetRTCDateTime, this, DateTime.UtcNow);
                 }
@@ -200,11 +200,11 @@ namespace Zalrevel.NeoBeat.Forms.BLE
                             // A null episode counts as a failed attempt and is retried.
                             if (episode != null)
                             {
-                                var r = episode.EpisodeMatchesAskedForFile();
-                                fileDataMatches = r.IsMatch;
+                                var matchResult = episode.EpisodeMatchesAskedForFile();
+                                fileDataMatches = matchResult.IsMatch;
                                 if (!fileDataMatches)
                                 {
-                                    Log.Error($"Failed at attempt {attempts}: {r.ErrorMessage}");
+                                    Log.Error($"Failed at attempt {attempts}: {matchResult.ErrorMessage}");
                                 }
                             }
                         } while (attempts < 4 && !fileDataMatches && !FileTransferCancelRequested);
