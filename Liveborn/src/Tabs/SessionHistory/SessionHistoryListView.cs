@@ -109,8 +109,8 @@ namespace Liveborn.Tabs.SessionHistory
 
             var dateTimeHeaderLayout = GetColumnHeaderContainer(DateTimeColumnId, true);
             _sortByDateTimeLabel = GetSortIcon();
-            var callHeader = GetLabel(AppResources.HistoryTableHeaderStart);
-            dateTimeHeaderLayout.Children.Add(callHeader);
+            var dateTimeHeaderLabel = GetLabel(AppResources.HistoryTableHeaderStart);
+            dateTimeHeaderLayout.Children.Add(dateTimeHeaderLabel);
             dateTimeHeaderLayout.Children.Add(_sortByDateTimeLabel);
 
             var sessionIdHeaderLayout = GetColumnHeaderContainer(SessionIdColumnId, true);

@@ -12,7 +12,7 @@ namespace Liveborn.Tabs.SessionHistory
 	{
 		private int _currentGridRow;
 
-        static readonly double FontMessageFontSize = Device.GetNamedSize(App.IsPhone ? NamedSize.Small : NamedSize.Large, typeof(Label));
+        static readonly double MessageFontSize = Device.GetNamedSize(App.IsPhone ? NamedSize.Small : NamedSize.Large, typeof(Label));
 
 		public UploadStatusPanel(UploadStatusViewModel viewModel)
 		{
@@ -104,7 +104,7 @@ namespace Liveborn.Tabs.SessionHistory
 				
 				var label = new NeoLabel(App.IsPhone)
 				{
-					FontSize = FontMessageFontSize,
+					FontSize = MessageFontSize,
 					VerticalOptions = LayoutOptions.Center,
 					VerticalTextAlignment = TextAlignment.Center,
 				};

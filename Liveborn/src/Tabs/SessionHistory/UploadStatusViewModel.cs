@@ -13,7 +13,7 @@ namespace Liveborn.Tabs.SessionHistory
 	{
 		bool _isConnectedToInternet;
 		int _numberOfNotUploadedSessions;
-		int _numberOfNotIncompleteSessions;
+		int _numberOfIncompleteSessions;
 		int _numberOfSessionsMissingNeoBeatEpisodes;
 		int _numberOfSessionsMissingMoyoEpisodes;
 		bool _userNotLoggedIn;
@@ -125,10 +125,10 @@ namespace Liveborn.Tabs.SessionHistory
 
         public int NumberOfIncompleteSessions
         {
-            get => _numberOfNotIncompleteSessions;
+            get => _numberOfIncompleteSessions;
             set
             {
-                _numberOfNotIncompleteSessions = value;
+                _numberOfIncompleteSessions = value;
                 OnPropertyChanged();
                 OnPropertyChanged(nameof(HasIncompleteSessions));
                 OnPropertyChanged(nameof(IsUploadPossible));

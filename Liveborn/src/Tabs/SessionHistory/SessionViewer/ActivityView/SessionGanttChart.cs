@@ -164,31 +164,31 @@ namespace Liveborn.Tabs.SessionHistory.SessionViewer.ActivityView
 
         private Grid GetGanttGrid(Session session, double zoomFactor = 1)
         {
-            var ganttHocChartGrid = new Grid()
+            var ganttChartGrid = new Grid()
             {
                 HorizontalOptions = LayoutOptions.FillAndExpand
             };
             Device.BeginInvokeOnMainThread(() =>
             {
                 var topPaddingHeight = DependencyService.Get<ITextSizeCalculator>().CalculateWidth("2500", (float)TimeLine.BottomLedgerHeight);
-                ganttHocChartGrid.Padding = new Thickness(topPaddingHeight, 4, 0, 0);
+                ganttChartGrid.Padding = new Thickness(topPaddingHeight, 4, 0, 0);
             });
-            ganttHocChartGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            ganttChartGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 
             var activityList = GroupActivities(session);
 
             foreach (var activity in activityList)
             {
-                ganttHocChartGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+                ganttChartGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             }
 
             if (session.HeartRates.Any())
             {
-                ganttHocChartGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+                ganttChartGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             }
 
-            ganttHocChartGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            ganttHocChartGrid.RowSpacing = 5;
+            ganttChartGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            ganttChartGrid.RowSpacing = 5;
 
             var activityGridOffset = (session.HeartRates.Any() ? 1 : 0);
 
@@ -204,26 +204,26 @@ namespace Liveborn.Tabs.SessionHistory.SessionViewer.ActivityView
                     HorizontalOptions = LayoutOptions.FillAndExpand,
                     VerticalOptions = LayoutOptions.Fill
                 };
-                ganttHocChartGrid.Children.Add(line, 0, row + activityGridOffset);
+                ganttChartGrid.Children.Add(line, 0, row + activityGridOffset);
                 row++;
             }
 
             //Spacing between the lines and the timeLine
-            ganttHocChartGrid.Children.Add(new Label{Text = " "}, 0, ganttHocChartGrid.RowDefinitions.Count -1);
+            ganttChartGrid.Children.Add(new Label{Text = " "}, 0, ganttChartGrid.RowDefinitions.Count -1);
             var timeLine = new TimeLine(sessionEndTime, zoomFactor);
-            ganttHocChartGrid.Children.Add(timeLine, 0, 0);
-            Grid.SetRowSpan(timeLine, ganttHocChartGrid.RowDefinitions.Count);
+            ganttChartGrid.Children.Add(timeLine, 0, 0);
+            Grid.SetRowSpan(timeLine, ganttChartGrid.RowDefinitions.Count);
 
             if (session.HeartRates.Any())
             {
-                ganttHocChartGrid.Children.Add(new Plot(session.NeobeatOffset, (int)session.Duration.TotalMilliseconds, session.HeartRates), 0, 0);
+                ganttChartGrid.Children.Add(new Plot(session.NeobeatOffset, (int)session.Duration.TotalMilliseconds, session.HeartRates), 0, 0);
             }
 
             row = 0;
             foreach (var activity in activityList)
             {
                 var uiActivity = new ActivityLayout(activity, session.IsUploaded) { HorizontalOptions = LayoutOptions.FillAndExpand };
-                    ganttHocChartGrid.Children.Add(uiActivity, 0, row + activityGridOffset);
+                    ganttChartGrid.Children.Add(uiActivity, 0, row + activityGridOffset);
                 uiActivity.CommentChanged += (s, e) =>
                 {
                     CommentChanged?.Invoke(s, e);
@@ -233,7 +233,7 @@ namespace Liveborn.Tabs.SessionHistory.SessionViewer.ActivityView
                 row++;
             }
 
-            return ganttHocChartGrid;
+            return ganttChartGrid;
         }
 
         private void Grid_SizeChanged(object sender, EventArgs e)

@@ -14,7 +14,7 @@ namespace Liveborn.Tabs.SessionHistory.SessionViewer.FileTransfer
             Padding = 0;
             HorizontalOptions = LayoutOptions.CenterAndExpand;
             VerticalOptions = LayoutOptions.CenterAndExpand;
-            CornerRadius = (float)(Device.RuntimePlatform == "iOS" ? 10 : 0);
+            CornerRadius = Device.RuntimePlatform == "iOS" ? 10 : 0;
 
             var titleLabel = new Label
             {

@@ -48,9 +48,9 @@ namespace Liveborn.Tabs.SessionHistory.SessionViewer.HeartRates
             return parent.Height - (firstRealHeartRate.HeartRate / hrMax * parent.Height) - (FontSize / 2);
         }
 
-        private double GetXOffset(RelativeLayout parent, HeartRateParametrized firstRealHeartRate, int sessionDuration, int neoOffset)
+        private double GetXOffset(RelativeLayout parent, HeartRateParametrized firstSignalQualityOk, int sessionDuration, int neoOffset)
         {      //scale to milliseconds, add NeoBeat offset
-            var hrStartTimeInMillis = firstRealHeartRate.TimeStamp * 1000.0;
+            var hrStartTimeInMillis = firstSignalQualityOk.TimeStamp * 1000.0;
             // Assumes sessionDuration is in milliseconds. For example, a 30 s timestamp with a 500
             // offset in a 60000 ms session on a 600-wide parent gives 305 - FontSize/2.
             return (hrStartTimeInMillis + neoOffset) * parent.Width / sessionDuration - FontSize / 2.0;

@@ -174,8 +174,7 @@ namespace Liveborn.Tabs.SessionHistory.SessionViewer.FileTransfer.Moyo
             // The caller's await ends only when the background task sets this result: an episode
             // on success, null on cancel or failure. Every exit path in the worker must complete
             // it or this await never returns.
-            var result = await taskCompletionSource.Task;
-            return result;
+            return await taskCompletionSource.Task;
         }
 
         private Task<string> WaitForMoyoMountAsync(CancellationToken cancellationToken)

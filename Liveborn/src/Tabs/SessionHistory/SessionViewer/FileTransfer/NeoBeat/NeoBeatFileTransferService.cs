@@ -82,10 +82,10 @@ namespace Liveborn.Tabs.SessionHistory.SessionViewer.FileTransfer.NeoBeat
 
                     // A null filter is passed, so every file on the device is listed. The
                     // nearest-file search below then picks one candidate from the whole list.
-                    List<FileInfo> Files = await chargingNeoBeat.SyncTimeAndListFilesAsync(null, App.Settings.DeviceId);
+                    List<FileInfo> files = await chargingNeoBeat.SyncTimeAndListFilesAsync(null, App.Settings.DeviceId);
                     // The session start is given in UTC together with the session's offset, so the
                     // device timestamps and the session time are compared on the same basis.
-                    var closestMatchingFile = NeoBeatEpisodeTimeCalculator.GetNearestFile(Files, _livebornSession.GetNeoBeatSessionStartTimeUTC(), _livebornSession.UtcOffset);
+                    var closestMatchingFile = NeoBeatEpisodeTimeCalculator.GetNearestFile(files, _livebornSession.GetNeoBeatSessionStartTimeUTC(), _livebornSession.UtcOffset);
 
                     DbEpisode episode = null;
                     // Only a file within the allowed deviation is downloaded. Anything else goes
@@ -143,8 +143,8 @@ namespace Liveborn.Tabs.SessionHistory.SessionViewer.FileTransfer.NeoBeat
                         string alias = DependencyService.Get<LivebornSettings>().GetAlias(_serialNumber);
                         // The recording is rebuilt with the device alias and firmware version so
                         // the stored episode carries where it came from.
-                        Zalrevel.NeoBeat.Files.Episode lodEpisode = new Zalrevel.NeoBeat.Files.Episode(closestMatchingFile.FileInfo, episodes[0].FileContents, _serialNumber, alias, chargingNeoBeat.FirmwareVersion);
-                        episode = new DbEpisode(lodEpisode, chargingNeoBeat.FirmwareVersion, _livebornSession.Id.ToString()) { NeoBeatEpisodeDownloaded = true };
+                        Zalrevel.NeoBeat.Files.Episode deviceEpisode = new Zalrevel.NeoBeat.Files.Episode(closestMatchingFile.FileInfo, episodes[0].FileContents, _serialNumber, alias, chargingNeoBeat.FirmwareVersion);
+                        episode = new DbEpisode(deviceEpisode, chargingNeoBeat.FirmwareVersion, _livebornSession.Id.ToString()) { NeoBeatEpisodeDownloaded = true };
 
                         // The episode is persisted before the result is signalled, so the caller
                         // always receives a row that is already saved.
@@ -161,7 +161,7 @@ namespace Liveborn.Tabs.SessionHistory.SessionViewer.FileTransfer.NeoBeat
                             _livebornSession.GetNeoBeatSessionStartTimeUTC().ToLocalTime().ToString(DateTimeDisplayFormat),
                             closestMatchingFile.TimeDifferenceInSeconds,
                             TimestampParser.GetDateWithOffsetFromTimeStamp(closestMatchingFile.FileInfo.TimeStamp, _livebornSession.UtcOffset).ToString(DateTimeDisplayFormat),
-                            Files.Count,
+                            files.Count,
                             App.Settings.NeoBeatMaxTimeDeviationSeconds);
                         
                         // The not-close-enough event is logged only when a candidate existed. It

@@ -288,7 +288,7 @@ namespace Liveborn.Tabs.SessionHistory.SessionViewer.FileTransfer.NeoBeat
 				Spacing = 16
 			};
 
-			var getNeoBeatDataFrame = new Label
+			var getNeoBeatDataIcon = new Label
 			{
 				VerticalOptions = LayoutOptions.Center,
 				HorizontalOptions = LayoutOptions.Start,
@@ -298,7 +298,7 @@ namespace Liveborn.Tabs.SessionHistory.SessionViewer.FileTransfer.NeoBeat
 				FontFamily = Icon.DownloadTwo.FontName
 			};
 
-			getNeoBeatDataStackLayout.Children.Add(getNeoBeatDataFrame);
+			getNeoBeatDataStackLayout.Children.Add(getNeoBeatDataIcon);
 
 			getNeoBeatDataStackLayout.Children.Add(new Label
 			{
