@@ -28,7 +28,7 @@ namespace Liveborn.Models
             Activities = new List<Activity>();
             HeartRates = new List<HeartRateParametrized>();
             // -1 marks Outcome and Providers as not yet entered.
-            Outcome = -1;
+            Outcome = SessionOutcome.None;
             Providers = -1;
             TimeZone = DependencyService.Get<ITimeZoneProvider>().GetLocalIanaTimezoneName();
             UtcOffset = (int)TimeZoneInfo.Local.GetUtcOffset(DateTime.Now).TotalMinutes;
@@ -92,15 +92,15 @@ namespace Liveborn.Models
             var registeredRelativeTime = GetRelativeTime(registered);
             // The match is on type and exact start in milliseconds, so the time given must equal
             // the one used when adding. Only the first match is marked.
-            var heartMassage = Activities.FirstOrDefault(a => a.Type == activityType && a.Start == registeredRelativeTime);
+            var activity = Activities.FirstOrDefault(a => a.Type == activityType && a.Start == registeredRelativeTime);
 
-            if (heartMassage == null)
+            if (activity == null)
             {
                 Log.Error("Invalid cancelled action", new Exception($"Invalid cancel action: {activityType}, {registered.ToString(CultureInfo.InvariantCulture)}"), "CA01");
                 return;
             }
 
-            heartMassage.Deleted = true;
+            activity.Deleted = true;
         }
 
         internal DateTime GetNeoBeatSessionStartTimeUTC()

@@ -108,29 +108,29 @@ namespace Liveborn.Tabs.SessionRegistration
 
             var swipeListener = new SwipeListener(_buttonFrame, this, App.DisplayScreenWidth);
 
-            var stackLayout2 = new Grid();
-            stackLayout2.RowDefinitions.Add(new RowDefinition
+            var grid = new Grid();
+            grid.RowDefinitions.Add(new RowDefinition
             {
                 Height = GridLength.Auto
             });
 
-            stackLayout2.ColumnDefinitions.Add(new ColumnDefinition
+            grid.ColumnDefinitions.Add(new ColumnDefinition
             {
                 Width = GridLength.Star,
             });
 
-            Label font = new Label();
-            font.FontSize = Device.GetNamedSize(App.IsPhone ? NamedSize.Small : NamedSize.Large, typeof(Label)) * 2;
-            font.VerticalOptions = LayoutOptions.Center;
-            font.HorizontalOptions = LayoutOptions.Center;
-            font.FontFamily = Zalrevel.NeoBeat.Forms.Icon.Clear.FontName;
-            font.VerticalTextAlignment = TextAlignment.Center;
-            font.Text = Zalrevel.NeoBeat.Forms.Icon.Clear.Symbol.ToString();
-            font.TextColor = Color.White;
+            Label deleteLabel = new Label();
+            deleteLabel.FontSize = Device.GetNamedSize(App.IsPhone ? NamedSize.Small : NamedSize.Large, typeof(Label)) * 2;
+            deleteLabel.VerticalOptions = LayoutOptions.Center;
+            deleteLabel.HorizontalOptions = LayoutOptions.Center;
+            deleteLabel.FontFamily = Zalrevel.NeoBeat.Forms.Icon.Clear.FontName;
+            deleteLabel.VerticalTextAlignment = TextAlignment.Center;
+            deleteLabel.Text = Zalrevel.NeoBeat.Forms.Icon.Clear.Symbol.ToString();
+            deleteLabel.TextColor = Color.White;
 
             _deleteFrame = new Frame
             {
-                Content = font,
+                Content = deleteLabel,
                 Margin = 0,
                 BackgroundColor = StyleGuide.DeletedColor,
                 HasShadow = false,
@@ -153,11 +153,11 @@ namespace Liveborn.Tabs.SessionRegistration
             // All three frames share one cell, and later children draw on top: the delete frame
             // lies under the button, so it shows through while the button slides left, and the
             // pushed overlay sits over everything.
-            stackLayout2.Children.Add(_deleteFrame, 0, 0);
-            stackLayout2.Children.Add(_buttonFrame, 0, 0);
-            stackLayout2.Children.Add(_pushedFrame, 0, 0);
+            grid.Children.Add(_deleteFrame, 0, 0);
+            grid.Children.Add(_buttonFrame, 0, 0);
+            grid.Children.Add(_pushedFrame, 0, 0);
 
-            Content = stackLayout2;
+            Content = grid;
         }
 
         internal void EndSession()

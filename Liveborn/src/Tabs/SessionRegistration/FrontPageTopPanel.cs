@@ -113,7 +113,7 @@ namespace Liveborn.Tabs.SessionRegistration
 
             // The single header row is 5% of screen width tall, e.g. 18 units on a 360-unit-wide
             // phone.
-            var viewWidth = App.ScreenWidth * 0.05;
+            var headerRowHeight = App.ScreenWidth * 0.05;
             var topGrid = new Grid
             {
                 Padding = new Thickness(16,32,16,16),
@@ -125,7 +125,7 @@ namespace Liveborn.Tabs.SessionRegistration
                 HorizontalOptions = LayoutOptions.Center
             };
             topGrid.HorizontalOptions = LayoutOptions.FillAndExpand;
-            topGrid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(viewWidth) });
+            topGrid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(headerRowHeight) });
             topGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(0.33, GridUnitType.Star) });
             topGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(0.33, GridUnitType.Star) });
             topGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(0.33, GridUnitType.Star) });

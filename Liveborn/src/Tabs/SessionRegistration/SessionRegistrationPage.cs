@@ -107,8 +107,8 @@ namespace Liveborn.Tabs.SessionRegistration
 
             // Usable panel width is the screen width minus the left-side spacing counted twice,
             // e.g. 400 - (10+10+12)*2 = 336.
-            var panelSizes = App.DisplayScreenWidth - ((DefaultFontSize + panelMargin.Left + grid.Margin.Left) * 2);
-            _activityButtonsPanel = new ActivityButtonsPanel((float)panelSizes, _isInSimplifiedMode)
+            var panelWidth = App.DisplayScreenWidth - ((DefaultFontSize + panelMargin.Left + grid.Margin.Left) * 2);
+            _activityButtonsPanel = new ActivityButtonsPanel((float)panelWidth, _isInSimplifiedMode)
             {
                 Margin = panelMargin,
                 VerticalOptions = LayoutOptions.StartAndExpand

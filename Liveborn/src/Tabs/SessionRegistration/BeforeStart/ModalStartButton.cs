@@ -31,14 +31,14 @@ namespace Liveborn.Tabs.SessionRegistration.BeforeStart
 			iconLabel.FontSize = StartButtonSize;
 			iconLabel.HorizontalOptions = LayoutOptions.Center;
 
-			var label = new Label
+			var startLabel = new Label
 			{
 				Text = Localization.AppResources.StartPageStart,
 				FontSize = StartButtonSize / (App.IsPhone ? 4 : 2.5),
 				TextColor = Color.White,
 			};
 			
-			var label2 = new Label
+			var babyBornLabel = new Label
 			{
 				Text = Localization.AppResources.StartPageBabyBorn,
 				FontSize = StartButtonSize / (App.IsPhone ? 7 : 4),
@@ -47,7 +47,7 @@ namespace Liveborn.Tabs.SessionRegistration.BeforeStart
 	
 			var labelStack = new StackLayout
 			{
-				Children = { label, label2 },
+				Children = { startLabel, babyBornLabel },
 				VerticalOptions = LayoutOptions.Center,
 				Spacing = 0,
 				HorizontalOptions = LayoutOptions.Center
@@ -152,7 +152,7 @@ namespace Liveborn.Tabs.SessionRegistration.BeforeStart
 				Id = Guid.NewGuid(),
 				MoyoOnly = true,
 				ObserverId = "N/A",
-				Outcome = -1,
+				Outcome = SessionOutcome.None,
 				Providers = 0,
 				StopUTC = now,
 				SoftwareVersion = AppInfo.VersionString
