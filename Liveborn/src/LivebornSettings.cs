@@ -120,8 +120,7 @@ namespace Liveborn
                 if (_cachedBondedNeoBeats != null)
                     return _cachedBondedNeoBeats;
                 var json = AppSettings.GetValueOrDefault(nameof(BondedNeoBeats), "{}");
-                var dictionary = JsonConvert.DeserializeObject<Dictionary<string, long>>(json);
-                _cachedBondedNeoBeats = dictionary;
+                _cachedBondedNeoBeats = JsonConvert.DeserializeObject<Dictionary<string, long>>(json);
                 return _cachedBondedNeoBeats;
             }
             set

@@ -32,7 +32,7 @@ namespace Liveborn.Upload
             }
         }
 
-        private static ProgressEnabledStreamContent CreateHttpContent(object content, IProgress<long> _progressReporter)
+        private static ProgressEnabledStreamContent CreateHttpContent(object content, IProgress<long> progressReporter)
         {
             if (content == null)
             {
@@ -45,7 +45,7 @@ namespace Liveborn.Upload
             // The stream must be rewound to 0 after writing, otherwise the copy loop reads from
             // the end and sends nothing.
             ms.Seek(0, SeekOrigin.Begin);
-            return new ProgressEnabledStreamContent(ms, _progressReporter, DefaultBufferSize)
+            return new ProgressEnabledStreamContent(ms, progressReporter, DefaultBufferSize)
             {
                 Headers = { ContentType = new MediaTypeHeaderValue("application/json") }
             };

@@ -86,12 +86,10 @@ namespace Liveborn.Tabs.Settings
                 Children = { line1Text, optionSwitch }
             };
 
-            var persistentData = new StackLayout
+            Content = new StackLayout
             {
                 Children = { line1, line2 }
             };
-
-            Content = persistentData;
         }
     }
 }

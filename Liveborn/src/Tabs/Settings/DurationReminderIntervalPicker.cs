@@ -86,7 +86,7 @@ namespace Liveborn.Tabs.Settings
                 pickerContainer.IsVisible = e.Value;
             };
 
-            var nb = new StackLayout
+            Content = new StackLayout
             {
                 Children =
                 {
@@ -108,8 +108,6 @@ namespace Liveborn.Tabs.Settings
                     pickerContainer
                 }
             };
-
-            Content = nb;
         }
 
         /// <summary>

@@ -11,18 +11,16 @@ namespace Liveborn.Tabs.Settings
     {
         public LanguageSwitcher()
         {
-            var English = new FlagLayout(Language.English);
-            var French = new FlagLayout(Language.French);
+            var english = new FlagLayout(Language.English);
+            var french = new FlagLayout(Language.French);
 
-            var nb = new StackLayout
+            Content = new StackLayout
             {
                 Orientation = StackOrientation.Horizontal,
                 HorizontalOptions = LayoutOptions.StartAndExpand,
                 Spacing = App.IsPhone ? 3 : 30,
-                Children = { English, French }
+                Children = { english, french }
             };
-
-            Content = nb;
         }
     }
 

@@ -26,7 +26,7 @@ namespace Liveborn.Tabs.Settings
             StackLayout topSection = CreateTopSection();
             StackLayout bottomSection = CreateBottomSection();
 
-            var nb = new StackLayout
+            Content = new StackLayout
             {
                 Orientation = StackOrientation.Vertical,
                 Spacing = App.IsPhone ? 8 : 16,
@@ -37,7 +37,6 @@ namespace Liveborn.Tabs.Settings
                     bottomSection,
                 }
             };
-            Content = nb;
         }
 
         private StackLayout CreateTopSection()

@@ -15,17 +15,17 @@ namespace Liveborn.Tabs.Settings
         private View _moyoMaxOffset;
         public RawDataTransferSection()
         {
-            // Despite the name, this is true on Android or in debug mode; the Moyo row and its
+            // True on Android or in debug mode; the Moyo row and its
             // offset are shown only then.
-            var isWindows = Device.RuntimePlatform == Device.Android || App.Settings.IsInDebugMode;
+            var showMoyo = Device.RuntimePlatform == Device.Android || App.Settings.IsInDebugMode;
 
             var moyoLabelLayout = GetSwitch(AppResources.RawDataMoyo, App.Settings.TransferRawDataMoyo, MoyoTransferToggled);
-            moyoLabelLayout.IsVisible = isWindows;
+            moyoLabelLayout.IsVisible = showMoyo;
             var neoBeatLabelLayout = GetSwitch(AppResources.RawDataNeoBeat, App.Settings.TransferRawDataNeoBeat, NeoBeatTransferToggled);
 
             _moyoMaxOffset = GetOffsetPicker(AppResources.SettingsMoyoMaxTimeDeviation, Liveborn.Debrief.Localization.AppResources.minutes, App.Settings.MoyoMaxTimeDeviationMinutes, OnMaxMoyoChanged);
             // Initial visibility needs both the platform condition and the stored setting.
-            _moyoMaxOffset.IsVisible = isWindows && App.Settings.TransferRawDataMoyo;
+            _moyoMaxOffset.IsVisible = showMoyo && App.Settings.TransferRawDataMoyo;
             
             _neoBeatMaxOffset = GetOffsetPicker(AppResources.SettingsNeoBeatMaxTimeDeviation, Liveborn.Debrief.Localization.AppResources.seconds, App.Settings.NeoBeatMaxTimeDeviationSeconds, OnMaxNeoBeatChanged);
             _neoBeatMaxOffset.IsVisible = App.Settings.TransferRawDataNeoBeat;

@@ -64,16 +64,16 @@ namespace Liveborn.Tabs.Settings.DebugPage
                 var time = DateTime.UtcNow.AddDays(-1 * (random.Next() % 25));
                 // About one session in four is marked downloaded, and only those can be marked
                 // uploaded, so uploaded without downloaded never occurs.
-                var uploaded = random.Next() % 4 == 0;
-                var completed = uploaded && (random.Next() % 2 == 0);
+                var downloaded = random.Next() % 4 == 0;
+                var uploaded = downloaded && (random.Next() % 2 == 0);
                 var s = new Session
                 {
                     Id = Guid.NewGuid(),
                     StartUTC = time,
                     StopUTC = time.AddMinutes(2 + random.Next() % 10),
                     NeoBeatSerialNo = "JALLA" + i,
-                    NeoBeapEpisodeDownloaded = uploaded,
-                    NeoBeapEpisodeUploaded = completed,
+                    NeoBeapEpisodeDownloaded = downloaded,
+                    NeoBeapEpisodeUploaded = uploaded,
                     ObserverId = "Jalla",
                     NewbornId = "Julla" + random.Next(),
                     Outcome = SessionOutcome.None
