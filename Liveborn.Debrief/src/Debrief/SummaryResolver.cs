@@ -135,14 +135,14 @@ namespace Liveborn.Debrief.Debrief
             summary.PauseBeforeFirstVentilationDuration = summary.FirstVentilationStart - nonPauseActivitiesBeforeFirstVentilation.Sum(a => a.Stop - a.Start);
 
             // 0 if no valid HR
-            var firstCheckHrBeforeMomentOfAsphyxiaMs = heartRates.FirstOrDefault(hr => hr.HeartRate > 0);
-            if (firstCheckHrBeforeMomentOfAsphyxiaMs != null)
+            var firstValidHeartRate = heartRates.FirstOrDefault(hr => hr.HeartRate > 0);
+            if (firstValidHeartRate != null)
             {
                 // Heart rate timestamps are in seconds; this offset puts them on the session's
                 // millisecond clock.
                 var delta = sessionTimeOfFirstHeartRate - heartRates.First().TimeStamp * 1000;
-                summary.TimeToFirstHeartRate = firstCheckHrBeforeMomentOfAsphyxiaMs.TimeStamp * 1000 + delta;
-                summary.FirstHeartRate = (byte)firstCheckHrBeforeMomentOfAsphyxiaMs.HeartRate;
+                summary.TimeToFirstHeartRate = firstValidHeartRate.TimeStamp * 1000 + delta;
+                summary.FirstHeartRate = (byte)firstValidHeartRate.HeartRate;
                 summary.LastHeartRate = (byte)heartRates.Last(hr => hr.HeartRate > 0).HeartRate;
             }
 

@@ -129,7 +129,7 @@ namespace Liveborn.Debrief.HBB
         {
             // Zero means no clamp was recorded, which asks rather than fails.
             var hasNoValue = sessionSummary.FirstCordClampedStart == 0;
-            var isAfter60 = sessionSummary.FirstCordClampedStart >= 60 * 1000;
+            var isAfter60 = sessionSummary.FirstCordClampedStart >= Debrief.HintResolver.SuggestedMiniumWaitForCordClampMilliSeconds;
             // Clamping at 60000 ms or later passes; any recorded time from 1 to 59999 ms fails as
             // too early.
             var type = isAfter60 ? HBBCheckListItemType.Pass : hasNoValue ? HBBCheckListItemType.Question : HBBCheckListItemType.Fail;
