@@ -87,7 +87,7 @@ namespace Liveborn.Droid
 
         public override void OnRequestPermissionsResult(int requestCode, string[] permissions, [GeneratedEnum] Permission[] grantResults)
         {
-            if (requestCode == 202)
+            if (requestCode == PermissionHelper.StorageRequestCode)
             {
                 // An empty result array, which Android can deliver when the request is
                 // interrupted, counts as denied, and every requested permission must be granted
@@ -97,7 +97,7 @@ namespace Liveborn.Droid
                 // completed; with no pending request the answer is dropped.
                 StoragePermissionPromise?.TrySetResult(storageAccepted);
             }
-            else if (requestCode == 203)
+            else if (requestCode == PermissionHelper.LocationRequestCode)
             {
                 var locationAccepted = grantResults != null && grantResults.Length > 0 && grantResults.All(g => g == Permission.Granted);
                 LocationPermissionPromise?.TrySetResult(locationAccepted);
@@ -114,7 +114,7 @@ namespace Liveborn.Droid
         {
             base.OnActivityResult(requestCode, resultCode, data);
 
-            if (requestCode == 201)
+            if (requestCode == PermissionHelper.EnableBluetoothRequest)
             {
                 // Result.Ok counts as enabled (the system screen returns no data); cancel resolves
                 // false so the waiting task never hangs.
@@ -122,7 +122,7 @@ namespace Liveborn.Droid
                     BluetoothEnablePromise?.TrySetResult(true);
                 else
                     BluetoothEnablePromise?.TrySetResult(false);
-                // Request 201 is handled here alone and is not forwarded to the sign-in helper.
+                // This request is handled here alone and is not forwarded to the sign-in helper.
                 return;
             }
 

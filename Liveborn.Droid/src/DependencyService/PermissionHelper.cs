@@ -58,9 +58,7 @@ namespace Liveborn.Droid.DependencyService
 
             // The result is whatever completes BluetoothEnablePromise; this waits until that
             // happens.
-            var result = await MainActivity.Instance.BluetoothEnablePromise.Task;
-
-            return result;
+            return await MainActivity.Instance.BluetoothEnablePromise.Task;
         }
 
         public Task<bool> CheckForBluetoothPermissionAsync()
@@ -90,9 +88,7 @@ namespace Liveborn.Droid.DependencyService
             MainActivity.Instance.StoragePermissionPromise = new TaskCompletionSource<bool>();
             ActivityCompat.RequestPermissions(MainActivity.Instance, new[] { Android.Manifest.Permission.WriteExternalStorage, Android.Manifest.Permission.ReadExternalStorage }, StorageRequestCode);
 
-            var result = await MainActivity.Instance.StoragePermissionPromise.Task;
-
-            return result;
+            return await MainActivity.Instance.StoragePermissionPromise.Task;
         }
     }
 }

@@ -35,8 +35,7 @@ namespace Liveborn.Droid.Renderers
                     // The tint is read once here, so the same colour is reused for every later
                     // toggle.
                     _customSwitch = customSwitch;
-                    var tintColor = _customSwitch.TintColor;
-                    _tintColor = tintColor.ToAndroid();
+                    _tintColor = _customSwitch.TintColor.ToAndroid();
 
                     // Multiply mode tints the drawable's own shading rather than painting over it.
                     Control.ThumbDrawable.SetColorFilter(_customSwitch.IsToggled ? _tintColor : new Android.Graphics.Color(242, 242, 242), PorterDuff.Mode.Multiply);
