@@ -15,8 +15,7 @@ namespace Liveborn.Tabs.Settings
         private View _moyoMaxOffset;
         public RawDataTransferSection()
         {
-            // True on Android or in debug mode; the Moyo row and its
-            // offset are shown only then.
+            // True on Android or in debug mode; the Moyo row and its offset are shown only then.
             var showMoyo = Device.RuntimePlatform == Device.Android || App.Settings.IsInDebugMode;
 
             var moyoLabelLayout = GetSwitch(AppResources.RawDataMoyo, App.Settings.TransferRawDataMoyo, MoyoTransferToggled);
